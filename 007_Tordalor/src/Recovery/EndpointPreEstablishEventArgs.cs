@@ -1,0 +1,12 @@
+using Microsoft.Rtc.Collaboration;
+
+namespace Recovery
+{
+    /// <summary>
+    /// Adds no data; the type alone identifies the pre-establish stage to handlers.
+    /// </summary>
+    public class EndpointPreEstablishEventArgs : EndpointEventArgs 
+    {
+        public EndpointPreEstablishEventArgs(UserEndpoint userEndpoint) : base(userEndpoint){}
+    }
+}

@@ -1,0 +1,25 @@
+namespace Tordalor
+{
+    partial class Tordalor
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        private void InitializeComponent()
+        {
+            this.ServiceName = "Tordalor";
+        }
+
+        #endregion
+    }
+}

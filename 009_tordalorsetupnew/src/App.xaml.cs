@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace tordalor_setup_new
+{
+    public partial class App : Application
+    {
+    }
+}
