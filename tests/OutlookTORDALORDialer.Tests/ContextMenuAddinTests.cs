@@ -105,9 +105,9 @@ namespace OutlookTORDALORDialer.Tests
         public void CardMenuListsExchangeNumbersOrTheContactsFolderNumbers()
         {
             string exchange = Start().GetContent(JaneCard("TordalorCall"));
-            foreach (string label in new[] { "\"Doe, Jane\"", "Work +1 (555) 123-4567", "Work(2) 555-0101", "Mobile 555-0100",
+            foreach (string label in new[] { "Doe, Jane", "Work +1 (555) 123-4567", "Work(2) 555-0101", "Mobile 555-0100",
                 "Home 555-0102", "Home(2) 555-0103", "Other 555-0104" })
-                Assert.Contains("label=\"" + label.Trim('"') + "\"", exchange);
+                Assert.Contains("label=\"" + label + "\"", exchange);
 
             string contact = Start().GetContent(Card("TordalorCall", "O'NEIL@example.org", MsoContactCardAddressType.msoSmtpAddress));
             Assert.Contains("label=\"O'Neil, Pat\"", contact);
