@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LyncTORDALORDialer
+{
+    public partial class App : Application
+    {
+    }
+}
