@@ -97,7 +97,10 @@ namespace tordalor_setup_new
             String setupVersion = _chkUtil.GetFileVersion("UcmaRuntimeSetup");
             _setting.UCMAversion = string.Format("Version : {0}", setupVersion);
 
-            setupVersion = _chkUtil.GetFileVersion("tordalorLync-core-");
+            // The core installers CoreButton_Click runs, in its order of preference.
+            setupVersion = _chkUtil.GetFileVersion("tordalorLync2013-core-");
+            if (setupVersion == "") setupVersion = _chkUtil.GetFileVersion("tordalorSkype4B15-core");
+            if (setupVersion == "") setupVersion = _chkUtil.GetFileVersion("tordalorSkype4B19-core");
             String instVersion = _chkUtil.getInstaledVersion("SOFTWARE\\Dorbevio\\TORDALOR\\TORDALOR Core");
             // A component counts as installed when its registry key yields a non-empty version.
             // The label shows a second "Installed" line only when that differs from the bundled

@@ -4,17 +4,17 @@ namespace tordalor_setup_new
 {
     public class RegistryUtil
     {
-        private const string KEY_ROOT = @"HKEY_LOCAL_MACHINE";
+        internal const string KEY_ROOT = @"HKEY_LOCAL_MACHINE";
 
         /// <summary>
         /// subkey root for 64 bit windows
         /// </summary>
-        private const string SUB_ROOT_64 = @"SOFTWARE\Wow6432Node\";
+        internal const string SUB_ROOT_64 = @"SOFTWARE\Wow6432Node\";
 
         /// <summary>
         /// subkey root for 32 bit windows
         /// </summary>
-        private const string SUB_ROOT = @"SOFTWARE\";
+        internal const string SUB_ROOT = @"SOFTWARE\";
 
         /// <summary>
         /// Opens the key read-only. Returns null when the key is absent or opening throws; the
