@@ -158,6 +158,7 @@ namespace TordalorHttpCfg
                     throw new TimeoutException(String.Format("Process '{0}' has not terminated after {1} seconds.", fileNameToUse, maxWaitSecs));
                 }
 
+                process.WaitForExit(); // the timed wait doesn't wait for the stdout/stderr readers
                 runResult.ExitCode = process.ExitCode;
                 if (Interlocked.Decrement(ref _runningProcesses) < 0)
                 {

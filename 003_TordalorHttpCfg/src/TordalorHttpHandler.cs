@@ -11,10 +11,8 @@ using System.Linq;
 using System.Reflection;
 
 using HttpUtils;
-using TordalorLicense.Admin;
 using NLog;
 using Tordalor.XmlResponderErrors;
-using TestCallExtract;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32;
@@ -95,7 +93,7 @@ namespace TordalorHttpCfg
 			ping.Result = "I'm alive";
 
 			TordalorCfgResponse resp = new TordalorCfgResponse();
-			resp.Status = ResponseStatus.StatusOk;
+			resp.Status = ResponseStatus.OK;
 			resp.Ping = ping;
 
 			XmlResponder.SendResponse(context, resp);
@@ -118,7 +116,7 @@ namespace TordalorHttpCfg
 			}
 
 			TordalorCfgResponse resp = new TordalorCfgResponse();
-			resp.Status = ResponseStatus.StatusOk;
+			resp.Status = ResponseStatus.OK;
 			resp.AdResults = adEntries;
 
 			XmlResponder.SendResponse(context, resp);
@@ -180,7 +178,7 @@ namespace TordalorHttpCfg
 			}
 
 			TordalorCfgResponse resp = new TordalorCfgResponse();
-			resp.Status = ResponseStatus.StatusOk;
+			resp.Status = ResponseStatus.OK;
 			resp.serviceStatusList = status;
 
 			XmlResponder.SendResponse(context, resp);
@@ -217,7 +215,7 @@ namespace TordalorHttpCfg
 				RunResult runResult = runFile.Start(name, args, maxWaitSecs);
 
 				TordalorCfgResponse resp = new TordalorCfgResponse();
-				resp.Status = ResponseStatus.StatusOk;
+				resp.Status = ResponseStatus.OK;
 				resp.RunResult = runResult;
 
 				XmlResponder.SendResponse(context, resp);
@@ -257,7 +255,7 @@ namespace TordalorHttpCfg
 				RunResult runResult = RunFile.Stop(id, key);
 
 				TordalorCfgResponse resp = new TordalorCfgResponse();
-				resp.Status = ResponseStatus.StatusOk;
+				resp.Status = ResponseStatus.OK;
 				resp.RunResult = runResult;
 
 				XmlResponder.SendResponse(context, resp);
@@ -272,7 +270,7 @@ namespace TordalorHttpCfg
 		void GetAppDetails(HttpListenerContext context, NameValueCollection queryParams)
 		{
 			var detailsContainer = new TordalorCfgResponse();
-			detailsContainer.Status = ResponseStatus.StatusOk;
+			detailsContainer.Status = ResponseStatus.OK;
 
 			AppDetails appDetails = new AppDetails();
 			detailsContainer.AppDetails = appDetails;
@@ -302,7 +300,7 @@ namespace TordalorHttpCfg
 		void GetTordalorSwitchPaths(HttpListenerContext context, NameValueCollection queryParams)
 		{
 			var response = new TordalorCfgResponse();
-			response.Status = ResponseStatus.StatusOk;
+			response.Status = ResponseStatus.OK;
 
 			FsPaths fsPaths = new FsPaths();
 			response.FsPaths = fsPaths;
@@ -345,7 +343,7 @@ namespace TordalorHttpCfg
 		void GetTordalorVersionInfo(HttpListenerContext context, NameValueCollection queryParams)
 		{
 			var response = new TordalorCfgResponse();
-			response.Status = ResponseStatus.StatusOk;
+			response.Status = ResponseStatus.OK;
 
 			SystemVersionInfo systemVersionInfo = new SystemVersionInfo();
 			response.SystemVersionInfo = systemVersionInfo;
@@ -406,7 +404,7 @@ namespace TordalorHttpCfg
 		static void GetHaspLicenseInfo(HttpListenerContext context, NameValueCollection queryParams)
 		{
 			var response = new TordalorCfgResponse();
-			response.Status = ResponseStatus.StatusOk;
+			response.Status = ResponseStatus.OK;
 
 			HaspLicenseInfo licenseInfo = new HaspLicenseInfo();
 			response.HaspLicenseInfo = licenseInfo;

@@ -87,11 +87,4 @@ namespace TordalorHttpCfg
 		[XmlEnum("TordalorLync")]
 		tordalorLync = 2
 	}
-
-	[Serializable]
-	public class Ping
-	{
-		[XmlElement("response", Form = XmlSchemaForm.Unqualified)]
-		public string Result;
-	}
 }
