@@ -17,17 +17,9 @@ namespace TordalorLicense
 
         const string _defaultScope = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><haspscope/>";
 
-        const string _licenseInfoFormat = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?>" +
-            "<haspformat root=\"hasp_info\">" +
-            "  <feature>" +
-            "    <attribute name=\"id\" />" +
-            "    <element name=\"license\" />" +
-            "    <hasp>" +
-            "      <attribute name=\"id\" />" +
-            "      <attribute name=\"type\" />" +
-            "    </hasp>" +
-            "  </feature>" +
-            "</haspformat>";
+        // each feature's id and license, and the id of the key that holds it
+        const string _licenseInfoFormat = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><haspformat root=\"hasp_info\">" +
+            "<feature><attribute name=\"id\" /><element name=\"license\" /><hasp><attribute name=\"id\" /></hasp></feature></haspformat>";
 
         Hasp _hasp;
 
