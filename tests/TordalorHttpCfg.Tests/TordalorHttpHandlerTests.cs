@@ -74,6 +74,7 @@ namespace TordalorHttpCfg.Tests
             {
                 _domain.DoCallBack(Stop);
                 AppDomain.Unload(_domain);
+                Directory.Delete(Dir, true);
             }
         }
 
