@@ -9,7 +9,7 @@ using ARSoft.Tools.Net.Dns;
 
 using NLog;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Resolves SIP TLS SRV records through an in-memory TTL cache and mirrors the latest non-empty

@@ -3,7 +3,7 @@ using System;
 
 using ARSoft.Tools.Net.Dns;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Holds SRV records already sorted by the caller, plus the UTC time after which the entry

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using ARSoft.Tools.Net.Dns;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Sorts lowest priority first; within equal priority, highest weight first.

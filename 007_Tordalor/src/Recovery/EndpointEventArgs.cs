@@ -2,7 +2,7 @@ using System;
 
 using Microsoft.Rtc.Collaboration;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Carries the endpoint that a lifecycle event refers to. Only the constructor assigns it.

@@ -1,6 +1,6 @@
 using Microsoft.Rtc.Collaboration;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Adds a flag telling handlers whether the endpoint was recovered or newly initialized.

@@ -1,6 +1,6 @@
 using Microsoft.Rtc.Collaboration;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Adds no data; the type alone identifies the pre-establish stage to handlers.

@@ -8,7 +8,7 @@ using Microsoft.Rtc.Collaboration;
 using System.Linq;
 using Tordalor;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
 	public class RecoveringUserEndpoint
 	{

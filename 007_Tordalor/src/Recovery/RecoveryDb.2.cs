@@ -8,7 +8,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Local SQLite store of fallback data: name-service SRV records keyed by name, and per-user

@@ -2,7 +2,7 @@ using NLog;
 using System;
 using Tordalor;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
 	/// <summary>
 	/// Immutable copy of one DNS SRV record.

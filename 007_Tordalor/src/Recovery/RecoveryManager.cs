@@ -6,7 +6,7 @@ using ARSoft.Tools.Net.Dns;
 using Microsoft.Rtc.Signaling;
 using Tordalor;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     public class HostPortEntry
     {

@@ -1,6 +1,6 @@
 using Microsoft.Rtc.Collaboration;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Snapshot of one registrar: host, port, primary flag and user-services state. All values are

@@ -1,7 +1,7 @@
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Signaling;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     public class RegistrarStateChangedEventArgs : StateChangedEventArgs<RegistrarState>
     {

@@ -2,7 +2,7 @@ using System;
 
 using Microsoft.Rtc.Collaboration;
 
-namespace Recovery
+namespace Tordalor.Recovery
 {
     /// <summary>
     /// Handlers receive the settings instance but cannot replace it; only the constructor assigns

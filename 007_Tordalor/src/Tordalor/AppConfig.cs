@@ -4,7 +4,6 @@ using NLog;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Sip;
 using Tordalor.HttpApi;
-using Tordalor.FreeSwitch;
 using System.Net.Sockets;
 using Tordalor.Utils;
 

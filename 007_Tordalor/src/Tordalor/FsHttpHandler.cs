@@ -350,7 +350,7 @@ namespace Tordalor
                 EdgeServerInfo edgeServerInfo = null;
                 foreach (var es in edgeCredentials.EdgeServers)
                 {
-                    if (es.Location == EdgeServerLocation.Intranet)
+                    if (es.Location == Ice.Serialization.locationType.intranet)
                     {
                         edgeServerInfo = es;
                         break;

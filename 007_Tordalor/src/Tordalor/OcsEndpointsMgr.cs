@@ -669,7 +669,7 @@ namespace Tordalor
 
             TordalorCallInfo tordalorCallInfo = new TordalorCallInfo(b2b, e.RequestData.FromHeader.Uri, e.RequestData.ToHeader.Uri, corrId, e.RemoteParticipant.Uri, inUri, TordalorCallDirection.FromOcs);
             var overSessionTimer = AppConfig.Instance.GeneralConfig.disableSessionTimerWorkaround;
-            if (overSessionTimer == AutoYesNo.no || (overSessionTimer == AutoYesNo.none && LyncPlatform.Instance.IsSessionTimerBugFixed == false))
+            if (overSessionTimer == AutoYesNo.no || (overSessionTimer == AutoYesNo.auto && LyncPlatform.Instance.IsSessionTimerBugFixed == false))
             {
                 new Utils.SessionRefresherWorkaround(inAvCall, e.RequestData.SignalingHeaders);
             }

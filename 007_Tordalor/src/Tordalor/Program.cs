@@ -165,7 +165,7 @@ namespace Tordalor
                 // disable event logging from now on
                 NlogUtils.NlogUtils.DisableNonFileLogging();                
                 // Blocks until the service is stopped.
-                ServiceBase.Run(new ServiceBase[] { new Tordalor() });
+                ServiceBase.Run(new ServiceBase[] { new TordalorService() });
             }
         }
         #endregion 

@@ -15,7 +15,6 @@ using Microsoft.Rtc.Collaboration;
 using System.Collections.Specialized;
 using Microsoft.Rtc.Collaboration.AudioVideo;
 using BackToBack;
-using Tordalor.Pbx;
 using Microsoft.Rtc.Signaling;
 using HttpUtils;
 

@@ -1,6 +1,6 @@
 namespace Tordalor
 {
-    partial class Tordalor
+    partial class TordalorService
     {
         private System.ComponentModel.IContainer components = null;
 

@@ -3,11 +3,11 @@ using System.ServiceProcess;
 
 namespace Tordalor
 {
-    partial class Tordalor : ServiceBase
+    partial class TordalorService : ServiceBase
     {
         private Ocs2Fs _ocs2Fs;
 
-        public Tordalor()
+        public TordalorService()
         {
             InitializeComponent();
         }

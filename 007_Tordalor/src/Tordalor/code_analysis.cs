@@ -110,7 +110,7 @@ namespace Tordalor {
 					Microsoft.Rtc.Signaling.SipResponseData messageResponseData = endpoint.EndSendMessage(ar);
 					log.Info("Message from Endpoint \'{0}\' sent to the recepients. response id \'{1}\' and response content \'{2}\' FROM: \'{3}\' Message content: {4}", endpoint.Id, messageResponseData.ResponseCode, messageResponseData.ResponseText, messageResponseData.ToHeader, messageResponseData.GetMessageBodyString());
 					ResponseContent respMessage = XmlSerializerCache.Instance.DeserializeFromString<ResponseContent>(messageResponseData.GetMessageBodyString());
-					if ((respMessage.Status == ResponseStatus.That_Set_Is_Ok)) {
+					if ((respMessage.Status == ResponseStatus.OK)) {
 						Tordalor.Messages.Answer parsedResult = null;
 						if ((respMessage.interceptResponseContent != null)) {
 							parsedResult = new Tordalor.Messages.Answer(respMessage.interceptResponseContent.Dest);
@@ -145,7 +145,6 @@ namespace Tordalor {
 		using HttpUtils;
 		using System.Threading;
 		using Microsoft.Rtc.Collaboration;
-		using TimerWheel;
 		using System.Diagnostics;
 		using System.Collections.Generic;
 		using System.Text;

@@ -1,4 +1,3 @@
-using Tordalor.Common.DataStore;
 using Tordalor.HttpApi;
 using System;
 using System.Collections.Generic;

@@ -255,7 +255,7 @@ namespace Tordalor.HttpApi
             ping.Result = "TORDALOR is alive";
 
             TordalorResponse res = new TordalorResponse();
-            res.Status = ResponseStatus.Success;
+            res.Status = ResponseStatus.OK;
             res.Ping = ping;
 
             return res;
@@ -436,7 +436,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetTotalCallCounters(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             allResponse.AllCallCounters = new AllCallCounters();
             allResponse.AllCallCounters.FromOcsCounters = TordalorCallTracker.Instance.CallCntFromOcs;
@@ -448,7 +448,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetTordalorUsers(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             // Optional user arg - string of target users
             string[] users = queryParams.GetValues("user");
@@ -550,7 +550,7 @@ namespace Tordalor.HttpApi
 
         public HttpUtils.Response GetTordalorUsersCount(NameValueCollection queryParams)
         {
-            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.Success };
+            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.OK };
             TordalorUsersCount counters = new TordalorUsersCount();
             allResponse.TordalorUsersCount = counters;
 
@@ -561,7 +561,7 @@ namespace Tordalor.HttpApi
 
         public HttpUtils.Response GetCurrentCalls(NameValueCollection queryParams)
         {
-            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.Success };
+            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.OK };
             allResponse.CurrentCalls = new CurrentCallsResp();
 
             return allResponse;
@@ -570,7 +570,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetAllCallCounters(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             allResponse.CurrentCalls = new CurrentCallsResp();
 
@@ -584,7 +584,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetAppDetails(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             AppDetails appDetails = new AppDetails();
             allResponse.AppDetails = appDetails;
@@ -622,7 +622,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetAllConfigData(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             ConfigData configData = new ConfigData();
             try
@@ -672,7 +672,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response SetConfigData(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             List<string> sectionList = new List<string>();
             List<string> propertyList = new List<string>();
@@ -745,7 +745,7 @@ namespace Tordalor.HttpApi
                 return XmlResponder.GetErrResponseFormat(XmlTordalorRespErrors.InvalidLicenseGetTordalorLicenseInfo, "No valid license installed ({0})", TordalorLicenseMgr.Instance.LastLicenseError);
             }
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             TordalorLicenseInfo licenseInfo = new TordalorLicenseInfo();
             allResponse.TordalorLicenseInfo = licenseInfo;
@@ -769,7 +769,7 @@ namespace Tordalor.HttpApi
 
         public HttpUtils.Response GetTordalorLicenseUsage(NameValueCollection queryParams)
         {
-            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.Success };
+            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.OK };
             LicenseUsage licenseUsage = new LicenseUsage();
             allResponse.LicenseUsage = licenseUsage;
 
@@ -782,7 +782,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetLicenseSessionInfo(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             LicenseSessionInfo licenseSessionInfo = new LicenseSessionInfo();
             allResponse.LicenseSessionInfo = licenseSessionInfo;
@@ -833,7 +833,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetServerIp4List(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             string[] ip4Array;
             try
@@ -859,7 +859,7 @@ namespace Tordalor.HttpApi
 
         public HttpUtils.Response GetBindAddress(NameValueCollection queryParams)
         {
-            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.Success };
+            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.OK };
             ServerBindAddr serverBindAddr = new ServerBindAddr();
             allResponse.ServerBindAddr = serverBindAddr;
 
@@ -1040,7 +1040,7 @@ namespace Tordalor.HttpApi
 
         public HttpUtils.Response GetStopParams(NameValueCollection queryParams)
         {
-            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.Success };
+            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.OK };
 
             TordalorStopParams stopParams = new TordalorStopParams();
 
@@ -1179,7 +1179,7 @@ namespace Tordalor.HttpApi
             string stopWaitSecsStr = HttpHandler.GetSingleVal(queryParams, "stopWaitSecs");
             if (stopWaitSecsStr == null)
             {
-                return XmlResponder.GetErrResponse(XmlTordalorRespErrors.xmlMissingParam, "Missing mandatory param");
+                return XmlResponder.GetErrResponse(XmlTordalorRespErrors.MissingParams, "Missing mandatory param");
             }
             int stopWaitSecs;
             if (!Int32.TryParse(stopWaitSecsStr, out stopWaitSecs))
@@ -1234,7 +1234,7 @@ namespace Tordalor.HttpApi
                     getContactList.Result = "Contact list is not up to date. Notifications will return.";
                 }
                 CommonPresenceApiResponse resp = new CommonPresenceApiResponse();
-                resp.Status = ResponseStatus.Success;
+                resp.Status = ResponseStatus.OK;
                 resp.GetContactList = getContactList;
 
                 return resp;
@@ -1283,7 +1283,7 @@ namespace Tordalor.HttpApi
             {
                 Dictionary<string, Tordalor.PresenceApi.UserInfoItem> dictUsers = _presenceApi.UsersData.UsersDict;
                 TordalorResponse allResponse = new TordalorResponse();
-                allResponse.Status = ResponseStatus.Success;
+                allResponse.Status = ResponseStatus.OK;
 
                 // Optional user arg - string of target users
                 string[] users = queryParams.GetValues("user");
@@ -1399,7 +1399,7 @@ namespace Tordalor.HttpApi
                             }
                                 
                             string failStr = ("Fail on " + failWhenStr + " " + ex.GeneralReason + " details: " + ex.DetailedReason);
-                            return XmlResponder.GetErrResponseFormat((XmlTordalorRespErrors)(XmlTordalorRespErrors.IncorrectPin + statusCode), failStr);
+                            return XmlResponder.GetErrResponseFormat((int)(XmlTordalorRespErrors.IncorrectPin + statusCode), failStr);
                         }
                         catch (Exception ex)
                         {
@@ -1504,7 +1504,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response GetUsersRecovery(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             // Optional user arg - string of target users
             string[] users = queryParams.GetValues("user");
@@ -1542,7 +1542,7 @@ namespace Tordalor.HttpApi
         }
         public HttpUtils.Response GetDbgLicenseParams(NameValueCollection queryParams)
         {
-            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.Success };
+            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.OK };
             DbgLicenseParams DbgParams = new DbgLicenseParams();
             allResponse.DbgLicenseParams = DbgParams;
             DbgParams.Title = "Get Test License Params";
@@ -1554,7 +1554,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response DbgTestMemAlloc(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             DbgResult dbgResult = new DbgResult();
             allResponse.DbgResult = dbgResult;
@@ -1617,7 +1617,7 @@ namespace Tordalor.HttpApi
         public HttpUtils.Response SetDbgLicenseParams(NameValueCollection queryParams)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
             int expireMinutes = -1;
             int checkSeconds = -1;
             HttpHandler.TryGetSingleInt(queryParams, Autonomic_License_Expire_Time_in_Minutes, out expireMinutes);
@@ -1649,7 +1649,7 @@ namespace Tordalor.HttpApi
 
         public HttpUtils.Response GetDbgMethods(NameValueCollection queryParams)
         {
-            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.Success };
+            TordalorResponse allResponse = new TordalorResponse() { Status = ResponseStatus.OK };
 
             allResponse.DbgHandlerInfoList = _dbgHandlerInfoList.ToArray();
 
@@ -1667,7 +1667,7 @@ namespace Tordalor.HttpApi
                 && string.Compare(level_parameterParam.ToLower(), "error") != 0 && string.Compare(level_parameterParam.ToLower(), "fatal") != 0))
             {
                 eventLogResult.Result = "Invalid level parameter";
-                allResponse.Status = ResponseStatus.BadRequest;
+                allResponse.Status = ResponseStatus.Failed;
                 allResponse.eventLogResult = eventLogResult;
                 return allResponse;
             }
@@ -1684,7 +1684,7 @@ namespace Tordalor.HttpApi
             catch
             {
                 eventLogResult.Result = String.Format("Invalid eventId parameter");
-                allResponse.Status = ResponseStatus.BadRequest;
+                allResponse.Status = ResponseStatus.Failed;
                 allResponse.eventLogResult = eventLogResult;
                 return allResponse;
             }
@@ -1709,7 +1709,7 @@ namespace Tordalor.HttpApi
                 }            
             eventLogResult.Result = "Success";
             allResponse.eventLogResult = eventLogResult;
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
             return allResponse;
         }
 
@@ -1722,7 +1722,7 @@ namespace Tordalor.HttpApi
         private Response DbgRestartAppEndpoint(NameValueCollection arg)
         {
             TordalorResponse allResponse = new TordalorResponse();
-            allResponse.Status = ResponseStatus.Success;
+            allResponse.Status = ResponseStatus.OK;
 
             DbgResult dbgResult = new DbgResult();
             allResponse.DbgResult = dbgResult;

@@ -60,7 +60,7 @@ namespace Tordalor.HttpApi
         public void DbgTestLyncUserIncomingCall(HttpListenerContext context, NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
             DbgResult dbgResult = new DbgResult();
             resp.DbgResult = dbgResult;
 
@@ -109,7 +109,7 @@ namespace Tordalor.HttpApi
         public void DbgTestLyncUserOutgoingCall(HttpListenerContext context, NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
             DbgResult dbgResult = new DbgResult();
             // Only this test sets a refresh interval (1 second). The other tests leave the
             // default.
@@ -122,7 +122,7 @@ namespace Tordalor.HttpApi
                 // Unlike the login tests, missing parameters here set status Failure.
                 dbgResult.Title = "Test outgoiing call";
                 dbgResult.Result = "Missing 'Lync sign-in address' parameter. Please fill in and try again.";
-                resp.Status = ResponseStatus.Failure;
+                resp.Status = ResponseStatus.Failed;
                 XmlResponder.SendResponse(context, resp);
                 return;
             }
@@ -135,7 +135,7 @@ namespace Tordalor.HttpApi
             {
                 dbgResult.Title = "Test outgoiing call";
                 dbgResult.Result = "Missing 'Call to address' parameter. Please fill in and try again.";
-                resp.Status = ResponseStatus.Failure;
+                resp.Status = ResponseStatus.Failed;
                 XmlResponder.SendResponse(context, resp);
                 return;
             }
@@ -186,7 +186,7 @@ namespace Tordalor.HttpApi
         public void DbgTestLyncUser(HttpListenerContext context, NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
             DbgResult dbgResult = new DbgResult();
             resp.DbgResult = dbgResult;
 
@@ -237,7 +237,7 @@ namespace Tordalor.HttpApi
         public Response DbgTestTable(NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
             DbgTestTableResult sTableResult = new DbgTestTableResult();
             sTableResult.Title = "TORDALOR logged in users";
             resp.DbgTestTableResult = sTableResult;
@@ -289,7 +289,7 @@ namespace Tordalor.HttpApi
         public Response getDnsServicesTable(NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
             GetDnsServicesTableResult sTableResult = new GetDnsServicesTableResult();
             sTableResult.AutoRefreshSecs = 0;
             sTableResult.Title = "DNS SRV Records";
@@ -332,11 +332,11 @@ namespace Tordalor.HttpApi
             // rather than an empty success.
             if (sTableResult.Rows.Count() > 0)
             {
-                resp.Status = ResponseStatus.Successful;
+                resp.Status = ResponseStatus.OK;
             }
             else
             {
-                resp.Status = ResponseStatus.Failure;
+                resp.Status = ResponseStatus.Failed;
             }
             resp.GetDnsServicesTableResult = sTableResult;
             return resp;
@@ -349,7 +349,7 @@ namespace Tordalor.HttpApi
         public Response GetActivationHandler(NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
 
             resp.GetActivationState = new GetActivationState();
             if (_appEndpoint != null)
@@ -373,7 +373,7 @@ namespace Tordalor.HttpApi
         public Response GetCertificateExpirationHandler(NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
 
             
             resp.GetExpirationDate = new GetExpirationDate();
@@ -455,7 +455,7 @@ namespace Tordalor.HttpApi
         {
             bool isFromSrv = false;
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
             TlsPingTableResult sTableResult = new TlsPingTableResult();
             sTableResult.AutoRefreshSecs = 0;
             sTableResult.Title = "TLS Connectivity Test";
@@ -542,11 +542,11 @@ namespace Tordalor.HttpApi
             sTableResult.Rows = rows.ToArray();
             if (sTableResult.Rows.Count() > 0)
             {
-                resp.Status = ResponseStatus.Successful;
+                resp.Status = ResponseStatus.OK;
             }
             else
             {
-                resp.Status = ResponseStatus.Failure;
+                resp.Status = ResponseStatus.Failed;
             }
             resp.tlsPingTableResult = sTableResult;
             return resp;
@@ -670,7 +670,7 @@ namespace Tordalor.HttpApi
         public Response DbgGetCachedPresence(NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
             DbgCachedPresenceTableResult sTableResult = new DbgCachedPresenceTableResult();
             sTableResult.Title = "Cached presence";
             resp.DbgCachedPresenceTableResult = sTableResult;
@@ -729,7 +729,7 @@ namespace Tordalor.HttpApi
         public Response GetDbgRecoveryInfo(NameValueCollection queryParams)
         {
             TordalorResponse resp = new TordalorResponse();
-            resp.Status = ResponseStatus.Successful;
+            resp.Status = ResponseStatus.OK;
 
             DbgRecoveryInfo dbgLyncPlatform = new DbgRecoveryInfo();
             resp.DbgRecoveryInfo = dbgLyncPlatform;

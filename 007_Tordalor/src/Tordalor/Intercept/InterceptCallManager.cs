@@ -1,6 +1,5 @@
 using NLog;
 using Tordalor.Blf;
-using TordalorLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;

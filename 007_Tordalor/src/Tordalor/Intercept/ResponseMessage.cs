@@ -1,6 +1,5 @@
 using NLog;
 using Tordalor.Blf;
-using TordalorLog;
 using System;
 using System.Xml.Serialization;
 using HttpUtils;
@@ -55,7 +54,7 @@ namespace Tordalor.Intercept
 
                 if (AnyCallToIntercept)
                 {
-                    ResponseContent status = SetStatus(ResponseStatus.Ok);
+                    ResponseContent status = SetStatus(ResponseStatus.OK);
                     var interceptResponseContent = new InterceptResponseContent();
                     interceptResponseContent.Dest = _tordalorUserEndpoint.UserEndpoint.EndpointUri;
                     status.interceptResponseContent = interceptResponseContent;
@@ -127,7 +126,7 @@ namespace Tordalor.Intercept
                     string queryStringContent = String.Format("{0};from-tag={1};to-tag={2}", avCall.CallId,
                         avCall.LocalTag,
                         avCall.RemoteTag);
-                    ResponseContent status = SetStatus(ResponseStatus.Ok);
+                    ResponseContent status = SetStatus(ResponseStatus.OK);
                     var handOverResponseContent = new HandOverResponseContent();
                     handOverResponseContent.Replace = queryStringContent;
                     handOverResponseContent.Dest = avCall.RemoteEndpoint.Participant.Uri;

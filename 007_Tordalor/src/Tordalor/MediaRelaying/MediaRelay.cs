@@ -122,7 +122,7 @@ namespace Tordalor.MediaRelaying
 
             // Every setting other than NotSupported advertises early-media support on the outgoing
             // call.
-            if (_b2bSettings.EarlyMediaSupport == B2BUASettings.EarlyMediaSupport.NotSupported)
+            if (_b2bSettings.EarlyMediaSupport == EarlyMediaSupported.None)
             {
                 establishOptions.SupportsEarlyMedia = CapabilitySupport.Unsupported; // override default from app setting
             }
@@ -567,7 +567,7 @@ namespace Tordalor.MediaRelaying
                 if (count > 1) // we shouldn't send more than one early-offer to the UA
                     return;
 
-                if (this.B2bSettings.EarlyMediaSupport != B2BUASettings.EarlyMediaSupport.NotSupported)
+                if (this.B2bSettings.EarlyMediaSupport != EarlyMediaSupported.None)
                 {
                     var UA = e.ResponseData.UserAgent;
                     // Avaya IP Touch Client does not support early-media, so the call fails on this side

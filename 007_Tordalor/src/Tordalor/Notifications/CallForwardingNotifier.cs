@@ -1,7 +1,6 @@
 using Microsoft.Rtc.Collaboration; 
 using Microsoft.Rtc.Collaboration.Presence;
 using NLog;
-using Tordalor.ContactLookup;
 using Tordalor.Notifications;
 using System;
 
@@ -37,9 +36,9 @@ namespace Tordalor.Notifications
                     lock (_notifLock)
                     {
                         CallForwardingInfo newCallForwardInfo = new CallForwardingInfo(callForwardSettingsXml);
-                        // A notification whose mode is None returns early. It leaves any stored
+                        // A notification whose mode is NotInitedJet returns early. It leaves any stored
                         // forwarding info unchanged and never creates the first one.
-                        if (newCallForwardInfo.CallForwardingMode == CallForwardSetting.CallForwardingModes.CallForwardingModeNone)
+                        if (newCallForwardInfo.CallForwardingMode == CallForwardingModes.NotInitedJet)
                         {
                             return;
                         }

@@ -59,7 +59,7 @@ namespace Tordalor.Notifications
         /// <summary>
         /// Posts only to the request's NotifUrl. A null error leaves the err attribute out.
         /// </summary>
-        public static void SendAsyncResultNotif(UserRequest userReq, HttpUtils.ResponseStatus status, string error)
+        public static void SendAsyncResultNotif(UserRequest userReq, HttpUtils.ResponseStatus status, string error = null)
         {
             CommonNotifBody notifBody = new CommonNotifBody();
             AsyncUserResult asyncRes = new AsyncUserResult();

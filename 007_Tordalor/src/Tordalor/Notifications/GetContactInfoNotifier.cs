@@ -110,7 +110,7 @@ namespace Tordalor.Notifications
                     {
                         context.Targets.Remove(kpair.Key.Uri);
                         string error = string.Format("can not access contact '{0}'", kpair.Key.Uri);
-                        CommonNoticications.SendAsyncResultNotif(context.UserRequest, ResponseStatus.failed, error);
+                        CommonNoticications.SendAsyncResultNotif(context.UserRequest, ResponseStatus.Failed, error);
 
                         // Example: 2 contacts give 3 entries. Once both have failed or reported, 1
                         // entry remains and the view is shut down.
@@ -217,7 +217,7 @@ namespace Tordalor.Notifications
             RpvTerminatedState terminatedState = ar.AsyncState as RpvTerminatedState;
 
             terminatedState.RemotePresenceView.EndTerminate(ar);
-            CommonNoticications.SendAsyncResultNotif(terminatedState.UserRequest, ResponseStatus.success, null);
+            CommonNoticications.SendAsyncResultNotif(terminatedState.UserRequest, ResponseStatus.OK, null);
         }
 
         /// <summary>

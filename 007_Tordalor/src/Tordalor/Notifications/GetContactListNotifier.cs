@@ -114,7 +114,7 @@ namespace Tordalor.Notifications
       catch (Exception ex) {
         string err = "ContactGroupServices.EndSubscribe error";
         log.WarnException(err, ex);
-        CommonNoticications.SendAsyncResultNotif(state.UserReq, ResponseStatus.ProtocolError, err);
+        CommonNoticications.SendAsyncResultNotif(state.UserReq, ResponseStatus.Failed, err);
       }
     }
 
@@ -154,7 +154,7 @@ namespace Tordalor.Notifications
       catch (Exception ex) {
         string err = "ContactGroupServices.EndRefresh error";
         log.WarnException(err, ex);
-        CommonNoticications.SendAsyncResultNotif(state.UserReq, ResponseStatus.ProtocolError, err);
+        CommonNoticications.SendAsyncResultNotif(state.UserReq, ResponseStatus.Failed, err);
       }
     }
 

@@ -108,7 +108,7 @@ namespace Tordalor.Notifications
       catch (Exception ex) {
         string err = "GetPresence failed on EndPresenceQuery error";
         log.WarnException(err, ex);
-        CommonNoticications.SendAsyncResultNotif(state.UserReq, ResponseStatus.ProtocolError, err);//sending response to client - failure
+        CommonNoticications.SendAsyncResultNotif(state.UserReq, ResponseStatus.Failed, err);//sending response to client - failure
       }
     }
 

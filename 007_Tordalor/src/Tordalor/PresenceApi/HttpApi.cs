@@ -133,7 +133,7 @@ namespace Tordalor.PresenceApi
             Ping ping = new Ping();
             ping.Result = "Presence API is alive";
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             presenceResponse.Ping = ping;
 
             XmlResponder.SendResponse(context, presenceResponse);
@@ -145,7 +145,7 @@ namespace Tordalor.PresenceApi
         private void SubscribeHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string[] targets = queryParams.GetValues("target");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             int expires;
@@ -228,7 +228,7 @@ namespace Tordalor.PresenceApi
         private void RegisterHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string user = HttpHandler.GetSingleVal(queryParams, "user");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             string reqId = HttpHandler.GetSingleVal(queryParams, "reqId");
@@ -317,7 +317,7 @@ namespace Tordalor.PresenceApi
             if (userEndpointDestroyed)
             {
                 PresenceApiResponse presenceResponse = new PresenceApiResponse();
-                presenceResponse.Status = ResponseStatus.Ok;
+                presenceResponse.Status = ResponseStatus.OK;
                 UserInfoRsp userEndpointDestroyedRsp = new UserInfoRsp();
                 userEndpointDestroyedRsp.User = user;
                 presenceResponse.UserUnregisteredRsp = userEndpointDestroyedRsp;
@@ -398,7 +398,7 @@ namespace Tordalor.PresenceApi
                 }
 
                 PresenceApiResponse presenceResponse = new PresenceApiResponse();
-                presenceResponse.Status = ResponseStatus.Ok;
+                presenceResponse.Status = ResponseStatus.OK;
                 presenceResponse.GetContactList = getContactListRsp;
                 
                 XmlResponder.SendResponse(context, presenceResponse);
@@ -708,7 +708,7 @@ namespace Tordalor.PresenceApi
             try
             {
                 presenceResponse.DbgUserEndpointInfoArray = PresenceApi.UsersData.DbgGetAllUserEndpointsInfo();
-                presenceResponse.Status = ResponseStatus.Ok;
+                presenceResponse.Status = ResponseStatus.OK;
                 XmlResponder.SendResponse(context, presenceResponse);
             }
             catch (Exception exc)
@@ -725,7 +725,7 @@ namespace Tordalor.PresenceApi
             try
             {
                 presenceResponse.DbgAppEndpointInfo = PresenceApi.UsersData.DbgGetAppEndpointInfo();
-                presenceResponse.Status = ResponseStatus.Ok;
+                presenceResponse.Status = ResponseStatus.OK;
                 XmlResponder.SendResponse(context, presenceResponse);
             }
             catch (Exception exc)
@@ -778,7 +778,7 @@ namespace Tordalor.PresenceApi
         private void GetPresenceHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string[] targets = queryParams.GetValues("target");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             string reqId = HttpHandler.GetSingleVal(queryParams, "reqId");
@@ -830,7 +830,7 @@ namespace Tordalor.PresenceApi
         private void SetCallForwardingHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string user = HttpHandler.GetSingleVal(queryParams, "user");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             string method = HttpHandler.GetSingleVal(queryParams, "method");
@@ -882,7 +882,7 @@ namespace Tordalor.PresenceApi
         private void GetCallForwardingHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string user = HttpHandler.GetSingleVal(queryParams, "user");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             string method = HttpHandler.GetSingleVal(queryParams, "method");
@@ -923,7 +923,7 @@ namespace Tordalor.PresenceApi
         private void SetPersonalNoteHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string user = HttpHandler.GetSingleVal(queryParams, "user");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             string method = HttpHandler.GetSingleVal(queryParams, "method");
@@ -964,7 +964,7 @@ namespace Tordalor.PresenceApi
         private void GetPersonalNoteHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string user = HttpHandler.GetSingleVal(queryParams, "user");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             string method = HttpHandler.GetSingleVal(queryParams, "method");
@@ -1005,7 +1005,7 @@ namespace Tordalor.PresenceApi
         private void GetOutOfOfficeNoteHandler(HttpListenerContext context, NameValueCollection queryParams)
         {
             PresenceApiResponse presenceResponse = new PresenceApiResponse();
-            presenceResponse.Status = ResponseStatus.Ok;
+            presenceResponse.Status = ResponseStatus.OK;
             string user = HttpHandler.GetSingleVal(queryParams, "user");
             string notifUrl = HttpHandler.GetSingleVal(queryParams, "notifUrl");
             string method = HttpHandler.GetSingleVal(queryParams, "method");

@@ -48,7 +48,7 @@ namespace Tordalor.PresenceApi
                 catch (Exception ex)
                 {
                     _log.WarnException(string.Format("Error: failed when Begin Establish instant messaging call {0}", LocalUri), ex);
-                    ImAsyncResultNotify(ResponseStatus.Error, NotifMsg.FailMsg_721_CanNotEstablishOutgoungCall);
+                    ImAsyncResultNotify(ResponseStatus.Failed, NotifMsg.FailMsg_721_CanNotEstablishOutgoungCall);
                     return;
                 }
             }
@@ -76,13 +76,13 @@ namespace Tordalor.PresenceApi
                         }
                         else {
                             _log.Warn(string.Format("Error: failed when Begin Send instant message {0}, flow is not ready", LocalUri));
-                            ImAsyncResultNotify(ResponseStatus.Error, NotifMsg.FailMsg_726_CallExistButFlowIsNotReady);
+                            ImAsyncResultNotify(ResponseStatus.Failed, NotifMsg.FailMsg_726_CallExistButFlowIsNotReady);
                         }
                     }
                     catch (Exception ex)
                     {
                         _log.WarnException(string.Format("Error: failed when Begin Send instant message {0}", LocalUri), ex);
-                        ImAsyncResultNotify(ResponseStatus.Error, NotifMsg.FailMsg_723_CallExistButCanNotSendMessage);
+                        ImAsyncResultNotify(ResponseStatus.Failed, NotifMsg.FailMsg_723_CallExistButCanNotSendMessage);
                     }
                 }
             }
@@ -107,14 +107,14 @@ namespace Tordalor.PresenceApi
                 catch (Exception ex)
                 {
                     _log.WarnException(string.Format("Error: failed when Begin Send instant message '{0}' --> '{1}'", LocalUri, destUri), ex);
-                    ImAsyncResultNotify(ResponseStatus.Error, NotifMsg.FailMsg_722_EstablishSuccessedButCanNotSend);
+                    ImAsyncResultNotify(ResponseStatus.Failed, NotifMsg.FailMsg_722_EstablishSuccessedButCanNotSend);
                 }
             }
             catch (Exception ex)
             {
                 _log.WarnException(string.Format("Possible, closed manualy or fail when End Establish instant messaging call '{0}' --> '{1}', ensure the destination Uri is exists.", LocalUri, destUri), ex);
                 string msg = string.Format("{0} to '{1}'", NotifMsg.FailMsg_725_CanNotEndEstablishOutgoungCall, destUri);
-                ImAsyncResultNotify(ResponseStatus.Error, msg);
+                ImAsyncResultNotify(ResponseStatus.Failed, msg);
             }
         }
 
@@ -135,7 +135,7 @@ namespace Tordalor.PresenceApi
             {
                 _log.WarnException(string.Format("Error: fail when End Send instant message {0}", LocalUri), ex);
                 string msg = string.Format("{0} to '{1}'", NotifMsg.FailMsg_724_MessageWasNotDelivered, remoteUri);
-                ImAsyncResultNotify(ResponseStatus.TempError, msg);
+                ImAsyncResultNotify(ResponseStatus.Failed, msg);
             }
         }
 

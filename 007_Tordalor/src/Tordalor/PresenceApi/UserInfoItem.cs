@@ -354,7 +354,7 @@ namespace Tordalor.PresenceApi
             UserReqState userState = ar.AsyncState as UserReqState;
             (userState.State as UserEndpoint).EndTerminate(ar);
 
-            CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Success);
+            CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.OK);
         }
 
         /// <summary>
@@ -420,7 +420,7 @@ namespace Tordalor.PresenceApi
                     ex = ex.InnerException;
                     strBuilder.Append(ex.Message);
                 }
-                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failure, strBuilder.ToString());
+                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failed, strBuilder.ToString());
                 return;
             }
             // FinishUserEndpointInit runs exactly once per registration. With IM enabled it runs
@@ -466,7 +466,7 @@ namespace Tordalor.PresenceApi
                     ex = ex.InnerException;
                     strBuilder.Append(ex.Message);
                 }
-                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failure, strBuilder.ToString());
+                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failed, strBuilder.ToString());
                 return;
             }
             // This pairs with the check at the end of UserEndpointEstablished. In synchronous mode
@@ -503,7 +503,7 @@ namespace Tordalor.PresenceApi
                 // this comes as result of a timeout subscribing to self
                 string errMessage = string.Format("Error '{0}' RemotePresenceView subscribing to self: '{1}'", User, ex.Message);
                 log.Warn(errMessage);
-                CommonNoticications.SendAsyncResultNotif(reqState.UserReq, ResponseStatus.Failure, errMessage);
+                CommonNoticications.SendAsyncResultNotif(reqState.UserReq, ResponseStatus.Failed, errMessage);
                 // After this failure the endpoint stays established, but ImPresenceTimer is not
                 // created and IM is not enabled. The request gets only the failure result.
                 return;
@@ -534,7 +534,7 @@ namespace Tordalor.PresenceApi
             // Synchronous register calls get their result directly instead.
             if (!userRequest.SyncRegisterResponce)
             {
-                CommonNoticications.SendAsyncResultNotif(userRequest, ResponseStatus.Success, null);
+                CommonNoticications.SendAsyncResultNotif(userRequest, ResponseStatus.OK, null);
             }
         }
 
@@ -798,7 +798,7 @@ namespace Tordalor.PresenceApi
         {
             ImCallHandler handler = sender as ImCallHandler;
             // Success is reported only when the send asked for it. Failures are always reported.
-            if (e.ResponseStatus == ResponseStatus.Success)
+            if (e.ResponseStatus == ResponseStatus.OK)
             {
                 if (handler.SendCallArgs.NotifyOnSuccess)
                 {
@@ -985,7 +985,7 @@ namespace Tordalor.PresenceApi
             {
                 string errMessage = "LocalOwnerPresence.EndSubscribe error";
                 log.WarnException(errMessage, ex);
-                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failure, errMessage);
+                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failed, errMessage);
             }
         }
 
@@ -995,7 +995,7 @@ namespace Tordalor.PresenceApi
             {
                 string warnMessage = string.Format("'{0}' ignoring publish request because ServiceState is Unavailable", User);
                 log.Warn(warnMessage);
-                CommonNoticications.SendAsyncResultNotif(userReq, ResponseStatus.Failure, warnMessage);
+                CommonNoticications.SendAsyncResultNotif(userReq, ResponseStatus.Failed, warnMessage);
                 return;
             }
             UserReqState userState =new UserReqState(userReq, UserEndpoint.LocalOwnerPresence);
@@ -1060,7 +1060,7 @@ namespace Tordalor.PresenceApi
                 localOwnerPresence.EndPublishPresence(ar);
                 Interlocked.Increment(ref DbgUserEndpointInfo.DbgUserEndpointCounters.PublishEndOk);
 
-                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Success);
+                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.OK);
                 log.Debug("Successfully published presence for '{0}'", User);
             }
             catch (Exception ex)
@@ -1068,7 +1068,7 @@ namespace Tordalor.PresenceApi
                 Interlocked.Increment(ref DbgUserEndpointInfo.DbgUserEndpointCounters.PublishEndErr);
                 string errMessage = "LocalOwnerPresence.EndPublishPresence error";
                 log.WarnException(errMessage, ex);
-                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failure, errMessage);
+                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failed, errMessage);
             }
         }
 
@@ -1081,7 +1081,7 @@ namespace Tordalor.PresenceApi
             {
                 string warnMessage = string.Format("'{0}' ignoring publish request because ServiceState is Unavailable", User);
                 log.Warn(warnMessage);
-                CommonNoticications.SendAsyncResultNotif(reqState.UserReq, ResponseStatus.Failure, warnMessage);
+                CommonNoticications.SendAsyncResultNotif(reqState.UserReq, ResponseStatus.Failed, warnMessage);
                 return;
             }
             // PublishStates must already be set by the caller.
@@ -1094,7 +1094,7 @@ namespace Tordalor.PresenceApi
             {
                 string errMessage = string.Format("Error: when '{0}' LocalOwnerPresence.BeginDeletePresence()", UserEndpoint.OwnerUri);
                 log.WarnException(errMessage, ex);
-                CommonNoticications.SendAsyncResultNotif(reqState.UserReq, ResponseStatus.Failure, errMessage);
+                CommonNoticications.SendAsyncResultNotif(reqState.UserReq, ResponseStatus.Failed, errMessage);
             }
         }
 
@@ -1106,13 +1106,13 @@ namespace Tordalor.PresenceApi
                 // This uses the current UserEndpoint rather than the state object.
                 UserEndpoint.LocalOwnerPresence.EndDeletePresence(ar);
                 log.Info(string.Format("'{0}' publish presence Reset/Delete", UserEndpoint.OwnerUri));
-                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Success);
+                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.OK);
             }
             catch (Exception ex)
             {
                 string errMessage = string.Format("Error: when '{0}' LocalOwnerPresence.EndDeletePresence()", UserEndpoint.OwnerUri);
                 log.WarnException(errMessage, ex);
-                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failure, errMessage);
+                CommonNoticications.SendAsyncResultNotif(userState.UserReq, ResponseStatus.Failed, errMessage);
             }
         }
 

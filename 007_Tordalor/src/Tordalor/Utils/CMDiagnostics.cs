@@ -1,4 +1,4 @@
-using ConsoleTableBuilder;
+using Tordalor.Utils.ConsoleTableBuilder;
 using HttpUtils;
 using NlogUtils;
 using NLog;
