@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,10 +8,11 @@ using System.Threading;
 using System.Web;
 using FreeSwitch;
 using FreeSwitchSocket;
-using NLog;
-using NLog.Config;
-using NLog.Targets;
 using Xunit;
+
+// NLog's configuration is one per process: tests that replace it (NlogUtilsTests) must not run
+// beside tests whose code logs (the socket manager logs from its own thread).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tordalor.Tests
 {
@@ -122,38 +122,6 @@ namespace Tordalor.Tests
         }
 
         [Fact]
-        public void AWrongPasswordIsRefusedAndNothingIsSent()
-        {
-            var memory = new MemoryTarget { Layout = "${logger}|${message}" };
-            var config = new LoggingConfiguration();
-            config.AddRuleForAllLevels(memory);
-            LogManager.Configuration = config;
-            int port = FreePort();
-            var server = new EventSocketServer(port, "ClueCon");
-            server.Start();
-            var manager = new FreeSwitchSocketManager("127.0.0.1", port, "wrong");
-            bool ready = false;
-            manager.FreeSwitchSocketReadyHandler += (s, e) => ready = true;
-            try
-            {
-                manager.Start();
-                for (int i = 0; i < 50 && !memory.Logs.Any(l => l.Contains("refused authentication")); i++)
-                    Thread.Sleep(100);
-
-                Assert.Contains(memory.Logs, l => l.StartsWith("TordalorEventLog|") && l.Contains("refused authentication: '-ERR invalid'"));
-                Assert.False(ready);
-                var cmd = Send(manager, "api version\n\n");
-                Assert.False(cmd.Success);
-                Assert.Contains("not connected", cmd.Response);
-            }
-            finally
-            {
-                manager.Stop();
-                server.Stop();
-            }
-        }
-
-        [Fact]
         public void AReconnectRaisesTheReadyEventAgain()
         {
             int port = FreePort();
@@ -185,6 +153,53 @@ namespace Tordalor.Tests
             }
         }
 
+        /// <summary>
+        /// Plays the switch's side of the login on an accepted connection: auth/request, the
+        /// manager's auth command, then the given Reply-Text.
+        /// </summary>
+        static StreamReader Login(TcpClient switchSide, string replyText)
+        {
+            switchSide.ReceiveTimeout = 5000;
+            var stream = switchSide.GetStream();
+            var reader = new StreamReader(stream);
+            byte[] hello = Encoding.ASCII.GetBytes("Content-Type: auth/request\n\n");
+            stream.Write(hello, 0, hello.Length);
+            Assert.Equal("auth ClueCon", reader.ReadLine());
+            Assert.Equal("", reader.ReadLine());
+            byte[] reply = Encoding.ASCII.GetBytes("Content-Type: command/reply\nReply-Text: " + replyText + "\n\n");
+            stream.Write(reply, 0, reply.Length);
+            return reader;
+        }
+
+        [Fact]
+        public void ARefusedPasswordLeavesTheSocketUnreadyAndCommandsFail()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var manager = new FreeSwitchSocketManager("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "ClueCon");
+            bool ready = false;
+            manager.FreeSwitchSocketReadyHandler += (s, e) => ready = true;
+            try
+            {
+                manager.Start();
+                using (TcpClient switchSide = listener.AcceptTcpClient())
+                {
+                    StreamReader reader = Login(switchSide, "-ERR invalid");
+                    // the manager hangs up without sending anything more
+                    Assert.Null(reader.ReadLine());
+                    Assert.False(ready);
+                    var cmd = Send(manager, "api version\n\n");
+                    Assert.False(cmd.Success);
+                    Assert.Contains("not connected", cmd.Response);
+                }
+            }
+            finally
+            {
+                manager.Stop();
+                listener.Stop();
+            }
+        }
+
         [Fact]
         public void ACommandWhoseConnectionDropsIsReportedFailed()
         {
@@ -198,19 +213,12 @@ namespace Tordalor.Tests
                 manager.Start();
                 using (TcpClient switchSide = listener.AcceptTcpClient())
                 {
-                    var stream = switchSide.GetStream();
-                    var reader = new StreamReader(stream);
-                    byte[] hello = Encoding.ASCII.GetBytes("Content-Type: auth/request\n\n");
-                    stream.Write(hello, 0, hello.Length);
-                    Assert.Equal("auth ClueCon", reader.ReadLine());
-                    byte[] accepted = Encoding.ASCII.GetBytes("Content-Type: command/reply\nReply-Text: +OK accepted\n\n");
-                    stream.Write(accepted, 0, accepted.Length);
+                    StreamReader reader = Login(switchSide, "+OK accepted");
                     Assert.True(ready.WaitOne(5000));
 
                     var done = new ManualResetEvent(false);
                     var cmd = new FreeSwitchCommand("api version\n\n", (c, u) => done.Set(), null);
                     manager.SendCommand(cmd);
-                    reader.ReadLine();
                     Assert.Equal("api version", reader.ReadLine());
                     switchSide.Close();
 
