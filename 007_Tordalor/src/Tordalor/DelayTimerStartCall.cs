@@ -27,7 +27,7 @@ namespace Tordalor
 			if (_avCall != null && _avCall.State == CallState.Established)
 			{
 				log.Debug("Timer expired after '{0}' seconds, begin SetCallStartPresence", _delayLength);
-				if (_avCall.Conversation.State == ConversationState.Active)
+				if (_avCall.Conversation.State == ConversationState.Established)
 				{
 					_tordalorUserEndpoint.PresencePublisher.SetCallStartPresence(true);
 				}

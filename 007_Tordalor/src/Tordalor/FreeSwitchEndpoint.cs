@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
+using Microsoft.Rtc.Collaboration.Presence;
 using Microsoft.Rtc.Signaling;
 using NLog;
 using Tordalor.Blf;

@@ -281,7 +281,7 @@ namespace Tordalor
                     case PresenceAvailability.Online:
                         presState2 = PresenceTimerStates.Available;
                         break;
-                    case PresenceAvailability.Idle:
+                    case PresenceAvailability.IdleOnline:
                         presState2 = PresenceTimerStates.Inactive;
                         break;
                     case PresenceAvailability.Away:
@@ -760,7 +760,7 @@ namespace Tordalor
         {
             if (_awayAfterInactiveMinutes != 0)
             {
-                PublishMachineState(PresenceAvailability.Idle);
+                PublishMachineState(PresenceAvailability.IdleOnline);
                 log.Debug("Updating presence '{0}' --> Inactive, SetUserInactive", _userEndpoint.OwnerUri);
             }
             else
@@ -854,12 +854,12 @@ namespace Tordalor
         }
 
         /// <summary>
-        /// Unknown returns null, which the caller turns into a delete. Idle shows as available,
-        /// Presenting shows as busy, and any unmapped value shows as offline.
+        /// None returns null, which the caller turns into a delete. IdleOnline shows as available,
+        /// and any unmapped value shows as offline.
         /// </summary>
         public PresenceState PublishManualUserStateUcma3(PresenceAvailability presenceAvailability, out string desc)
         {
-            if (presenceAvailability == PresenceAvailability.Unknown)
+            if (presenceAvailability == PresenceAvailability.None)
             {
                 desc = "Expired userState";
                 return null;
@@ -873,16 +873,13 @@ namespace Tordalor
                 case PresenceAvailability.Online:
                     userStateCategory = PresenceState.UserAvailable;
                     break;
-                case PresenceAvailability.Idle:
+                case PresenceAvailability.IdleOnline:
                     userStateCategory = PresenceState.UserAvailable;
                     break;
                 case PresenceAvailability.Away:
                     userStateCategory = PresenceState.UserAway;
                     break;
                 case PresenceAvailability.Busy:
-                    userStateCategory = PresenceState.UserBusy;
-                    break;
-                case PresenceAvailability.Presenting:
                     userStateCategory = PresenceState.UserBusy;
                     break;
                 case PresenceAvailability.DoNotDisturb:
@@ -899,12 +896,12 @@ namespace Tordalor
         }
 
         /// <summary>
-        /// Unknown returns null so the caller deletes the machine state. Unmapped values are
+        /// None returns null so the caller deletes the machine state. Unmapped values are
         /// published as online.
         /// </summary>
         private PresenceState PublishMachineStateUcma3(PresenceAvailability availability, out string desc)
         {
-            if (availability == PresenceAvailability.Unknown)
+            if (availability == PresenceAvailability.None)
             {
                 desc = "expired machineState";
                 return null;
@@ -918,7 +915,7 @@ namespace Tordalor
                 case PresenceAvailability.Online:
                     endpointStateCategory = PresenceState.EndpointOnline;
                     break;
-                case PresenceAvailability.Idle:
+                case PresenceAvailability.IdleOnline:
                     endpointStateCategory = PresenceState.EndpointIdle;
                     break;
                 case PresenceAvailability.Away:

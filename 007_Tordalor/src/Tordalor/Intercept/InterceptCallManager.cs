@@ -7,6 +7,7 @@ using System.Linq;
 using System.Security;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
+using Microsoft.Rtc.Collaboration.ComponentModel;
 using Microsoft.Rtc.Signaling;
 
 namespace Tordalor.Intercept

@@ -753,13 +753,13 @@ namespace Tordalor.MediaRelaying
 
         private void UpdateMediaRelayState(CallStateChangedEventArgs e, AudioVideoCall otherCall)
         {
-            // This leg going early while the other is still Incoming marks the relay as
+            // This leg establishing while the other is still Incoming marks the relay as
             // connecting.
-            if (e.State == CallState.EstablishingEarly && otherCall.State == CallState.Incoming)
+            if (e.State == CallState.Establishing && otherCall.State == CallState.Incoming)
             {
                 UpdateStateAndRaiseEvent(BackToBackState.Connecting);
             }
-            else if (e.State == CallState.Connected && otherCall.State == CallState.Connected)
+            else if (e.State == CallState.Established && otherCall.State == CallState.Established)
             {
                 UpdateStateAndRaiseEvent(BackToBackState.Connected);
             }

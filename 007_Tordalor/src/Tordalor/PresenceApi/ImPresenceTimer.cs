@@ -92,7 +92,7 @@ namespace Tordalor.PresenceApi
         {
             // A change that carries no service state keeps the last known value, which Publish
             // checks.
-            if (e.UserServicesState != ServiceState.None)
+            if (e.UserServicesState != ServiceState.Unknown)
             {
                 UserServiceState = e.UserServicesState;
             }

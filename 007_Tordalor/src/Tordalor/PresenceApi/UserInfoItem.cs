@@ -162,21 +162,21 @@ namespace Tordalor.PresenceApi
                 // subscribes it itself.
                 epSettings.AutomaticPresencePublicationEnabled = true;
                 epSettings.Presence.PreferredServiceCapabilities.InstantMessagingSupport = CapabilitySupport.UserOnly;
-                epSettings.Presence.PreferredServiceCapabilities.AudioSupport = CapabilitySupport.NotSupported;
-                epSettings.Presence.PreferredServiceCapabilities.ApplicationSharingSupport = CapabilitySupport.NotSupported;
+                epSettings.Presence.PreferredServiceCapabilities.AudioSupport = CapabilitySupport.Unsupported;
+                epSettings.Presence.PreferredServiceCapabilities.ApplicationSharingSupport = CapabilitySupport.Unsupported;
                 // VideoChat is believed to cause Eclipse (UCI) and any other client, to send video capabilities statements to Lync 
                 // Server, resulting in statements retrieved with GetContactCapabilities as "outgoingVideo=true, incomingVideo=true"
-                epSettings.Presence.PreferredServiceCapabilities.VideoSupport = CapabilitySupport.NotSupported;
+                epSettings.Presence.PreferredServiceCapabilities.VideoSupport = CapabilitySupport.Unsupported;
             }
             else
             {
                 epSettings.AutomaticPresencePublicationEnabled = false;
-                epSettings.Presence.PreferredServiceCapabilities.InstantMessagingSupport = CapabilitySupport.NotSupported;
-                epSettings.Presence.PreferredServiceCapabilities.AudioSupport = CapabilitySupport.NotSupported;
-                epSettings.Presence.PreferredServiceCapabilities.ApplicationSharingSupport = CapabilitySupport.NotSupported;
+                epSettings.Presence.PreferredServiceCapabilities.InstantMessagingSupport = CapabilitySupport.Unsupported;
+                epSettings.Presence.PreferredServiceCapabilities.AudioSupport = CapabilitySupport.Unsupported;
+                epSettings.Presence.PreferredServiceCapabilities.ApplicationSharingSupport = CapabilitySupport.Unsupported;
                 // VideoChat is believed to cause Eclipse (UCI) and any other client, to send video capabilities statements to Lync 
                 // Server, resulting in statements retrieved with GetContactCapabilities as "outgoingVideo=true, incomingVideo=true"
-                epSettings.Presence.PreferredServiceCapabilities.VideoSupport = CapabilitySupport.NotSupported;
+                epSettings.Presence.PreferredServiceCapabilities.VideoSupport = CapabilitySupport.Unsupported;
             }
 
             CollaborationPlatform platform = LyncPlatform.Instance.CollabPlatform;
@@ -229,7 +229,7 @@ namespace Tordalor.PresenceApi
         /// </summary>
         private void SipEndpointRegistrationStateChanged(object sender, RegistrationStateChangedEventArgs e)
         {
-            if (e.UserServicesState != ServiceState.Undefined)
+            if (e.UserServicesState != ServiceState.Unknown)
             {
                 UserServicesState = e.UserServicesState;
             }
@@ -243,7 +243,7 @@ namespace Tordalor.PresenceApi
         {
             // The handler removes itself on the first termination, so only one UserTerminated
             // notif is sent per endpoint.
-            if (e.State == LocalEndpointState.EndpointTerminated)
+            if (e.State == LocalEndpointState.Terminated)
             {
                 UserEndpoint lyncUserEndpoint = sender as UserEndpoint;
                 lyncUserEndpoint.StateChanged -= SendUnexpectedTerminationNotif;
@@ -279,7 +279,7 @@ namespace Tordalor.PresenceApi
             // handler_UpdateSerialNumber replaces this with the real serial.
             ContactListSerialNum = -1; // No list data yet
             CallForwardingNotifier = new CallForwardingNotifier();
-            UserServicesState = ServiceState.Undefined;
+            UserServicesState = ServiceState.Unknown;
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace Tordalor.PresenceApi
         private void userEndpoint_StateChanged(object sender, LocalEndpointStateChangedEventArgs e)
         {
             UserEndpoint endpoint = sender as UserEndpoint;
-            if (e.State == LocalEndpointState.EndpointTerminated)
+            if (e.State == LocalEndpointState.Terminated)
             {
                 // A null request here unregisters the IM and conference handlers without
                 // terminating conversations or sending a result.

@@ -167,9 +167,9 @@ namespace Tordalor.RingingPresence
                     }
                 }
             }
-            else if (e.State == Microsoft.Rtc.Collaboration.CallState.Invalidated)
+            if (e.State == Microsoft.Rtc.Collaboration.CallState.Terminated)
             {
-                // Invalidated is the point where both handlers are detached. The subscriptions
+                // Terminated is the point where both handlers are detached. The subscriptions
                 // added in the constructor are removed nowhere else.
                 outAVCall.ProvisionalResponseReceived -= OutAVCall_ProvisionalResponseReceived;
                 outAVCall.StateChanged -= OutAVCall_StateChanged;
