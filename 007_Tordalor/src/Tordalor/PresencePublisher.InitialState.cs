@@ -7,7 +7,7 @@ namespace Tordalor
         /// <summary>
         /// The machine state a user starts from, and the timer state it leads to, by the
         /// inactive/away minutes: while the inactive timer runs (above 0, or below 0 for never)
-        /// the user starts Online; with 0 the user starts inactive (Idle), or Away when the away
+        /// the user starts Online; with 0 the user starts inactive (IdleOnline), or Away when the away
         /// minutes are 0 as well.
         /// </summary>
         public static void GetInitialState(out PresenceAvailability availability, out PresenceTimerStates timerState)
@@ -19,7 +19,7 @@ namespace Tordalor
             }
             else if (_awayAfterInactiveMinutes != 0)
             {
-                availability = PresenceAvailability.Idle;
+                availability = PresenceAvailability.IdleOnline;
                 timerState = PresenceTimerStates.Inactive;
             }
             else
