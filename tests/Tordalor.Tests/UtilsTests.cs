@@ -40,6 +40,7 @@ namespace Tordalor.Tests
             worker.Start();
             Assert.Throws<TimeoutException>(() => ar.EndInvoke());
             Assert.True(ar.IsCompleted);
+            worker.Join();
             Assert.Throws<InvalidOperationException>(() => ar.SetAsCompleted("again", true));
             Assert.Equal(1, callbacks);
 
