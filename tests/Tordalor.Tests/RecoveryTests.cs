@@ -14,13 +14,13 @@ namespace Tordalor.Tests
     {
         private const string File = "recovery.s3db";
 
-        private static object[] Srv(int priority, int weight, int port, string target, int ttl)
+        internal static object[] Srv(int priority, int weight, int port, string target, int ttl)
         {
             return new object[] { priority, weight, port, target, ttl };
         }
 
         /// <summary>Points CachedDnsSrvClient at a loopback responder.</summary>
-        private static DnsSrvResponder Dns()
+        internal static DnsSrvResponder Dns()
         {
             var dns = new DnsSrvResponder();
             ARSoft.Tools.Net.Dns.DnsClient.Port = dns.Port;
