@@ -1,12 +1,12 @@
 using NLog;
 using Tordalor.Blf;
-using TordalorLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
+using Microsoft.Rtc.Collaboration.ComponentModel;
 using Microsoft.Rtc.Signaling;
 
 namespace Tordalor.Intercept

@@ -122,7 +122,7 @@ namespace Tordalor.MediaRelaying
 
             // Every setting other than NotSupported advertises early-media support on the outgoing
             // call.
-            if (_b2bSettings.EarlyMediaSupport == B2BUASettings.EarlyMediaSupport.NotSupported)
+            if (_b2bSettings.EarlyMediaSupport == EarlyMediaSupported.None)
             {
                 establishOptions.SupportsEarlyMedia = CapabilitySupport.Unsupported; // override default from app setting
             }
@@ -567,7 +567,7 @@ namespace Tordalor.MediaRelaying
                 if (count > 1) // we shouldn't send more than one early-offer to the UA
                     return;
 
-                if (this.B2bSettings.EarlyMediaSupport != B2BUASettings.EarlyMediaSupport.NotSupported)
+                if (this.B2bSettings.EarlyMediaSupport != EarlyMediaSupported.None)
                 {
                     var UA = e.ResponseData.UserAgent;
                     // Avaya IP Touch Client does not support early-media, so the call fails on this side
@@ -753,13 +753,13 @@ namespace Tordalor.MediaRelaying
 
         private void UpdateMediaRelayState(CallStateChangedEventArgs e, AudioVideoCall otherCall)
         {
-            // This leg going early while the other is still Incoming marks the relay as
+            // This leg establishing while the other is still Incoming marks the relay as
             // connecting.
-            if (e.State == CallState.EstablishingEarly && otherCall.State == CallState.Incoming)
+            if (e.State == CallState.Establishing && otherCall.State == CallState.Incoming)
             {
                 UpdateStateAndRaiseEvent(BackToBackState.Connecting);
             }
-            else if (e.State == CallState.Connected && otherCall.State == CallState.Connected)
+            else if (e.State == CallState.Established && otherCall.State == CallState.Established)
             {
                 UpdateStateAndRaiseEvent(BackToBackState.Connected);
             }
