@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Reflection;
 using System.Runtime.Serialization;
 
@@ -16,6 +17,23 @@ namespace Tordalor.Tests
             Set(config, "_generalConfig", new GeneralConfig());
             Set(config, "_ocsEndpointConfig", new OcsEndpointConfig());
             Set(config, "_fsEndpointConfig", new FreeSwitchEndpointConfig());
+            Set(null, "_instance", config);
+            return config;
+        }
+
+        /// <summary>
+        /// Gives AppConfig.Instance the sections of the given file, which it then saves to, as
+        /// the service does with its exe.config.
+        /// </summary>
+        public static AppConfig Open(string file)
+        {
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
+            var config = (AppConfig)FormatterServices.GetUninitializedObject(typeof(AppConfig));
+            Set(config, "_configuration", configuration);
+            Set(config, "_generalConfig", configuration.GetSection("General"));
+            Set(config, "_ocsEndpointConfig", configuration.GetSection("OcsEndpoint"));
+            Set(config, "_fsEndpointConfig", configuration.GetSection("FreeSwitchEndpoint"));
             Set(null, "_instance", config);
             return config;
         }
