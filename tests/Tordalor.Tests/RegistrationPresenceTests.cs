@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Web;
+using FreeSwitchSocket;
+using Microsoft.Rtc.Collaboration;
+using Microsoft.Rtc.Collaboration.Presence;
+using Microsoft.Rtc.Signaling;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+using Tordalor.Recovery;
+using Xunit;
+
+namespace Tordalor.Tests
+{
+    /// <summary>
+    /// The steps the registration, presence and upkeep tests take on the running service
+    /// (ServiceFixture): events from the switch, phone users signed in behind the licence check,
+    /// what the switch is sent, the service's log.
+    /// </summary>
+    static class PhoneSteps
+    {
+        public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+        static int _nextUser = 1100;
+
+        public static string NewUser() => Interlocked.Increment(ref _nextUser).ToString();
+
+        public static string Contact(string user, int port) => "\"" + user + "\" <sip:" + user + "@127.0.0.1:" + port + ">";
+
+        public static void Until(Func<bool> condition, string what)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, Timeout), what);
+        }
+
+        /// <summary>An event from the switch, as "Name", "value" pairs.</summary>
+        public static void Fire(ServiceFixture service, params string[] nameValues)
+        {
+            var headers = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < nameValues.Length; i += 2)
+                headers.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
+            service.FreeSwitch.FireEvent(headers, null);
+        }
+
+        public static void Register(ServiceFixture service, string user, int port, int expires = 3600)
+        {
+            Fire(service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::register", "from-user", user, "from-host", ServiceFixture.Domain,
+                "contact", Contact(user, port), "expires", expires.ToString(), "network-ip", "127.0.0.1", "network-port", port.ToString(), "user-agent", "Phone 1.0");
+        }
+
+        /// <summary>
+        /// A phone user signed in as OcsEndpointsMgr.InitUserEndpoint signs one in once the licence
+        /// check lets it (the check itself refuses here), then registered for calls.
+        /// </summary>
+        public static TordalorUserEndpoint SignIn(ServiceFixture service, string user, int port = 5062)
+        {
+            var phone = new DbUserData(false, "sip:" + user + "@" + ServiceFixture.Domain, "sip:" + user + "@" + ServiceFixture.Domain, Contact(user, port),
+                DateTime.UtcNow.AddHours(1), "127.0.0.1", port, "Phone 1.0", false, false, null);
+            var manager = service.Ocs2Fs.OcsEndpointsMgr;
+            var recovering = new RecoveringUserEndpoint(service.Ocs2Fs.RecoveryManager, LyncPlatform.Instance.CollabPlatform, phone.OcsSipUri, AppConfig.Instance.OcsEndpointConfig.lyncServer);
+            Call(manager, "HookRecoveringEndpointEvents", recovering, true);
+            var endpoint = new TordalorUserEndpoint(recovering, phone, manager);
+            recovering.StartInit();
+            return endpoint;
+        }
+
+        /// <summary>Waits until the user's endpoint is signed in and has published its presence.</summary>
+        public static TordalorUserEndpoint Ready(TordalorUserEndpoint endpoint)
+        {
+            Until(() => endpoint.PresencePublisher != null && endpoint.PresencePublisher.CurrentPresenceAvailabilityValue == 3500, "signed in and online");
+            return endpoint;
+        }
+
+        public static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+
+        public static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+
+        /// <summary>The service's log lines ("logger|message") from now on.</summary>
+        public static MemoryTarget Log()
+        {
+            var memory = new MemoryTarget { Layout = "${logger}|${message}" };
+            var config = LogManager.Configuration ?? new LoggingConfiguration();
+            config.LoggingRules.Insert(0, new LoggingRule("*", LogLevel.Debug, memory));
+            LogManager.Configuration = config;
+            return memory;
+        }
+
+        public static void Logged(MemoryTarget log, string text) =>
+            Until(() => log.Logs.ToArray().Any(l => l.Contains(text)), "logged: " + text);
+
+        /// <summary>
+        /// Another client of the switch's event socket, subscribed to the given events: what
+        /// the service sends (sendevent) reaches it, values URL-decoded.
+        /// </summary>
+        public static BlockingCollection<Dictionary<string, string>> Watch(ServiceFixture service, params string[] events)
+        {
+            var received = new BlockingCollection<Dictionary<string, string>>();
+            var ready = new ManualResetEvent(false);
+            var client = new FreeSwitchSocketManager("127.0.0.1", AppConfig.Instance.FsEndpointConfig.eventSocketPort, "ClueCon");
+            foreach (var name in events)
+            {
+                client.RegisterForFsEvent(name, e => received.Add(e.ToDictionary(p => p.Key, p => HttpUtility.UrlDecode(p.Value))));
+                client.AddListenEvent(name, false);
+            }
+            client.FreeSwitchSocketReadyHandler += (s, e) =>
+            {
+                client.ListenToEvents();
+                client.SendCommand(new FreeSwitchCommand("api version\n\n", (c, u) => ready.Set(), null));
+            };
+            client.Start();
+            Assert.True(ready.WaitOne(Timeout), "watching the switch");
+            return received;
+        }
+
+        public static Dictionary<string, string> Next(BlockingCollection<Dictionary<string, string>> events, Func<Dictionary<string, string>, bool> match)
+        {
+            Dictionary<string, string> e;
+            while (events.TryTake(out e, Timeout))
+                if (match(e))
+                    return e;
+            throw new Xunit.Sdk.XunitException("no such event from the service");
+        }
+    }
+
+    /// <summary>
+    /// Phone registration, registrar recovery, the application endpoint's restart, presence from
+    /// the phone's state, BLF, the phone's own presence and MWI, on the running service.
+    /// </summary>
+    [Collection("service")]
+    public class RegistrationPresenceTests
+    {
+        readonly ServiceFixture _service;
+
+        public RegistrationPresenceTests(ServiceFixture service)
+        {
+            _service = service;
+        }
+
+        SipRegisterDB Registrations => PhoneSteps.Field<SipRegisterDB>(_service.Ocs2Fs.OcsEndpointsMgr, "_sipRegisterDb");
+
+        string[] Stored(string user) =>
+            Registrations.GetUsers().Where(u => u.OcsSipUri == "sip:" + user + "@" + ServiceFixture.Domain).Select(u => u.Contact).OrderBy(c => c).ToArray();
+
+        [Fact]
+        public void APhoneRegistrationStopsAtTheLicenceAndBehindItSignsInStoresPhonesAndLetsThemGo()
+        {
+            var log = PhoneSteps.Log();
+            string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + ServiceFixture.Domain;
+            PhoneSteps.Register(_service, user, 5062);
+            PhoneSteps.Logged(log, "Exception on HandleFsRegister");
+            Assert.Contains(log.Logs, l => l.StartsWith("TordalorEventLog|Error reading TORDALOR license"));
+            Assert.False(TordalorUserEndpointDict.Instance.ContainsKey(uri));
+
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, user, 5062));
+            Assert.Equal(LocalEndpointState.Established, endpoint.UserEndpoint.State);
+            PhoneSteps.Until(() => Stored(user).Length == 1, "the phone stored");
+
+            // more phones join the user, up to eight
+            for (int port = 5063; port <= 5071; port++)
+                PhoneSteps.Register(_service, user, port);
+            PhoneSteps.Logged(log, "maximum phone devices (8) reached");
+            PhoneSteps.Until(() => Stored(user).Length == 8, "eight phones stored");
+            Assert.Equal(8, endpoint.PhonesDict.Count);
+
+            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::unregister", "from-user", user, "from-host", ServiceFixture.Domain, "contact", PhoneSteps.Contact(user, 5063));
+            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::expire", "user", user, "host", ServiceFixture.Domain, "contact", PhoneSteps.Contact(user, 5064));
+            PhoneSteps.Until(() => Stored(user).Length == 6 && endpoint.PhonesDict.Count == 6, "two phones gone");
+            Assert.DoesNotContain(PhoneSteps.Contact(user, 5063), Stored(user));
+
+            // the 60 s sweep: phones that stopped refreshing a minute ago go
+            foreach (var contact in Stored(user).Skip(1))
+                Registrations.UpdateUserExpiryOnly(new DbUserData(true, uri, uri, contact, DateTime.UtcNow.AddMinutes(-2), null, 0, null, false, false, null));
+            Registrations.ExpireDbUserData();
+            Assert.Single(Stored(user));
+            Assert.Single(endpoint.PhonesDict.Keys);
+            Assert.Equal(LocalEndpointState.Established, endpoint.UserEndpoint.State);
+
+            // the last one takes the user off Lync
+            Registrations.UpdateUserExpiryOnly(new DbUserData(true, uri, uri, Stored(user)[0], DateTime.UtcNow.AddMinutes(-2), null, 0, null, false, false, null));
+            Registrations.ExpireDbUserData();
+            PhoneSteps.Until(() => endpoint.UserEndpoint.State == LocalEndpointState.Terminated && !TordalorUserEndpointDict.Instance.ContainsKey(uri), "signed out");
+            Assert.Empty(Stored(user));
+        }
+
+        [Fact]
+        public void AFailedSignInMovesOnToTheNextRegistrarPreferredThenStoredThenSrv()
+        {
+            var log = PhoneSteps.Log();
+            string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + ServiceFixture.Domain;
+            string preferred = AppConfig.Instance.OcsEndpointConfig.lyncServer;
+            using (var dns = RecoveryTests.Dns())
+            {
+                dns.Records["_sipinternaltls._tcp." + ServiceFixture.Domain] = new[] { RecoveryTests.Srv(0, 0, 5061, "fe3." + ServiceFixture.Domain, 300) };
+                _service.Ocs2Fs.RecoveryManager.RecoveryDb.SetUserRegistrar(new RecoveryDbRegistrarEntry(uri, "fe2." + ServiceFixture.Domain, 5061, true, DateTime.Now));
+                FarEnd.SetRegistrarDown(preferred, true);
+                FarEnd.SetRegistrarDown("fe2." + ServiceFixture.Domain, true);
+                try
+                {
+                    var endpoint = PhoneSteps.SignIn(_service, user);
+                    var recovering = endpoint.RecoveringUserEndpoint;
+                    // each failure waits a while before the next try: its timer is let expire now
+                    TimerItem wait = null;
+                    for (int tries = 0; tries < 3; tries++)
+                    {
+                        var previous = wait;
+                        PhoneSteps.Until(() => (wait = PhoneSteps.Field<TimerItem>(recovering, "_recoveryTimer")) != null && wait != previous, "waiting to recover");
+                        wait.Reset(TimeSpan.Zero);
+                    }
+                    PhoneSteps.Ready(endpoint);
+                    var tried = log.Logs.ToArray().Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
+                    Assert.Equal(new[] { "'" + preferred + ":5061'", "'" + preferred + ":5061'", "'fe2." + ServiceFixture.Domain + ":5061'", "'fe3." + ServiceFixture.Domain + ":5061'" }, tried);
+                    Assert.Equal("fe3." + ServiceFixture.Domain, recovering.CurrentServer);
+                    Assert.Equal("fe3." + ServiceFixture.Domain, _service.Ocs2Fs.RecoveryManager.RecoveryDb.GetUserRegistrars(uri).First().Host);
+                }
+                finally
+                {
+                    FarEnd.SetRegistrarDown(preferred, false);
+                    FarEnd.SetRegistrarDown("fe2." + ServiceFixture.Domain, false);
+                }
+            }
+        }
+    }
+}
