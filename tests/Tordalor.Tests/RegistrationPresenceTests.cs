@@ -47,7 +47,7 @@ namespace Tordalor.Tests
 
         public static void Register(ServiceFixture service, string user, int port, int expires = 3600)
         {
-            Fire(service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::register", "from-user", user, "from-host", ServiceFixture.Domain,
+            Fire(service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::register", "from-user", user, "from-host", "127.0.0.1",
                 "contact", Contact(user, port), "expires", expires.ToString(), "network-ip", "127.0.0.1", "network-port", port.ToString(), "user-agent", "Phone 1.0");
         }
 
@@ -55,9 +55,9 @@ namespace Tordalor.Tests
         /// A phone user signed in as OcsEndpointsMgr.InitUserEndpoint signs one in once the licence
         /// check lets it (the check itself refuses here), then registered for calls.
         /// </summary>
-        public static TordalorUserEndpoint SignIn(ServiceFixture service, string user, int port = 5062)
+        public static TordalorUserEndpoint SignIn(ServiceFixture service, string user, int port = 5062, string domain = ServiceFixture.Domain)
         {
-            var phone = new DbUserData(false, "sip:" + user + "@" + ServiceFixture.Domain, "sip:" + user + "@" + ServiceFixture.Domain, Contact(user, port),
+            var phone = new DbUserData(false, "sip:" + user + "@" + domain, "sip:" + user + "@127.0.0.1", Contact(user, port),
                 DateTime.UtcNow.AddHours(1), "127.0.0.1", port, "Phone 1.0", false, false, null);
             var manager = service.Ocs2Fs.OcsEndpointsMgr;
             var recovering = new RecoveringUserEndpoint(service.Ocs2Fs.RecoveryManager, LyncPlatform.Instance.CollabPlatform, phone.OcsSipUri, AppConfig.Instance.OcsEndpointConfig.lyncServer);
@@ -167,21 +167,21 @@ namespace Tordalor.Tests
             PhoneSteps.Until(() => Stored(user).Length == 8, "eight phones stored");
             Assert.Equal(8, endpoint.PhonesDict.Count);
 
-            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::unregister", "from-user", user, "from-host", ServiceFixture.Domain, "contact", PhoneSteps.Contact(user, 5063));
-            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::expire", "user", user, "host", ServiceFixture.Domain, "contact", PhoneSteps.Contact(user, 5064));
+            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::unregister", "from-user", user, "from-host", "127.0.0.1", "contact", PhoneSteps.Contact(user, 5063));
+            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "sofia::expire", "user", user, "host", "127.0.0.1", "contact", PhoneSteps.Contact(user, 5064));
             PhoneSteps.Until(() => Stored(user).Length == 6 && endpoint.PhonesDict.Count == 6, "two phones gone");
             Assert.DoesNotContain(PhoneSteps.Contact(user, 5063), Stored(user));
 
             // the 60 s sweep: phones that stopped refreshing a minute ago go
             foreach (var contact in Stored(user).Skip(1))
-                Registrations.UpdateUserExpiryOnly(new DbUserData(true, uri, uri, contact, DateTime.UtcNow.AddMinutes(-2), null, 0, null, false, false, null));
+                Registrations.UpdateUserExpiryOnly(new DbUserData(true, uri, null, contact, DateTime.UtcNow.AddMinutes(-2), null, 0, null, false, false, null));
             Registrations.ExpireDbUserData();
             Assert.Single(Stored(user));
             Assert.Single(endpoint.PhonesDict.Keys);
             Assert.Equal(LocalEndpointState.Established, endpoint.UserEndpoint.State);
 
             // the last one takes the user off Lync
-            Registrations.UpdateUserExpiryOnly(new DbUserData(true, uri, uri, Stored(user)[0], DateTime.UtcNow.AddMinutes(-2), null, 0, null, false, false, null));
+            Registrations.UpdateUserExpiryOnly(new DbUserData(true, uri, null, Stored(user)[0], DateTime.UtcNow.AddMinutes(-2), null, 0, null, false, false, null));
             Registrations.ExpireDbUserData();
             PhoneSteps.Until(() => endpoint.UserEndpoint.State == LocalEndpointState.Terminated && !TordalorUserEndpointDict.Instance.ContainsKey(uri), "signed out");
             Assert.Empty(Stored(user));
@@ -191,17 +191,19 @@ namespace Tordalor.Tests
         public void AFailedSignInMovesOnToTheNextRegistrarPreferredThenStoredThenSrv()
         {
             var log = PhoneSteps.Log();
-            string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + ServiceFixture.Domain;
+            // a domain of its own: its DNS SRV answer isn't cached yet
+            const string domain = "recovery.test";
+            string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + domain;
             string preferred = AppConfig.Instance.OcsEndpointConfig.lyncServer;
             using (var dns = RecoveryTests.Dns())
             {
-                dns.Records["_sipinternaltls._tcp." + ServiceFixture.Domain] = new[] { RecoveryTests.Srv(0, 0, 5061, "fe3." + ServiceFixture.Domain, 300) };
-                _service.Ocs2Fs.RecoveryManager.RecoveryDb.SetUserRegistrar(new RecoveryDbRegistrarEntry(uri, "fe2." + ServiceFixture.Domain, 5061, true, DateTime.Now));
+                dns.Records["_sipinternaltls._tcp." + domain] = new[] { RecoveryTests.Srv(0, 0, 5061, "fe3." + domain, 300) };
+                _service.Ocs2Fs.RecoveryManager.RecoveryDb.SetUserRegistrar(new RecoveryDbRegistrarEntry(uri, "fe2." + domain, 5061, true, DateTime.Now));
                 FarEnd.SetRegistrarDown(preferred, true);
-                FarEnd.SetRegistrarDown("fe2." + ServiceFixture.Domain, true);
+                FarEnd.SetRegistrarDown("fe2." + domain, true);
                 try
                 {
-                    var endpoint = PhoneSteps.SignIn(_service, user);
+                    var endpoint = PhoneSteps.SignIn(_service, user, domain: domain);
                     var recovering = endpoint.RecoveringUserEndpoint;
                     // each failure waits a while before the next try: its timer is let expire now
                     TimerItem wait = null;
@@ -213,16 +215,64 @@ namespace Tordalor.Tests
                     }
                     PhoneSteps.Ready(endpoint);
                     var tried = log.Logs.ToArray().Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
-                    Assert.Equal(new[] { "'" + preferred + ":5061'", "'" + preferred + ":5061'", "'fe2." + ServiceFixture.Domain + ":5061'", "'fe3." + ServiceFixture.Domain + ":5061'" }, tried);
-                    Assert.Equal("fe3." + ServiceFixture.Domain, recovering.CurrentServer);
-                    Assert.Equal("fe3." + ServiceFixture.Domain, _service.Ocs2Fs.RecoveryManager.RecoveryDb.GetUserRegistrars(uri).First().Host);
+                    Assert.Equal(new[] { "'" + preferred + ":5061'", "'" + preferred + ":5061'", "'fe2." + domain + ":5061'", "'fe3." + domain + ":5061'" }, tried);
+                    Assert.Equal("fe3." + domain, recovering.CurrentServer);
+                    Assert.Equal("fe3." + domain, _service.Ocs2Fs.RecoveryManager.RecoveryDb.GetUserRegistrars(uri).First().Host);
                 }
                 finally
                 {
                     FarEnd.SetRegistrarDown(preferred, false);
-                    FarEnd.SetRegistrarDown("fe2." + ServiceFixture.Domain, false);
+                    FarEnd.SetRegistrarDown("fe2." + domain, false);
                 }
             }
+        }
+
+        [Fact]
+        public void TheApplicationEndpointStartsAgainAfterItTerminates()
+        {
+            var ready = new BlockingCollection<AppEndpointReadyOrRestartedArgs>();
+            EventHandler<AppEndpointReadyOrRestartedArgs> handler = (s, e) => ready.Add(e);
+            LyncPlatform.Instance.AppEndpointReadyOrRestarted += handler;
+            try
+            {
+                AppEndpointReadyOrRestartedArgs first;
+                Assert.True(ready.TryTake(out first, PhoneSteps.Timeout));
+                // the restart waits recoveryAppEndpointRetryIntervalSecs: a second here
+                typeof(PlatformCommon).GetField("_appEndpointRetryIntervalSecs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, TimeSpan.FromSeconds(1));
+                FarEnd.Drop("sip:tordalor@" + ServiceFixture.Domain);
+                PhoneSteps.Until(() => first.ApplicationEndpoint.State == LocalEndpointState.Terminated, "the endpoint lost");
+
+                AppEndpointReadyOrRestartedArgs again;
+                Assert.True(ready.TryTake(out again, PhoneSteps.Timeout), "restarted");
+                Assert.True(again.IsRestart);
+                Assert.NotSame(first.ApplicationEndpoint, again.ApplicationEndpoint);
+                Assert.Equal(LocalEndpointState.Established, again.ApplicationEndpoint.State);
+            }
+            finally
+            {
+                LyncPlatform.Instance.AppEndpointReadyOrRestarted -= handler;
+            }
+        }
+
+        [Fact]
+        public void ACallPublishesOnThePhoneAndBackAndTheInactiveAndAwayTimersTheirStates()
+        {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            var publisher = endpoint.PresencePublisher;
+            var far = FarEnd.OfferCall("sip:ann@" + ServiceFixture.Domain, endpoint.UserEndpoint.OwnerUri);
+            Assert.True(far.WaitForAnswer(PhoneSteps.Timeout) && far.Answered, "the call answered");
+            PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == 6500 && publisher.CurrentPresenceActivity == "on-the-phone", "on the phone");
+
+            far.Hangup();
+            PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == 3500, "back online");
+
+            // the inactive timer (showInactiveAfterMinutes), then the away one (showAwayAfterInactiveMinutes), run out now
+            PhoneSteps.Until(() => publisher.TmrItem != null && publisher.TmrItem.IsStarted && publisher.TmrItem.Span == TimeSpan.FromMinutes(AppConfig.Instance.OcsEndpointConfig.showInactiveAfterMinutes), "inactive timer");
+            publisher.TmrItem.Reset(TimeSpan.Zero);
+            PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == 4500, "inactive");
+            PhoneSteps.Until(() => publisher.TmrItem.IsStarted && publisher.TmrItem.Span == TimeSpan.FromMinutes(AppConfig.Instance.OcsEndpointConfig.showAwayAfterInactiveMinutes), "away timer");
+            publisher.TmrItem.Reset(TimeSpan.Zero);
+            PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == 15500, "away");
         }
     }
 }
