@@ -12,6 +12,7 @@ using Microsoft.Rtc.Signaling;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
+using Tordalor.Blf;
 using Tordalor.Recovery;
 using Xunit;
 
@@ -210,7 +211,7 @@ namespace Tordalor.Tests
                     for (int tries = 0; tries < 3; tries++)
                     {
                         var previous = wait;
-                        PhoneSteps.Until(() => (wait = PhoneSteps.Field<TimerItem>(recovering, "_recoveryTimer")) != null && wait != previous, "waiting to recover");
+                        PhoneSteps.Until(() => (wait = PhoneSteps.Field<TimerItem>(recovering, "_recoveryTimer")) != null && wait != previous && wait.IsStarted, "waiting to recover");
                         wait.Reset(TimeSpan.Zero);
                     }
                     PhoneSteps.Ready(endpoint);
@@ -273,6 +274,54 @@ namespace Tordalor.Tests
             PhoneSteps.Until(() => publisher.TmrItem.IsStarted && publisher.TmrItem.Span == TimeSpan.FromMinutes(AppConfig.Instance.OcsEndpointConfig.showAwayAfterInactiveMinutes), "away timer");
             publisher.TmrItem.Reset(TimeSpan.Zero);
             PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == 15500, "away");
+        }
+
+        [Fact]
+        public void APresenceProbeSubscribesToTheLyncTargetAndItsPresenceGoesBackToTheSwitch()
+        {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            string phone = new SipUriParser(endpoint.FsSipUri).UserAtHost, target = "bob." + phone.Split('@')[0] + "@" + ServiceFixture.Domain;
+            var sent = PhoneSteps.Watch(_service, "PRESENCE_IN");
+            PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", phone, "to", target, "expires", "600", "event_type", "presence", "sub-call-id", "sub-1");
+            var subscriptions = PhoneSteps.Field<SipSubscribeDB>(_service.Ocs2Fs.OcsEndpointsMgr.RemotePresenceManager, "_subscribeDb");
+            PhoneSteps.Until(() => subscriptions.GetSubscriptions().Any(d => d.RawTarget == target && d.OwnerUri == endpoint.UserEndpoint.OwnerUri), "stored in fs_subscription.s3db");
+
+            FarEnd.PublishPresence("sip:" + target, 6500, "on-the-phone");
+            var notify = PhoneSteps.Next(sent, e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "confirmed");
+            Assert.Equal("presence", notify["event_type"]);
+            FarEnd.PublishPresence("sip:" + target, 3500);
+            PhoneSteps.Next(sent, e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "terminated");
+        }
+
+        [Fact]
+        public void APhonesOwnPresenceIsMappedToItsUsersLyncPresenceAndResetGoesBackToAutomatic()
+        {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            var publisher = endpoint.PresencePublisher;
+            AppConfig.Instance.FsEndpointConfig.rpidToMsAvailability = "dnd:DoNotDisturb, meeting:Busy";
+            PhoneSteps.Call(_service.Ocs2Fs.OcsEndpointsMgr.RemotePresenceManager, "InitRpidToMsPresenceDict");
+            string phone = new SipUriParser(endpoint.FsSipUri).UserAtHost;
+
+            foreach (var rpidAndValue in new[] { Tuple.Create("dnd", 9500L), Tuple.Create("away", 15500L), Tuple.Create("reset", 3500L) })
+            {
+                PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_IN", "tordalor-reason", "sip-publish", "proto", "sip", "from", phone, "rpid", rpidAndValue.Item1, "status", "x");
+                PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == rpidAndValue.Item2, rpidAndValue.Item1);
+            }
+        }
+
+        [Fact]
+        public void TheUsersLyncMwiBecomesMessageWaitingOnTheSwitch()
+        {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            var sent = PhoneSteps.Watch(_service, "MESSAGE_WAITING");
+            FarEnd.PublishCategory(endpoint.UserEndpoint.OwnerUri, "mwi", "<mwi xmlns=\"http://schemas.microsoft.com/2006/09/sip/mwi\" messageWaiting=\"true\" unreadVoiceMailCount=\"3\" readVoiceMailCount=\"5\" />");
+            var mwi = PhoneSteps.Next(sent, e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
+            Assert.Equal("yes", mwi["MWI-Messages-Waiting"]);
+            Assert.Equal("3/5 (0/0)", mwi["MWI-Voice-Message"]);
+
+            // the phone subscribing to its message summary gets it again
+            PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", new SipUriParser(endpoint.FsSipUri).UserAtHost, "to", new SipUriParser(endpoint.FsSipUri).UserAtHost, "expires", "600", "event_type", "message-summary");
+            PhoneSteps.Next(sent, e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
         }
     }
 }
