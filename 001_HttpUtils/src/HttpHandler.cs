@@ -216,6 +216,9 @@ namespace HttpUtils
             try
             {
                 HttpListenerContext ctx = listener.EndGetContext(ar);
+                // Mono's HttpListener, when a sent response is disposed (the replies below are),
+                // writes a stray empty reply on a connection kept alive: each reply closes it.
+                ctx.Response.KeepAlive = false;
 
                 // schedule next async accept
                 listener.BeginGetContext(httpGetContextEnd, listener);

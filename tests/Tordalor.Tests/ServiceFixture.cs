@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -8,6 +9,9 @@ using System.Threading;
 using AdminApi;
 using FreeSwitch;
 using Microsoft.Rtc.Collaboration;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 using Tordalor.Recovery;
 using Xunit;
 
@@ -27,6 +31,7 @@ namespace Tordalor.Tests
     /// MohManager, PresenceApi and HttpApi, handed to an Ocs2Fs as Start hands them. The UCMA
     /// stand-in's server has the application "tordalor" provisioned as sip:tordalor@Domain.
     /// The current directory is a fresh folder with the databases, the config copy and the admin data.
+    /// Logging is 007's NLog.config, with Log (a memory target) taking every line from Info up.
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
@@ -49,12 +54,22 @@ namespace Tordalor.Tests
         public string AdminApiUrl { get; }
         public EventSocketServer FreeSwitch { get; }
         public AdminApiServer AdminApi { get; }
+        public MemoryTarget Log { get; } = new MemoryTarget { Layout = "${level}|${logger}|${message}" };
         public Ocs2Fs Ocs2Fs { get; } = new Ocs2Fs();
+        public RecoveryManager RecoveryManager { get; } = new RecoveryManager();
+        public FreeSwitchEndpoint FsEndpoint { get; }
+        public OcsEndpointsMgr OcsEndpointsMgr { get; }
+        public MusicOnHold.MohManager MohManager { get; }
+        internal global::Tordalor.PresenceApi.PresenceApi PresenceApi { get; } = new global::Tordalor.PresenceApi.PresenceApi();
+        internal global::Tordalor.HttpApi.HttpApi HttpApi { get; }
 
         public ServiceFixture()
         {
             Directory.CreateDirectory(Folder);
             Environment.CurrentDirectory = Folder;
+            var logging = new XmlLoggingConfiguration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tordalor.NLog.config"));
+            logging.LoggingRules.Insert(0, new LoggingRule("*", LogLevel.Info, Log));
+            LogManager.Configuration = logging;
             int port = FreePort();
             ApiUrl = string.Format("http://127.0.0.1:{0}/spsapi/", port);
             PresenceApiUrl = string.Format("http://127.0.0.1:{0}/presence-api/", port);
@@ -88,28 +103,22 @@ namespace Tordalor.Tests
 
             // Ocs2Fs.Start, from the licence check on
             AppConfig.Instance.GetRemoteConfigInfo();
-            var recoveryManager = new RecoveryManager();
-            recoveryManager.Init();
-            Hand("_recoveryManager", recoveryManager);
-            var fsEndpoint = new FreeSwitchEndpoint(Ocs2Fs);
-            Hand("_fsEndpoint", fsEndpoint);
-            var ocsEndpointsMgr = new OcsEndpointsMgr(Ocs2Fs);
-            Hand("_ocsEndPointsMgr", ocsEndpointsMgr);
-            fsEndpoint.Initialize();
-            ocsEndpointsMgr.Initialize();
-            ocsEndpointsMgr.SetOutEndpoint(fsEndpoint.FsAppEndpoint);
-            var mohManager = new MusicOnHold.MohManager(fsEndpoint.FsAppEndpoint);
-            mohManager.Init();
-            Hand("_mohManager", mohManager);
-            fsEndpoint.AcceptIncomingCalls();
-            var presenceApi = new PresenceApi.PresenceApi();
-            presenceApi.Start();
-            Hand("_presenceApi", presenceApi);
-            Hand("_imFsSender", new PresenceApi.ImFsSender(presenceApi, ocsEndpointsMgr.FsSocketManager));
-            var httpApi = new HttpApi.HttpApi(Ocs2Fs);
-            httpApi.SetPresenceApi(presenceApi);
-            httpApi.Start();
-            Hand("_httpApi", httpApi);
+            RecoveryManager.Init();
+            Hand("_recoveryManager", RecoveryManager);
+            Hand("_fsEndpoint", FsEndpoint = new FreeSwitchEndpoint(Ocs2Fs));
+            Hand("_ocsEndPointsMgr", OcsEndpointsMgr = new OcsEndpointsMgr(Ocs2Fs));
+            FsEndpoint.Initialize();
+            OcsEndpointsMgr.Initialize();
+            OcsEndpointsMgr.SetOutEndpoint(FsEndpoint.FsAppEndpoint);
+            Hand("_mohManager", MohManager = new MusicOnHold.MohManager(FsEndpoint.FsAppEndpoint));
+            MohManager.Init();
+            FsEndpoint.AcceptIncomingCalls();
+            PresenceApi.Start();
+            Hand("_presenceApi", PresenceApi);
+            Hand("_imFsSender", new global::Tordalor.PresenceApi.ImFsSender(PresenceApi, OcsEndpointsMgr.FsSocketManager));
+            Hand("_httpApi", HttpApi = new global::Tordalor.HttpApi.HttpApi(Ocs2Fs));
+            HttpApi.SetPresenceApi(PresenceApi);
+            HttpApi.Start();
 
             // the presence API starts once the application endpoint is ready
             for (int i = 0; i < 100 && Get(PresenceApiUrl + "?method=ping").Status != 200; i++)
@@ -176,6 +185,66 @@ namespace Tordalor.Tests
             {
                 return ((int)response.StatusCode, reader.ReadToEnd());
             }
+        }
+    }
+
+    /// <summary>
+    /// An HTTP server on a loopback port (Url) taking what the service posts to a notifUrl: each
+    /// body is queued in Received and answered &lt;rsp stat="ok"/&gt;.
+    /// </summary>
+    public sealed class NotifReceiver : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+
+        public string Url { get; } = string.Format("http://127.0.0.1:{0}/notif/", ServiceFixture.FreePort());
+        public BlockingCollection<string> Received { get; } = new BlockingCollection<string>();
+
+        public NotifReceiver()
+        {
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _listener.BeginGetContext(Accept, null);
+        }
+
+        private void Accept(IAsyncResult ar)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = _listener.EndGetContext(ar);
+                _listener.BeginGetContext(Accept, null);
+            }
+            catch (Exception)
+            {
+                return; // stopped
+            }
+            using (var reader = new StreamReader(context.Request.InputStream))
+            {
+                Received.Add(reader.ReadToEnd());
+            }
+            byte[] ok = Encoding.UTF8.GetBytes("<rsp stat=\"ok\"/>");
+            context.Response.ContentType = "text/xml";
+            context.Response.OutputStream.Write(ok, 0, ok.Length);
+            context.Response.Close();
+        }
+
+        /// <summary>The next body received that contains the text, within 10 s (null when none came).</summary>
+        public string WaitFor(string text)
+        {
+            string body;
+            while (Received.TryTake(out body, 10000))
+            {
+                if (body.Contains(text))
+                {
+                    return body;
+                }
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
         }
     }
 }

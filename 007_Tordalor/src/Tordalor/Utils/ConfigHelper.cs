@@ -56,7 +56,8 @@ namespace Tordalor.Utils
             foreach (var section in config.Sections)
             {
                 var configSection = section as ConfigurationSection;
-                if (configSection.SectionInformation.IsDeclared == true)
+                // Mono reports no section as declared: a section present in the file is one of them
+                if (configSection.SectionInformation.IsDeclared == true || configSection.ElementInformation.IsPresent)
                 {
                     var props = configSection.GetType().GetProperties(System.Reflection.BindingFlags.Public |
                                                                       System.Reflection.BindingFlags.Instance |
