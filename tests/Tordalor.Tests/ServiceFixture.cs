@@ -1,6 +1,7 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -190,14 +191,14 @@ namespace Tordalor.Tests
 
     /// <summary>
     /// An HTTP server on a loopback port (Url) taking what the service posts to a notifUrl: each
-    /// body is queued in Received and answered &lt;rsp stat="ok"/&gt;.
+    /// body is kept in Received and answered &lt;rsp stat="ok"/&gt;.
     /// </summary>
     public sealed class NotifReceiver : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
 
         public string Url { get; } = string.Format("http://127.0.0.1:{0}/notif/", ServiceFixture.FreePort());
-        public BlockingCollection<string> Received { get; } = new BlockingCollection<string>();
+        public List<string> Received { get; } = new List<string>();
 
         public NotifReceiver()
         {
@@ -220,7 +221,12 @@ namespace Tordalor.Tests
             }
             using (var reader = new StreamReader(context.Request.InputStream))
             {
-                Received.Add(reader.ReadToEnd());
+                string body = reader.ReadToEnd();
+                lock (Received)
+                {
+                    Received.Add(body);
+                    Monitor.PulseAll(Received);
+                }
             }
             byte[] ok = Encoding.UTF8.GetBytes("<rsp stat=\"ok\"/>");
             context.Response.ContentType = "text/xml";
@@ -228,18 +234,19 @@ namespace Tordalor.Tests
             context.Response.Close();
         }
 
-        /// <summary>The next body received that contains the text, within 10 s (null when none came).</summary>
+        /// <summary>The first body received (so far or within 10 s) that contains the text, else null.</summary>
         public string WaitFor(string text)
         {
-            string body;
-            while (Received.TryTake(out body, 10000))
+            DateTime end = DateTime.Now.AddSeconds(10);
+            lock (Received)
             {
-                if (body.Contains(text))
+                string body;
+                while ((body = Received.FirstOrDefault(b => b.Contains(text))) == null && DateTime.Now < end)
                 {
-                    return body;
+                    Monitor.Wait(Received, end - DateTime.Now);
                 }
+                return body;
             }
-            return null;
         }
 
         public void Dispose()
