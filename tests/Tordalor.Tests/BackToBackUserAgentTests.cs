@@ -10,10 +10,15 @@ using Xunit;
 
 namespace Tordalor.Tests
 {
+    /// <summary>The bridge logs while it works: it runs apart from the tests that capture NLog.</summary>
+    [CollectionDefinition("B2BUA", DisableParallelization = true)]
+    public class BackToBackUserAgentCollection { }
+
     /// <summary>
     /// The bridge through the UCMA stand-in: a far-end caller rings the gateway endpoint, whose
     /// incoming call is bridged to the callee, another endpoint of the process.
     /// </summary>
+    [Collection("B2BUA")]
     public class BackToBackUserAgentTests : IClassFixture<BackToBackUserAgentTests.Endpoints>
     {
         const string GatewayUri = "sip:b2bua-gateway@tordalor.test";
@@ -56,6 +61,8 @@ namespace Tordalor.Tests
         AudioVideoCall _callee;
         BackToBackUserAgent _b2b;
         IAsyncResult _participate;
+        int _ringing;
+        BackToBackMediaProvider _provider;
 
         public BackToBackUserAgentTests(Endpoints endpoints)
         {
@@ -68,8 +75,10 @@ namespace Tordalor.Tests
             _caller = FarEnd.OfferCall("sip:caller@far.test", GatewayUri);
             Assert.True(_endpoints.GatewayCalls.TryTake(out _incoming, Timeout));
             var outgoing = new AudioVideoCall(new Conversation(_endpoints.Gateway));
-            _b2b = new BackToBackUserAgent(_incoming, outgoing, new BackToBackMediaProvider(null),
+            _provider = new BackToBackMediaProvider(null);
+            _b2b = new BackToBackUserAgent(_incoming, outgoing, _provider,
                 new BackToBackUserAgentSettings(EarlyMediaSupported.None, null, false));
+            _b2b.ProvisionalResponsePreRelay += (s, e) => _ringing = _b2b.State == BackToBackState.Connecting ? e.ResponseData.ResponseCode : -1;
             _participate = _b2b.BeginParticipate(CalleeUri, null, null, null, null);
             Assert.True(_endpoints.CalleeCalls.TryTake(out _callee, Timeout));
         }
@@ -77,6 +86,7 @@ namespace Tordalor.Tests
         void Connect(params SignalingHeader[] answerHeaders)
         {
             Bridge();
+            _callee.SendProvisionalResponse(180, null);
             var options = new CallAcceptOptions();
             foreach (var header in answerHeaders)
                 options.Headers.Add(header);
@@ -92,10 +102,11 @@ namespace Tordalor.Tests
         }
 
         [Fact]
-        public void BridgedCallConnectsWithTheCalleesAnswerAndEndsOnTerminate()
+        public void BridgedCallRingsConnectsWithTheCalleesAnswerAndEndsOnTerminate()
         {
             Connect(new SignalingHeader("User-Agent", "UCCAPI/16.0"), new SignalingHeader("ms-edge-proxy-message-trust", "ms-source-type=EdgeProxy"));
 
+            Assert.Equal(180, _ringing);
             Assert.True(SpinWait.SpinUntil(() => _b2b.State == BackToBackState.Connected, Timeout));
             Assert.Equal(CallState.Established, _incoming.State);
             Assert.Equal(CallState.Established, _b2b.OutgoingCall.State);
@@ -144,6 +155,29 @@ namespace Tordalor.Tests
 
             Assert.Contains("a=recvonly", answer);
             _b2b.EndTerminate(_b2b.BeginTerminate(null, null));
+        }
+    
+        [Fact]
+        public void ANewIncomingCallIsAnsweredInPlaceOfTheFirstWhichIsLeftToItsOwner()
+        {
+            Bridge();
+            var secondCaller = FarEnd.OfferCall("sip:second-caller@far.test", GatewayUri);
+            AudioVideoCall second;
+            Assert.True(_endpoints.GatewayCalls.TryTake(out second, Timeout));
+            second.BindMediaProvider(_provider);
+
+            _b2b.SetNewIncomingCallToAccept(second);
+            _callee.EndAccept(_callee.BeginAccept(null, null));
+            _b2b.EndParticipate(_participate);
+
+            Assert.True(secondCaller.Answered);
+            Assert.Same(second, _b2b.IncomingCall);
+            Assert.Equal(CallState.Incoming, _incoming.State);
+            Assert.True(SpinWait.SpinUntil(() => _b2b.State == BackToBackState.Connected, Timeout));
+            _incoming.Decline();
+            Assert.Equal(BackToBackState.Connected, _b2b.State);
+            _b2b.EndTerminate(_b2b.BeginTerminate(null, null));
+            AssertEnded();
         }
     }
 }
