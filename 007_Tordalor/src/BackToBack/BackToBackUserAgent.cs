@@ -189,7 +189,7 @@ namespace BackToBack
             {
                 _establishData = _outCall.EndEstablish(result);
             }
-            catch (RealTimeException ex)
+            catch (Exception ex)
             {
                 log.InfoException("B2BUA outgoing call EndEstablish error", ex);
                 DeclineIncomingCall(ex);
