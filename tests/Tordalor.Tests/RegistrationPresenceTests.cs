@@ -9,9 +9,6 @@ using FreeSwitchSocket;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.Presence;
 using Microsoft.Rtc.Signaling;
-using NLog;
-using NLog.Config;
-using NLog.Targets;
 using Tordalor.Blf;
 using Tordalor.Recovery;
 using Xunit;
@@ -81,18 +78,11 @@ namespace Tordalor.Tests
         public static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
-        /// <summary>The service's log lines ("logger|message") from now on.</summary>
-        public static MemoryTarget Log()
-        {
-            var memory = new MemoryTarget { Layout = "${logger}|${message}" };
-            var config = LogManager.Configuration ?? new LoggingConfiguration();
-            config.LoggingRules.Insert(0, new LoggingRule("*", LogLevel.Debug, memory));
-            LogManager.Configuration = config;
-            return memory;
-        }
+        /// <summary>The service's log lines ("level|logger|message") from the given line on.</summary>
+        public static string[] Logs(ServiceFixture service, int from) => service.Log.Logs.ToArray().Skip(from).ToArray();
 
-        public static void Logged(MemoryTarget log, string text) =>
-            Until(() => log.Logs.ToArray().Any(l => l.Contains(text)), "logged: " + text);
+        public static void Logged(ServiceFixture service, int from, string text) =>
+            Until(() => Logs(service, from).Any(l => l.Contains(text)), "logged: " + text);
 
         /// <summary>
         /// Another client of the switch's event socket, subscribed to the given events: what
@@ -150,11 +140,11 @@ namespace Tordalor.Tests
         [Fact]
         public void APhoneRegistrationStopsAtTheLicenceAndBehindItSignsInStoresPhonesAndLetsThemGo()
         {
-            var log = PhoneSteps.Log();
+            int log = _service.Log.Logs.Count;
             string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + ServiceFixture.Domain;
             PhoneSteps.Register(_service, user, 5062);
-            PhoneSteps.Logged(log, "Exception on HandleFsRegister");
-            Assert.Contains(log.Logs, l => l.StartsWith("TordalorEventLog|Error reading TORDALOR license"));
+            PhoneSteps.Logged(_service, log, "|Tordalor.OcsEndpointsMgr|Exception on HandleFsRegister");
+            Assert.Contains(PhoneSteps.Logs(_service, log), l => l.Contains("|TordalorEventLog|Error reading TORDALOR license"));
             Assert.False(TordalorUserEndpointDict.Instance.ContainsKey(uri));
 
             var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, user, 5062));
@@ -164,7 +154,7 @@ namespace Tordalor.Tests
             // more phones join the user, up to eight
             for (int port = 5063; port <= 5071; port++)
                 PhoneSteps.Register(_service, user, port);
-            PhoneSteps.Logged(log, "maximum phone devices (8) reached");
+            PhoneSteps.Logged(_service, log, "maximum phone devices (8) reached");
             PhoneSteps.Until(() => Stored(user).Length == 8, "eight phones stored");
             Assert.Equal(8, endpoint.PhonesDict.Count);
 
@@ -191,7 +181,7 @@ namespace Tordalor.Tests
         [Fact]
         public void AFailedSignInMovesOnToTheNextRegistrarPreferredThenStoredThenSrv()
         {
-            var log = PhoneSteps.Log();
+            int log = _service.Log.Logs.Count;
             // a domain of its own: its DNS SRV answer isn't cached yet
             const string domain = "recovery.test";
             string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + domain;
@@ -215,7 +205,7 @@ namespace Tordalor.Tests
                         wait.Reset(TimeSpan.Zero);
                     }
                     PhoneSteps.Ready(endpoint);
-                    var tried = log.Logs.ToArray().Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
+                    var tried = PhoneSteps.Logs(_service, log).Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
                     Assert.Equal(new[] { "'" + preferred + ":5061'", "'" + preferred + ":5061'", "'fe2." + domain + ":5061'", "'fe3." + domain + ":5061'" }, tried);
                     Assert.Equal("fe3." + domain, recovering.CurrentServer);
                     Assert.Equal("fe3." + domain, _service.Ocs2Fs.RecoveryManager.RecoveryDb.GetUserRegistrars(uri).First().Host);
