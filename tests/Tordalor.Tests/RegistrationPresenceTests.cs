@@ -72,6 +72,10 @@ namespace Tordalor.Tests
             return endpoint;
         }
 
+        /// <summary>The application endpoint's restart waits this long (recoveryAppEndpointRetryIntervalSecs, read at start).</summary>
+        public static void RestartWaits(TimeSpan wait) =>
+            typeof(PlatformCommon).GetField("_appEndpointRetryIntervalSecs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, wait);
+
         public static object Call(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
 
@@ -228,8 +232,7 @@ namespace Tordalor.Tests
             {
                 AppEndpointReadyOrRestartedArgs first;
                 Assert.True(ready.TryTake(out first, PhoneSteps.Timeout));
-                // the restart waits recoveryAppEndpointRetryIntervalSecs: a second here
-                typeof(PlatformCommon).GetField("_appEndpointRetryIntervalSecs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, TimeSpan.FromSeconds(1));
+                PhoneSteps.RestartWaits(TimeSpan.FromSeconds(1));
                 FarEnd.Drop("sip:tordalor@" + ServiceFixture.Domain);
                 PhoneSteps.Until(() => first.ApplicationEndpoint.State == LocalEndpointState.Terminated, "the endpoint lost");
 
