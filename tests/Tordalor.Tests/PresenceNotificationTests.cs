@@ -32,23 +32,25 @@ namespace Tordalor.Tests
         static string Received(NotifReceiver notif, string text)
         {
             string body = notif.WaitFor(text);
-            Assert.True(body != null, "notified " + text + " in: " + string.Join("\n", notif.Received));
+            Assert.True(body != null, "notified " + text);
             return body;
         }
 
         [Fact]
         public void AnImWakesTheSwitchAndAUserTerminatedOrExpiredIsNotified()
         {
-            string dora = "sip:dora@" + ServiceFixture.Domain, eve = "sip:eve@" + ServiceFixture.Domain;
+            // names of their own: the presence API keeps its users from run to run
+            string run = Guid.NewGuid().ToString("N").Substring(0, 8), dora = "sip:dora." + run + "@" + ServiceFixture.Domain, eve = "sip:eve." + run + "@" + ServiceFixture.Domain;
             using (var notif = new NotifReceiver())
             {
                 Assert.Contains("stat=\"ok\"", Presence(notif, "method=register&expires=60&sync=true&user=" + dora));
                 Assert.Contains("stat=\"ok\"", Presence(notif, "method=setWakeup&wakeupNotifEnable=true&user=" + dora));
                 var sent = PhoneSteps.Watch(_service, "SEND_MESSAGE");
 
-                FarEnd.OfferIm("sip:bob@" + ServiceFixture.Domain, dora, "wake up");
+                // (IM calls reach dora once her endpoint takes them)
+                PhoneSteps.Until(() => FarEnd.OfferIm("sip:bob@" + ServiceFixture.Domain, dora, "wake up").RefusedWith == 0, "an IM taken");
                 Received(notif, "<instantMessageReceived dest=\"" + dora + "\" sender=\"sip:bob@" + ServiceFixture.Domain + "\" text=\"wake up\"");
-                var wakeup = PhoneSteps.Next(sent, e => e.ContainsKey("user") && e["user"] == "dora");
+                var wakeup = PhoneSteps.Next(sent, e => e.ContainsKey("user") && e["user"] == "dora." + run);
                 Assert.Equal(ServiceFixture.Domain, wakeup["host"]);
 
                 FarEnd.Drop(dora);
@@ -117,6 +119,7 @@ namespace Tordalor.Tests
 
             var incoming = Task.Run(() => _service.Api("method=testLyncUserIncomingCall&user=" + user).Body);
             FarCall far = null;
+            // (calls reach the user once the test takes them)
             PhoneSteps.Until(() => (far = FarEnd.OfferCall("sip:hal@" + ServiceFixture.Domain, user)).RefusedWith == 0, "taking calls");
             Assert.True(incoming.Wait(PhoneSteps.Timeout));
             Assert.Contains("Call received successfully", incoming.Result);

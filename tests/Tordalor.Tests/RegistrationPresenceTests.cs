@@ -49,9 +49,21 @@ namespace Tordalor.Tests
                 "contact", Contact(user, port), "expires", expires.ToString(), "network-ip", "127.0.0.1", "network-port", port.ToString(), "user-agent", "Phone 1.0");
         }
 
+        static DnsSrvResponder _dns;
+
+        /// <summary>The loopback DNS server sign-ins ask for their domain's SRV records (none unless a test adds them).</summary>
+        public static DnsSrvResponder Dns()
+        {
+            if (_dns == null)
+                _dns = RecoveryTests.Dns();
+            ARSoft.Tools.Net.Dns.DnsClient.Port = _dns.Port;
+            return _dns;
+        }
+
         /// <summary>
-        /// A phone user signed in as OcsEndpointsMgr.InitUserEndpoint signs one in once the licence
-        /// check lets it (the check itself refuses here), then registered for calls.
+        /// A phone user (sip:N@127.0.0.1 on the switch) signed in to Lync as sip:N@domain, as
+        /// OcsEndpointsMgr.InitUserEndpoint signs one in once the licence check lets it (the
+        /// check itself refuses here).
         /// </summary>
         public static TordalorUserEndpoint SignIn(ServiceFixture service, string user, int port = 5062, string domain = ServiceFixture.Domain)
         {
@@ -61,6 +73,7 @@ namespace Tordalor.Tests
             var recovering = new RecoveringUserEndpoint(service.Ocs2Fs.RecoveryManager, LyncPlatform.Instance.CollabPlatform, phone.OcsSipUri, AppConfig.Instance.OcsEndpointConfig.lyncServer);
             Call(manager, "HookRecoveringEndpointEvents", recovering, true);
             var endpoint = new TordalorUserEndpoint(recovering, phone, manager);
+            Dns();
             recovering.StartInit();
             return endpoint;
         }
@@ -83,7 +96,20 @@ namespace Tordalor.Tests
             (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
         /// <summary>The service's log lines ("level|logger|message") from the given line on.</summary>
-        public static string[] Logs(ServiceFixture service, int from) => service.Log.Logs.ToArray().Skip(from).ToArray();
+        public static string[] Logs(ServiceFixture service, int from)
+        {
+            while (true)
+            {
+                try
+                {
+                    return service.Log.Logs.Skip(from).ToArray();
+                }
+                catch (Exception e) when (e is InvalidOperationException || e is ArgumentException)
+                {
+                    // written to meanwhile: read again
+                }
+            }
+        }
 
         public static void Logged(ServiceFixture service, int from, string text) =>
             Until(() => Logs(service, from).Any(l => l.Contains(text)), "logged: " + text);
@@ -190,9 +216,8 @@ namespace Tordalor.Tests
             const string domain = "recovery.test";
             string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + domain;
             string preferred = AppConfig.Instance.OcsEndpointConfig.lyncServer;
-            using (var dns = RecoveryTests.Dns())
             {
-                dns.Records["_sipinternaltls._tcp." + domain] = new[] { RecoveryTests.Srv(0, 0, 5061, "fe3." + domain, 300) };
+                PhoneSteps.Dns().Records["_sipinternaltls._tcp." + domain] = new[] { RecoveryTests.Srv(0, 0, 5061, "fe3." + domain, 300) };
                 _service.Ocs2Fs.RecoveryManager.RecoveryDb.SetUserRegistrar(new RecoveryDbRegistrarEntry(uri, "fe2." + domain, 5061, true, DateTime.Now));
                 FarEnd.SetRegistrarDown(preferred, true);
                 FarEnd.SetRegistrarDown("fe2." + domain, true);
