@@ -349,13 +349,13 @@ namespace BackToBack
             else if (e.State == CallState.Terminating || (e.State == CallState.Terminated && e.PreviousState != CallState.Terminating))
             {
                 // Only the first leg to end ends the other, with its Reason header. A caller still
-                // ringing is declined by the participate instead, with the refusal's code. A lost
-                // leg leaves the other up when that was asked for.
+                // ringing is declined by the participate instead, with the refusal's code. A leg
+                // ended by its remote side leaves the other up when that was asked for.
                 if (otherCall.State != CallState.Terminating && otherCall.State != CallState.Terminated)
                 {
                     UpdateStateAndRaiseEvent(BackToBackState.Terminating);
                     if (otherCall.State != CallState.Incoming &&
-                        (e.TransitionReason != CallStateTransitionReason.Lost || !_disableOtherCallTerminateOnRemoteTermination))
+                        (e.TransitionReason != CallStateTransitionReason.TerminatedRemotely || !_disableOtherCallTerminateOnRemoteTermination))
                     {
                         var reason = FindHeader(e.MessageData, "Reason");
                         otherCall.BeginTerminate(reason != null ? new[] { reason } : null, ar => otherCall.EndTerminate(ar), null);

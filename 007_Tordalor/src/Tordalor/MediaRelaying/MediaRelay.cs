@@ -772,10 +772,10 @@ namespace Tordalor.MediaRelaying
                 {
                     UpdateStateAndRaiseEvent(BackToBackState.Terminating);
 
-                    // The other call is kept only when both hold: this leg was lost, and keeping
-                    // the other call was requested through
+                    // The other call is kept only when both hold: this leg was ended by its remote
+                    // side, and keeping the other call was requested through
                     // DisableOtherCallTerminateOnRemoteTermination.
-                    if (e.TransitionReason != CallStateTransitionReason.Lost ||
+                    if (e.TransitionReason != CallStateTransitionReason.TerminatedRemotely ||
                         !_disableOtherCallTerminateOnRemoteTermination)
                     {
                         // check if we have data so we can forward the reason header
