@@ -71,6 +71,9 @@ namespace Tordalor.Tests
             return call;
         }
 
+        /// <summary>The call is over, whichever side ended it.</summary>
+        static bool Ends(FarCall call) => SpinWait.SpinUntil(() => call.Ended || call.Call?.State == CallState.Terminated, Timeout);
+
         static string Header(FarCall call, string name) => call.FindHeader(name)?.GetValue();
 
         /// <summary>Runs one of FreeSwitchEndpoint's start-up readings of the configuration again.</summary>
@@ -127,6 +130,60 @@ namespace Tordalor.Tests
             Assert.True(fromLync.Answered);
             fromLync.Hangup();
             Assert.True(toPhone.WaitForEnd(Timeout));
+        }
+
+        [Fact]
+        public void ClickToCallRingsTheUsersPhoneThenCallsTheTargetAndTransfersThePhoneToIt()
+        {
+            var alice = SignIn();
+            var response = ServiceFixture.Get(_service.DialUrl + "?userid=" + alice.UserEndpoint.OwnerUri + "&contactid=sip:bob@example.org");
+            Assert.Equal(200, response.Status);
+            var phone = NextCall(alice.FsSipUri);
+            Assert.Equal(alice.UserEndpoint.OwnerUri, phone.FromUri);
+            phone.Answer();
+            var target = NextCall("sip:bob@example.org");
+            Assert.Equal(alice.UserEndpoint.OwnerUri, target.FromUri);
+            target.Answer();
+            // the phone is referred back to the user, and its new call replaces the one to the target
+            var transferred = NextCall("sip:bob@example.org");
+            Assert.Equal(alice.UserEndpoint.OwnerUri, phone.TransferredTo);
+            transferred.Answer();
+            Assert.True(Ends(target));
+            Assert.True(Ends(phone));
+        }
+
+        /// <summary>An event from the switch: CUSTOM with the subclass, then name/value pairs.</summary>
+        void SwitchEvent(string subclass, params string[] nameValues)
+        {
+            var headers = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Event-Name", "CUSTOM"), new KeyValuePair<string, string>("Event-Subclass", subclass) };
+            for (int i = 0; i < nameValues.Length; i += 2)
+                headers.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
+            _service.FreeSwitch.FireEvent(headers, null);
+        }
+
+        [Fact]
+        public void HoldFromTheSwitchPutsTheLyncPartyOnMusicAndUnholdBringsItBackInPlaceOfThePhonesCall()
+        {
+            var alice = SignIn();
+            var bob = FarEnd.OfferCall("sip:bob@example.org", alice.UserEndpoint.OwnerUri);
+            var phone = NextCall(alice.FsSipUri);
+            phone.Answer();
+            Assert.True(bob.WaitForAnswer(Timeout));
+
+            SwitchEvent("TORDALOR-HOLD", "channel-call-id", "phone-leg", "other-channel-call-id", phone.Call.CallId);
+            Func<Call> music = () => alice.UserEndpoint.GetConversations().SelectMany(c => c.Calls)
+                .FirstOrDefault(c => c.State == CallState.Established && c.OriginalDestinationUri.Contains("X-TORDALOR-MOH-ID"));
+            Assert.True(SpinWait.SpinUntil(() => music() != null, Timeout));
+            Assert.StartsWith(alice.UserEndpoint.EndpointUri, bob.TransferredTo);
+            Assert.True(Ends(bob));
+            Assert.False(phone.Ended);
+
+            var mohCall = music();
+            SwitchEvent("TORDALOR-UNHOLD", "channel-call-id", "phone-leg", "other-channel-call-id", phone.Call.CallId);
+            var back = NextCall(alice.FsSipUri);
+            Assert.StartsWith(phone.Call.CallId + ";", Header(back, "REPLACES"));
+            back.Answer();
+            Assert.True(SpinWait.SpinUntil(() => mohCall.State == CallState.Terminated, Timeout));
         }
     }
 }
