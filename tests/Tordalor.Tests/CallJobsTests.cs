@@ -185,5 +185,29 @@ namespace Tordalor.Tests
             back.Answer();
             Assert.True(SpinWait.SpinUntil(() => mohCall.State == CallState.Terminated, Timeout));
         }
+
+        /// <summary>A Lync caller (bob) talking to the user's phone through the service; returns the phone's leg.</summary>
+        FarCall Talk(TordalorUserEndpoint user, out FarCall lync)
+        {
+            lync = FarEnd.OfferCall("sip:bob@example.org", user.UserEndpoint.OwnerUri);
+            var phone = NextCall(user.FsSipUri);
+            phone.Answer();
+            Assert.True(lync.WaitForAnswer(Timeout));
+            return phone;
+        }
+
+        [Fact]
+        public void TheParkCodeParksTheUsersCallAndSpeaksTheOrbitBeforeHangingUp()
+        {
+            var alice = SignIn();
+            FarCall bob;
+            var phone = Talk(alice, out bob);
+            var parkCall = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(AppConfig.Instance.GeneralConfig.callParkNumber));
+            Assert.True(parkCall.WaitForAnswer(Timeout));
+            Assert.True(parkCall.Answered);
+            Assert.True(Ends(bob));
+            Assert.True(Ends(phone));
+            Assert.True(parkCall.WaitForEnd(Timeout));
+        }
     }
 }
