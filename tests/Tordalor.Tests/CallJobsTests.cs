@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
+using Microsoft.Rtc.Collaboration.Presence;
 using Microsoft.Rtc.Signaling;
 using Tordalor.Recovery;
 using Xunit;
@@ -28,9 +29,11 @@ namespace Tordalor.Tests
         {
             _service = service;
             FarEnd.AutoAnswer = false;
-            // the media configuration Lync hands every endpoint (the bypass settings)
-            FarEnd.SetProvisioning(mediaProperties: new Dictionary<string, string> { { "propertyEntryList",
-                "<property name=\"bypassEnabled\" xmlns=\"http://schemas.microsoft.com/2006/09/sip/provisiongrouplist-notification\">false</property>" } });
+            // what Lync hands every endpoint: voicemail, the test-call bot, bypass settings, the emergency number
+            const string ns = " xmlns=\"http://schemas.microsoft.com/2006/09/sip/provisiongrouplist-notification\"";
+            FarEnd.SetProvisioning(VoicemailUri, new Dictionary<string, string> { { "botSipUriForTestCall", TestBotUri } },
+                new Dictionary<string, string> { { "propertyEntryList", "<property name=\"bypassEnabled\"" + ns + ">false</property>" } },
+                "<property name=\"EmergencyDialString\"" + ns + ">911</property>");
         }
 
         public void Dispose()
@@ -40,6 +43,8 @@ namespace Tordalor.Tests
         }
 
         static string Domain => ServiceFixture.Domain;
+        static string VoicemailUri => "sip:vm@" + Domain + ";opaque=app:voicemail";
+        static string TestBotUri => "sip:testbot@" + Domain;
 
         /// <summary>A call from the switch: to the FS platform's listening port.</summary>
         static string ToSwitchPlatform(string dialed) => "sip:" + dialed + "@127.0.0.1:" + AppConfig.Instance.FsEndpointConfig.listenPort;
@@ -208,6 +213,57 @@ namespace Tordalor.Tests
             Assert.True(Ends(bob));
             Assert.True(Ends(phone));
             Assert.True(parkCall.WaitForEnd(Timeout));
+        }
+
+        /// <summary>The phone dials: the call the service places to Lync for it, or null when it answers the phone itself.</summary>
+        FarCall Dial(TordalorUserEndpoint user, string dialed, out FarCall phone)
+        {
+            var call = phone = FarEnd.OfferCall(user.FsSipUri, ToSwitchPlatform(dialed));
+            FarCall placed = null;
+            SpinWait.SpinUntil(() => call.Answered || call.Ended || (placed = FarEnd.WaitForCall(null, TimeSpan.Zero)) != null, Timeout);
+            return placed;
+        }
+
+        [Fact]
+        public void TheDialCodesReachVoicemailTheTestCallAndADepositSetPresenceAndAskForAutoAnswer()
+        {
+            var config = AppConfig.Instance.GeneralConfig;
+            var alice = SignIn();
+            FarCall phone;
+            Assert.Equal(VoicemailUri, Dial(alice, AppConfig.Instance.OcsEndpointConfig.voicemailNumber, out phone).ToUri);
+            Assert.Equal(TestBotUri, Dial(alice, AppConfig.Instance.OcsEndpointConfig.testCallNumber, out phone).ToUri);
+            Assert.Equal("sip:bob@" + Domain + ";opaque=app:voicemail;local-resource-path=voicememo",
+                Dial(alice, AppConfig.Instance.OcsEndpointConfig.voicemailDepositPrefix + "bob", out phone).ToUri);
+
+            // **1: Busy, answered with a prompt and placed nowhere
+            Assert.Null(Dial(alice, AppConfig.Instance.OcsEndpointConfig.presenceBusyDial, out phone));
+            Assert.True(phone.Answered);
+            Func<long> availability = () => alice.PresencePublisher.CurrentPresenceAvailabilityValue;
+            Assert.True(SpinWait.SpinUntil(() => availability() >= (long)PresenceAvailability.Busy && availability() < (long)PresenceAvailability.IdleBusy, Timeout));
+
+            config.autoAnswerPrefix = "#7";
+            Reread("InitCustomDestList");
+            try
+            {
+                var toLync = Dial(alice, "#75551234", out phone);
+                Assert.Equal("sip:5551234;phone-context=" + Domain + "@" + Domain + ";user=phone", toLync.ToUri);
+                Assert.Equal("true", Header(toLync, "X-TORDALOR-AUTO-ANSWER"));
+            }
+            finally
+            {
+                config.autoAnswerPrefix = "";
+                Reread("InitCustomDestList");
+            }
+        }
+
+        [Fact]
+        public void ALockedPhoneReachesOnlyTheEmergencyNumber()
+        {
+            var locked = SignIn(locked: true);
+            FarCall phone;
+            Assert.Null(Dial(locked, "5551234", out phone));
+            Assert.True(phone.Answered);
+            Assert.Equal("sip:911;phone-context=" + Domain + "@" + Domain + ";user=phone", Dial(locked, "911", out phone).ToUri);
         }
     }
 }
