@@ -29,6 +29,8 @@ namespace Tordalor.Tests
         {
             _service = service;
             FarEnd.AutoAnswer = false;
+            // a relayed call holds two pool threads (MediaRelay's copy workers): room for the calls of a test
+            ThreadPool.SetMinThreads(64, 64);
             // what Lync hands every endpoint: voicemail, the test-call bot, bypass settings, the emergency number
             const string ns = " xmlns=\"http://schemas.microsoft.com/2006/09/sip/provisiongrouplist-notification\"";
             FarEnd.SetProvisioning(VoicemailUri, new Dictionary<string, string> { { "botSipUriForTestCall", TestBotUri } },
@@ -38,6 +40,7 @@ namespace Tordalor.Tests
 
         public void Dispose()
         {
+            TordalorCallTracker.Instance.StartTerminateAllCalls();
             FarEnd.AutoAnswer = true;
             FarEnd.MessageAnswer = null;
         }
@@ -264,6 +267,44 @@ namespace Tordalor.Tests
             Assert.Null(Dial(locked, "5551234", out phone));
             Assert.True(phone.Answered);
             Assert.Equal("sip:911;phone-context=" + Domain + "@" + Domain + ";user=phone", Dial(locked, "911", out phone).ToUri);
+        }
+
+        static string LyncNumber(string number) => "sip:" + number + ";phone-context=" + Domain + "@" + Domain + ";user=phone";
+
+        [Fact]
+        public void ATransferFromTheSwitchTransfersTheLyncParty()
+        {
+            FarCall bob;
+            var phone = Talk(SignIn(), out bob);
+            phone.Transfer("sip:5559999@127.0.0.1");
+            Assert.True(SpinWait.SpinUntil(() => phone.TransferResult == 200, Timeout));
+            Assert.Equal(LyncNumber("5559999"), bob.TransferredTo);
+            Assert.True(Ends(bob));
+        }
+
+        [Fact]
+        public void ATransferFromLyncIsReferredToTheSwitchWhichCallsBackToReachTheTarget()
+        {
+            var alice = SignIn();
+            FarCall bob;
+            var phone = Talk(alice, out bob);
+            bob.Transfer("sip:carol@example.org");
+            var carol = NextCall("sip:carol@example.org");
+            Assert.Equal(alice.UserEndpoint.OwnerUri, phone.TransferredTo);
+            carol.Answer();
+            Assert.True(SpinWait.SpinUntil(() => bob.TransferResult == 200, Timeout));
+            Assert.True(Ends(phone));
+        }
+
+        [Fact]
+        public void ARedirectFromTheSwitchForwardsTheLyncCaller()
+        {
+            var alice = SignIn();
+            var bob = FarEnd.OfferCall("sip:bob@example.org", alice.UserEndpoint.OwnerUri);
+            NextCall(alice.FsSipUri).Forward("sip:5557777@127.0.0.1");
+            Assert.True(bob.WaitForEnd(Timeout));
+            Assert.Equal(LyncNumber("5557777"), bob.ForwardedTo);
+            NextCall("sip:5557777@127.0.0.1").Hangup();
         }
     }
 }
