@@ -306,5 +306,63 @@ namespace Tordalor.Tests
             Assert.Equal(LyncNumber("5557777"), bob.ForwardedTo);
             NextCall("sip:5557777@127.0.0.1").Hangup();
         }
+
+        [Fact]
+        public void TerminateCallOfTheAdminApiEndsABridgedCall()
+        {
+            FarCall bob;
+            var phone = Talk(SignIn(), out bob);
+            var calls = _service.Api("method=getCurrentCalls").Body;
+            var id = System.Text.RegularExpressions.Regex.Match(calls, "id=\"(\\d+)\" corrId=\"" + bob.Call.CallId + "\"").Groups[1].Value;
+            Assert.Contains("<rsp stat=\"ok\"", _service.Api("method=terminateCall&id=" + id).Body);
+            Assert.True(phone.WaitForEnd(Timeout));
+            Assert.True(bob.WaitForEnd(Timeout));
+            Assert.Contains("code=", _service.Api("method=terminateCall&id=" + id).Body);
+        }
+
+        /// <summary>The XML answer ResponseMessage sends to a query: OK with an intercept or a handover destination.</summary>
+        static string QueryAnswer(string dest, string replaces = null) => HttpUtils.XmlSerializerCache.Instance.SerializeToString(new Intercept.ResponseContent
+        {
+            Status = HttpUtils.ResponseStatus.OK,
+            interceptResponseContent = replaces == null ? new Intercept.InterceptResponseContent { Dest = dest } : null,
+            handOverResponseContent = replaces == null ? null : new Intercept.HandOverResponseContent { Dest = dest, Replace = replaces }
+        }, false, false);
+
+        [Fact]
+        public void InterceptAsksTheUsersOtherInstanceAndTakesARingingCallThatOneAsksForHere()
+        {
+            AppConfig.Instance.GeneralConfig.generalInterceptTeamMemberIgnore = true;
+            try
+            {
+                var carol = SignIn();
+                string intercept = AppConfig.Instance.OcsEndpointConfig.callInterceptNumber;
+                // nothing rings here: the query goes to carol's other instance, whose answer says where to call
+                string otherInstance = carol.UserEndpoint.OwnerUri + ";opaque=user:epid:other;gruu";
+                FarEnd.MessageAnswer = m => m.Body == "Query=InterceptCall&Uri=" ? FarEnd.Response(200, "X-TORDALOR/Query", QueryAnswer(otherInstance)) : null;
+                FarCall phone;
+                var interceptorCall = Dial(carol, intercept, out phone);
+                Assert.Equal(otherInstance, interceptorCall.ToUri);
+                Assert.Equal("sip:" + intercept + "@127.0.0.1:" + AppConfig.Instance.FsEndpointConfig.listenPort, Header(interceptorCall, "X-TORDALOR-INTERCEPT-DIALED"));
+
+                // alice's phone rings here: carol's other instance asks, then calls where told, and takes the call
+                var alice = SignIn();
+                var bob = FarEnd.OfferCall("sip:bob@example.org", alice.UserEndpoint.OwnerUri);
+                var ringing = NextCall(alice.FsSipUri);
+                var answer = FarEnd.SendMessage(carol.UserEndpoint.OwnerUri, carol.UserEndpoint.OwnerUri, "X-TORDALOR/Query", "Query=InterceptCall&Uri=");
+                Assert.Equal(200, answer.ResponseCode);
+                var dest = HttpUtils.XmlSerializerCache.Instance.DeserializeFromString<Intercept.ResponseContent>(answer.GetMessageBodyString()).interceptResponseContent.Dest;
+                Assert.Equal(carol.UserEndpoint.EndpointUri, dest);
+                var interceptor = FarEnd.OfferCall(carol.UserEndpoint.OwnerUri, dest, new[] { new SignalingHeader("X-TORDALOR-INTERCEPT-DIALED", "sip:" + intercept + "@127.0.0.1") });
+                Assert.True(interceptor.WaitForAnswer(Timeout));
+                Assert.True(interceptor.Answered);
+                Assert.True(bob.WaitForEnd(Timeout));
+                Assert.Equal(carol.UserEndpoint.EndpointUri, bob.ForwardedTo);
+                Assert.True(Ends(ringing));
+            }
+            finally
+            {
+                AppConfig.Instance.GeneralConfig.generalInterceptTeamMemberIgnore = false;
+            }
+        }
     }
 }

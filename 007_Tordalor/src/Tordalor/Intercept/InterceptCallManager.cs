@@ -139,7 +139,7 @@ namespace Tordalor.Intercept
             {
                 TordalorCallInfo tordalorCallInfo;
                 if (_tordalorCallsDict.TryGetValue(key, out tordalorCallInfo) &&
-                    tordalorCallInfo.Direction == TordalorCallDirection.ToOcs)
+                    tordalorCallInfo.Direction == TordalorCallDirection.FromOcs)
                 {
                     AudioVideoCall ocsCallToForward = tordalorCallInfo.TordalorCall.IncomingCall as AudioVideoCall;
                     if (ocsCallToForward != null)

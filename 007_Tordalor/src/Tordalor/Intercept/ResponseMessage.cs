@@ -193,7 +193,7 @@ namespace Tordalor.Intercept
         }
 
         /// <summary>
-        /// Returns true at the first ringing ToOcs call the interceptor may take. A general
+        /// Returns true at the first ringing FromOcs call the interceptor may take. A general
         /// intercept reads the owner from LocalParticipant.Uri. A specific one compares
         /// Endpoint.OwnerUri case-sensitively.
         /// </summary>
@@ -204,7 +204,7 @@ namespace Tordalor.Intercept
             {
                 TordalorCallInfo tordalorCallInfo;
                 if (tordalorCallsDict.TryGetValue(key, out tordalorCallInfo) &&
-                    tordalorCallInfo.Direction == TordalorCallDirection.ToOcs)
+                    tordalorCallInfo.Direction == TordalorCallDirection.FromOcs)
                 {
                     AudioVideoCall ocsCallToIntercept = tordalorCallInfo.TordalorCall.IncomingCall as AudioVideoCall;
                     bool check = true;
