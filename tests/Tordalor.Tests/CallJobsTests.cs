@@ -364,5 +364,29 @@ namespace Tordalor.Tests
                 AppConfig.Instance.GeneralConfig.generalInterceptTeamMemberIgnore = false;
             }
         }
+
+        [Fact]
+        public void HandoverReplacesTheUsersActiveCallFromAnotherPhoneHereOrOnTheUsersOtherInstance()
+        {
+            var alice = SignIn();
+            string handover = AppConfig.Instance.GeneralConfig.callHandOver;
+            // no call here: the user's other instance is asked, and answers with its call
+            FarEnd.MessageAnswer = m => m.Body == "Query=HandOverCall" ? FarEnd.Response(200, "X-TORDALOR/Query", QueryAnswer("sip:dave@example.org", "c1;from-tag=f1;to-tag=t1")) : null;
+            FarCall phone;
+            var toDave = Dial(alice, handover, out phone);
+            Assert.Equal("sip:dave@example.org", toDave.ToUri);
+            Assert.Equal("c1;from-tag=f1;to-tag=t1", Header(toDave, "REPLACES"));
+
+            FarCall bob;
+            Talk(alice, out bob);
+            string replaces = bob.Call.CallId + ";from-tag=" + bob.Call.LocalTag + ";to-tag=" + bob.Call.RemoteTag;
+            var answer = FarEnd.SendMessage(alice.UserEndpoint.OwnerUri, alice.UserEndpoint.OwnerUri, "X-TORDALOR/Query", "Query=HandOverCall");
+            var content = HttpUtils.XmlSerializerCache.Instance.DeserializeFromString<Intercept.ResponseContent>(answer.GetMessageBodyString()).handOverResponseContent;
+            Assert.Equal("sip:bob@example.org", content.Dest);
+            Assert.Equal(replaces, content.Replace);
+            var toBob = Dial(alice, handover, out phone);
+            Assert.Equal("sip:bob@example.org", toBob.ToUri);
+            Assert.Equal(replaces, Header(toBob, "Replaces"));
+        }
     }
 }
