@@ -388,5 +388,29 @@ namespace Tordalor.Tests
             Assert.Equal("sip:bob@example.org", toBob.ToUri);
             Assert.Equal(replaces, Header(toBob, "Replaces"));
         }
+
+        [Fact]
+        public void AnEscalationToAConferenceMovesThePhoneOntoTheConferenceInPlaceOfItsCall()
+        {
+            var alice = SignIn();
+            FarCall bob;
+            var phone = Talk(alice, out bob);
+            bob.Escalate();
+            var conference = NextCall(alice.FsSipUri);
+            Assert.StartsWith(phone.Call.CallId + ";", Header(conference, "REPLACES"));
+        }
+
+        [Fact]
+        public void AConferenceInvitationRingsThePhoneAsTheInviterThenBringsItIntoTheConference()
+        {
+            var alice = SignIn();
+            Assert.NotNull(FarEnd.InviteToConference("sip:bob@example.org", alice.UserEndpoint.OwnerUri));
+            var helper = NextCall(alice.FsSipUri);
+            Assert.Equal("sip:bob@example.org", helper.FromUri);
+            helper.Answer();
+            var conference = NextCall(alice.FsSipUri);
+            Assert.Equal("sip:bob@example.org", conference.FromUri);
+            Assert.StartsWith(helper.Call.CallId + ";", Header(conference, "REPLACES"));
+        }
     }
 }

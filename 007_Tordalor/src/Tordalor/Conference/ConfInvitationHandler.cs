@@ -302,7 +302,7 @@ namespace Tordalor.Conference
                 redial.PrivateAssistantDisabled = false;  // false: do not disable automatic private app, true: disable
                 // The original conference's MCU dials this endpoint with a Replaces header for the
                 // helper MCU call, so that call is swapped for the original conference's audio.
-                origConf.AudioVideoMcuSession.BeginDialOut(dialoutUriReplaces, redial, OrigConfDialoutReplaceCompleted, origConf.AudioVideoMcuSession);
+                origConf.AudioVideoMcuSession.BeginDialOut(encodedDialtoutUri, redial, OrigConfDialoutReplaceCompleted, origConf.AudioVideoMcuSession);
 
             }
             catch (Exception excOrigConfJoinCompleted)
