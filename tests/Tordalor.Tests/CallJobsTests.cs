@@ -52,10 +52,10 @@ namespace Tordalor.Tests
         /// <summary>A call from the switch: to the FS platform's listening port.</summary>
         static string ToSwitchPlatform(string dialed) => "sip:" + dialed + "@127.0.0.1:" + AppConfig.Instance.FsEndpointConfig.listenPort;
 
-        /// <summary>A new phone user on the switch (sip:N@127.0.0.1), signed in to Lync as sip:N@Domain.</summary>
-        TordalorUserEndpoint SignIn(bool locked = false)
+        /// <summary>A new phone user on the switch (sip:N@127.0.0.1, N a number after the prefix), signed in to Lync as sip:N@Domain.</summary>
+        TordalorUserEndpoint SignIn(bool locked = false, string prefix = "")
         {
-            string user = Interlocked.Increment(ref _nextUser).ToString();
+            string user = prefix + Interlocked.Increment(ref _nextUser);
             var phone = new DbUserData(false, "sip:" + user + "@" + Domain, "sip:" + user + "@127.0.0.1", "<sip:" + user + "@127.0.0.1:5062>",
                 DateTime.UtcNow.AddHours(1), "127.0.0.1", 5062, "Phone 1.0", locked, false, null);
             var manager = _service.Ocs2Fs.OcsEndpointsMgr;
@@ -84,10 +84,11 @@ namespace Tordalor.Tests
 
         static string Header(FarCall call, string name) => call.FindHeader(name)?.GetValue();
 
-        /// <summary>Runs one of FreeSwitchEndpoint's start-up readings of the configuration again.</summary>
-        void Reread(string initMethod)
+        /// <summary>Runs one of FreeSwitchEndpoint's (or another part's) start-up readings of the configuration again.</summary>
+        void Reread(string initMethod, object part = null)
         {
-            typeof(FreeSwitchEndpoint).GetMethod(initMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_service.Ocs2Fs.FsEndpoint, null);
+            part = part ?? _service.Ocs2Fs.FsEndpoint;
+            part.GetType().GetMethod(initMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(part, null);
         }
 
         [Fact]
@@ -411,6 +412,76 @@ namespace Tordalor.Tests
             var conference = NextCall(alice.FsSipUri);
             Assert.Equal("sip:bob@example.org", conference.FromUri);
             Assert.StartsWith(helper.Call.CallId + ";", Header(conference, "REPLACES"));
+        }
+
+        [Fact]
+        public void ABridgedCallAnsweredOverTheEdgeMovesToTheMediaRelay()
+        {
+            var config = AppConfig.Instance.GeneralConfig;
+            config.mediaRelayOutgoingAlways = false;
+            Reread("InitCachedConfigValues");
+            try
+            {
+                var alice = SignIn();
+                var phone = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform("5551234"));
+                var bob = NextCall(LyncNumber("5551234"));
+                bob.Answer(null, new[] { new SignalingHeader("ms-edge-proxy-message-trust", "ms-source-type=EdgeProxyGateway") });
+                // the phone is referred back through the switch to a relayed call that replaces bob's
+                var relayed = NextCall(LyncNumber("5551234"));
+                Assert.Equal(alice.UserEndpoint.OwnerUri, phone.TransferredTo);
+                Assert.StartsWith(bob.Call.CallId + ";", Header(relayed, "Replaces"));
+                Assert.IsType<MediaRelaying.MediaRelay>(relayed.Call.ApplicationContext);
+                relayed.Answer();
+                Assert.True(Ends(bob));
+            }
+            finally
+            {
+                config.mediaRelayOutgoingAlways = true;
+                Reread("InitCachedConfigValues");
+            }
+        }
+
+        [Fact]
+        public void TwoLegsOfOneDirectMediaCallAreBridgedAsOneAndOfferThePhonesOwnMediaToTheCalledPhone()
+        {
+            var config = AppConfig.Instance.GeneralConfig;
+            config.mediaRelayOutgoingAlways = false;
+            config.mediaRelayMode = MediaRelaying.MediaRelayConfig.MediaRelayDisabled;
+            Reread("InitCachedConfigValues");
+            Reread("InitCachedConfigValues", _service.Ocs2Fs.OcsEndpointsMgr);
+            try
+            {
+                var alice = SignIn();
+                var bob = SignIn(prefix: "bob");
+                string direct = "v=0\r\no=- 1 0 IN IP4 127.0.0.9\r\ns=phone\r\nc=IN IP4 127.0.0.9\r\nt=0 0\r\nm=audio 40000 RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\n";
+                var uuid = new SignalingHeader("X-TORDALOR-EP-UUID", "ep-1");
+                // a leg that asks for direct media from a phone not allowed it is refused
+                var denied = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)), new[] { new SignalingHeader("X-TORDALOR-EP-UUID", "ep-0"), new SignalingHeader("X-TORDALOR-DIRECT-MEDIA", "true") });
+                Assert.True(denied.WaitForAnswer(Timeout));
+                Assert.Equal(488, denied.RefusedWith);
+
+                FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)),
+                    new[] { uuid, new SignalingHeader("X-TORDALOR-EP-UA", "Phone 1.0"), new SignalingHeader("X-TORDALOR-DIRECT-MEDIA", "true") }, direct);
+                // the switch sends the second leg once the first is in (FreeSwitchEndpoint keeps it waiting for its pair)
+                var pending = typeof(FreeSwitchEndpoint).GetField("_directMediaDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service.Ocs2Fs.FsEndpoint);
+                var pairs = (System.Collections.IDictionary)pending.GetType().GetField("_pendingDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pending);
+                Assert.True(SpinWait.SpinUntil(() => pairs.Contains("ep-1"), Timeout));
+                var relayedLeg = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)), new[] { uuid });
+                var bobsPhone = NextCall(bob.FsSipUri);
+                Assert.Equal(direct, bobsPhone.Offer);
+                Assert.Equal("true", Header(bobsPhone, "X-TORDALOR-DIRECT-MEDIA"));
+                bobsPhone.Answer();
+                Assert.True(relayedLeg.WaitForAnswer(Timeout));
+                Assert.True(relayedLeg.Answered);
+                Assert.IsType<DirectMedia.DirectMediaB2bua>(relayedLeg.Call.ApplicationContext);
+            }
+            finally
+            {
+                config.mediaRelayOutgoingAlways = true;
+                config.mediaRelayMode = MediaRelaying.MediaRelayConfig.MediaRelayAlwaysFromOcs;
+                Reread("InitCachedConfigValues");
+                Reread("InitCachedConfigValues", _service.Ocs2Fs.OcsEndpointsMgr);
+            }
         }
     }
 }
