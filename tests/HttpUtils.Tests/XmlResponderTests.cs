@@ -37,8 +37,6 @@ namespace HttpUtils.Tests
             {
                 using (var client = new HttpClient())
                 {
-                    // Mono's client and listener can pair a kept-alive connection's replies wrongly.
-                    client.DefaultRequestHeaders.ConnectionClose = true;
                     var get = client.GetAsync(url + "?method=ping").Result;
                     Assert.Contains("stat=\"ok\"", get.Content.ReadAsStringAsync().Result);
 
