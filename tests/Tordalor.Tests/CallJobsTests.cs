@@ -7,7 +7,6 @@ using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
 using Microsoft.Rtc.Collaboration.Presence;
 using Microsoft.Rtc.Signaling;
-using Tordalor.Recovery;
 using Xunit;
 
 namespace Tordalor.Tests
@@ -22,7 +21,6 @@ namespace Tordalor.Tests
     public class CallJobsTests : IDisposable
     {
         static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-        static int _nextUser = 3000;
         readonly ServiceFixture _service;
 
         public CallJobsTests(ServiceFixture service)
@@ -31,11 +29,9 @@ namespace Tordalor.Tests
             FarEnd.AutoAnswer = false;
             // a relayed call holds two pool threads (MediaRelay's copy workers): room for the calls of a test
             ThreadPool.SetMinThreads(64, 64);
-            // what Lync hands every endpoint: voicemail, the test-call bot, bypass settings, the emergency number
-            const string ns = " xmlns=\"http://schemas.microsoft.com/2006/09/sip/provisiongrouplist-notification\"";
-            FarEnd.SetProvisioning(VoicemailUri, new Dictionary<string, string> { { "botSipUriForTestCall", TestBotUri } },
-                new Dictionary<string, string> { { "propertyEntryList", "<property name=\"bypassEnabled\"" + ns + ">false</property>" } },
-                "<property name=\"EmergencyDialString\"" + ns + ">911</property>");
+            // what Lync hands every endpoint: voicemail, the test-call bot, the emergency number
+            FarEnd.SetProvisioning(VoicemailUri, new Dictionary<string, string> { { "botSipUriForTestCall", TestBotUri } }, null,
+                "<property name=\"EmergencyDialString\" xmlns=\"http://schemas.microsoft.com/2006/09/sip/provisiongrouplist-notification\">911</property>");
         }
 
         public void Dispose()
@@ -52,23 +48,17 @@ namespace Tordalor.Tests
         /// <summary>A call from the switch: to the FS platform's listening port.</summary>
         static string ToSwitchPlatform(string dialed) => "sip:" + dialed + "@127.0.0.1:" + AppConfig.Instance.FsEndpointConfig.listenPort;
 
-        /// <summary>A new phone user on the switch (sip:N@127.0.0.1, N a number after the prefix), signed in to Lync as sip:N@Domain.</summary>
+        /// <summary>A new phone user (sip:N@127.0.0.1 on the switch, N a number after the prefix), signed in to Lync as sip:N@Domain.</summary>
         TordalorUserEndpoint SignIn(bool locked = false, string prefix = "")
         {
-            string user = prefix + Interlocked.Increment(ref _nextUser);
-            var phone = new DbUserData(false, "sip:" + user + "@" + Domain, "sip:" + user + "@127.0.0.1", "<sip:" + user + "@127.0.0.1:5062>",
-                DateTime.UtcNow.AddHours(1), "127.0.0.1", 5062, "Phone 1.0", locked, false, null);
-            var manager = _service.Ocs2Fs.OcsEndpointsMgr;
-            var recovering = new RecoveringUserEndpoint(_service.Ocs2Fs.RecoveryManager, LyncPlatform.Instance.CollabPlatform, phone.OcsSipUri, AppConfig.Instance.OcsEndpointConfig.lyncServer);
-            typeof(OcsEndpointsMgr).GetMethod("HookRecoveringEndpointEvents", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, new object[] { recovering, true });
-            var endpoint = new TordalorUserEndpoint(recovering, phone, manager);
-            recovering.StartInit();
+            var endpoint = PhoneSteps.SignIn(_service, prefix + PhoneSteps.NewUser());
+            endpoint.IsLocked = locked;
             // signed in once the endpoint takes calls (OcsEndpointsMgr registers for them last)
             var takesCalls = typeof(LocalEndpoint).GetMethod("HasCallHandler", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.True(SpinWait.SpinUntil(() => endpoint.UserEndpoint != null && (bool)takesCalls.Invoke(endpoint.UserEndpoint, new object[] { typeof(AudioVideoCall) }), Timeout));
+            PhoneSteps.Until(() => endpoint.UserEndpoint != null && endpoint.PresencePublisher != null
+                && (bool)takesCalls.Invoke(endpoint.UserEndpoint, new object[] { typeof(AudioVideoCall) }), "signed in");
             return endpoint;
         }
-
 
         static string User(TordalorUserEndpoint endpoint) => new SipUriParser(endpoint.FsSipUri).User;
 
@@ -465,7 +455,8 @@ namespace Tordalor.Tests
                 // the switch sends the second leg once the first is in (FreeSwitchEndpoint keeps it waiting for its pair)
                 var pending = typeof(FreeSwitchEndpoint).GetField("_directMediaDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service.Ocs2Fs.FsEndpoint);
                 var pairs = (System.Collections.IDictionary)pending.GetType().GetField("_pendingDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pending);
-                Assert.True(SpinWait.SpinUntil(() => pairs.Contains("ep-1"), Timeout));
+                var pairsLock = pending.GetType().GetField("_syncRoot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pending);
+                PhoneSteps.Until(() => { lock (pairsLock) return pairs.Contains("ep-1"); }, "first leg waiting");
                 var relayedLeg = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)), new[] { uuid });
                 var bobsPhone = NextCall(bob.FsSipUri);
                 Assert.Equal(direct, bobsPhone.Offer);
