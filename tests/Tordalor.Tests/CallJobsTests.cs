@@ -81,13 +81,34 @@ namespace Tordalor.Tests
             part.GetType().GetMethod(initMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(part, null);
         }
 
+        /// <summary>Runs the test with calls bridged without the media relay (to Lync; from Lync too when asked), as if so configured at start.</summary>
+        void WithoutMediaRelay(Action test, bool fromLync = false)
+        {
+            var config = AppConfig.Instance.GeneralConfig;
+            Action reread = () =>
+            {
+                Reread("InitCachedConfigValues");
+                Reread("InitCachedConfigValues", _service.Ocs2Fs.OcsEndpointsMgr);
+            };
+            config.mediaRelayOutgoingAlways = false;
+            config.mediaRelayMode = fromLync ? MediaRelaying.MediaRelayConfig.MediaRelayDisabled : config.mediaRelayMode;
+            reread();
+            try
+            {
+                test();
+            }
+            finally
+            {
+                config.mediaRelayOutgoingAlways = true;
+                config.mediaRelayMode = MediaRelaying.MediaRelayConfig.MediaRelayAlwaysFromOcs;
+                reread();
+            }
+        }
+
         [Fact]
         public void AnFsCallFromARegisteredUserIsBridgedToLyncAndUnknownCallersOrBadNumbersAreRefused()
         {
-            var config = AppConfig.Instance.GeneralConfig;
-            config.mediaRelayOutgoingAlways = false;
-            Reread("InitCachedConfigValues");
-            try
+            WithoutMediaRelay(() =>
             {
                 var alice = SignIn();
                 var fromPhone = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform("5551234"));
@@ -108,12 +129,7 @@ namespace Tordalor.Tests
                 var noNumber = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform("").Replace("sip:@", "sip:"));
                 Assert.True(noNumber.WaitForAnswer(Timeout));
                 Assert.Equal(484, noNumber.RefusedWith);
-            }
-            finally
-            {
-                config.mediaRelayOutgoingAlways = true;
-                Reread("InitCachedConfigValues");
-            }
+            });
         }
 
         [Fact]
@@ -407,10 +423,7 @@ namespace Tordalor.Tests
         [Fact]
         public void ABridgedCallAnsweredOverTheEdgeMovesToTheMediaRelay()
         {
-            var config = AppConfig.Instance.GeneralConfig;
-            config.mediaRelayOutgoingAlways = false;
-            Reread("InitCachedConfigValues");
-            try
+            WithoutMediaRelay(() =>
             {
                 var alice = SignIn();
                 var phone = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform("5551234"));
@@ -423,23 +436,13 @@ namespace Tordalor.Tests
                 Assert.IsType<MediaRelaying.MediaRelay>(relayed.Call.ApplicationContext);
                 relayed.Answer();
                 Assert.True(Ends(bob));
-            }
-            finally
-            {
-                config.mediaRelayOutgoingAlways = true;
-                Reread("InitCachedConfigValues");
-            }
+            });
         }
 
         [Fact]
         public void TwoLegsOfOneDirectMediaCallAreBridgedAsOneAndOfferThePhonesOwnMediaToTheCalledPhone()
         {
-            var config = AppConfig.Instance.GeneralConfig;
-            config.mediaRelayOutgoingAlways = false;
-            config.mediaRelayMode = MediaRelaying.MediaRelayConfig.MediaRelayDisabled;
-            Reread("InitCachedConfigValues");
-            Reread("InitCachedConfigValues", _service.Ocs2Fs.OcsEndpointsMgr);
-            try
+            WithoutMediaRelay(() =>
             {
                 var alice = SignIn();
                 var bob = SignIn(prefix: "bob");
@@ -465,14 +468,7 @@ namespace Tordalor.Tests
                 Assert.True(relayedLeg.WaitForAnswer(Timeout));
                 Assert.True(relayedLeg.Answered);
                 Assert.IsType<DirectMedia.DirectMediaB2bua>(relayedLeg.Call.ApplicationContext);
-            }
-            finally
-            {
-                config.mediaRelayOutgoingAlways = true;
-                config.mediaRelayMode = MediaRelaying.MediaRelayConfig.MediaRelayAlwaysFromOcs;
-                Reread("InitCachedConfigValues");
-                Reread("InitCachedConfigValues", _service.Ocs2Fs.OcsEndpointsMgr);
-            }
+            }, fromLync: true);
         }
     }
 }
