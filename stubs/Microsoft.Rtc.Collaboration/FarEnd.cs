@@ -7,6 +7,9 @@
 //     discovers; from outside the process, UCMA_STANDIN_APPLICATIONS="appId=ownerUri;..." does the same); SetRegistrarDown(host or "host:port", true) (sign-ins there fail with
 //     ConnectionFailureException); Drop(ownerUri) (the server drops that URI's endpoints: they terminate);
 //     SetPin(user, pin); AddContact(owner, contact, group); SetProvisioning(voicemailUri, ...).
+//   A call to an endpoint's GRUU (its EndpointUri, parameters added or not) reaches that endpoint, even from
+//     itself. A far end called through a switch's platform (its default routing endpoint) and transferred
+//     calls the target back through that platform, as a switch does; the transferor is its TransferredBy.
 //   Calls the program places to a URI no endpoint of the process owns reach the far end. AutoAnswer
 //     (default true) answers them at once; set it false and take each with WaitForCall(toUri, timeout):
 //     far.Ring() / Progress(sdp) / Answer(sdp) / Decline(code) / Hangup() / Forward(uri) / Transfer(uri) /
