@@ -72,6 +72,9 @@ namespace Tordalor.Tests
         /// <summary>The call is over, whichever side ended it.</summary>
         static bool Ends(FarCall call) => SpinWait.SpinUntil(() => call.Ended || call.Call?.State == CallState.Terminated, Timeout);
 
+        /// <summary>A number as the service dials it on Lync.</summary>
+        static string LyncNumber(string number) => "sip:" + number + ";phone-context=" + Domain + "@" + Domain + ";user=phone";
+
         static string Header(FarCall call, string name) => call.FindHeader(name)?.GetValue();
 
         /// <summary>Runs one of FreeSwitchEndpoint's (or another part's) start-up readings of the configuration again.</summary>
@@ -112,8 +115,7 @@ namespace Tordalor.Tests
             {
                 var alice = SignIn();
                 var fromPhone = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform("5551234"));
-                var toLync = NextCall();
-                Assert.Equal("sip:5551234;phone-context=" + Domain + "@" + Domain + ";user=phone", toLync.ToUri);
+                var toLync = NextCall(LyncNumber("5551234"));
                 Assert.Equal(alice.UserEndpoint.OwnerUri, toLync.FromUri);
                 Assert.Equal(fromPhone.Call.CallId, Header(toLync, "X-TORDALOR-CORRID"));
                 Assert.IsType<BackToBack.BackToBackUserAgent>(toLync.Call.ApplicationContext);
@@ -126,7 +128,7 @@ namespace Tordalor.Tests
                 var unknown = FarEnd.OfferCall("sip:2999@127.0.0.1", ToSwitchPlatform("5551234"));
                 Assert.True(unknown.WaitForAnswer(Timeout));
                 Assert.Equal(404, unknown.RefusedWith);
-                var noNumber = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform("").Replace("sip:@", "sip:"));
+                var noNumber = FarEnd.OfferCall(alice.FsSipUri, "sip:127.0.0.1:" + AppConfig.Instance.FsEndpointConfig.listenPort);
                 Assert.True(noNumber.WaitForAnswer(Timeout));
                 Assert.Equal(484, noNumber.RefusedWith);
             });
@@ -167,40 +169,6 @@ namespace Tordalor.Tests
             Assert.True(Ends(phone));
         }
 
-        /// <summary>An event from the switch: CUSTOM with the subclass, then name/value pairs.</summary>
-        void SwitchEvent(string subclass, params string[] nameValues)
-        {
-            var headers = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Event-Name", "CUSTOM"), new KeyValuePair<string, string>("Event-Subclass", subclass) };
-            for (int i = 0; i < nameValues.Length; i += 2)
-                headers.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
-            _service.FreeSwitch.FireEvent(headers, null);
-        }
-
-        [Fact]
-        public void HoldFromTheSwitchPutsTheLyncPartyOnMusicAndUnholdBringsItBackInPlaceOfThePhonesCall()
-        {
-            var alice = SignIn();
-            var bob = FarEnd.OfferCall("sip:bob@example.org", alice.UserEndpoint.OwnerUri);
-            var phone = NextCall(alice.FsSipUri);
-            phone.Answer();
-            Assert.True(bob.WaitForAnswer(Timeout));
-
-            SwitchEvent("TORDALOR-HOLD", "channel-call-id", "phone-leg", "other-channel-call-id", phone.Call.CallId);
-            Func<Call> music = () => alice.UserEndpoint.GetConversations().SelectMany(c => c.Calls)
-                .FirstOrDefault(c => c.State == CallState.Established && c.OriginalDestinationUri.Contains("X-TORDALOR-MOH-ID"));
-            Assert.True(SpinWait.SpinUntil(() => music() != null, Timeout));
-            Assert.StartsWith(alice.UserEndpoint.EndpointUri, bob.TransferredTo);
-            Assert.True(Ends(bob));
-            Assert.False(phone.Ended);
-
-            var mohCall = music();
-            SwitchEvent("TORDALOR-UNHOLD", "channel-call-id", "phone-leg", "other-channel-call-id", phone.Call.CallId);
-            var back = NextCall(alice.FsSipUri);
-            Assert.StartsWith(phone.Call.CallId + ";", Header(back, "REPLACES"));
-            back.Answer();
-            Assert.True(SpinWait.SpinUntil(() => mohCall.State == CallState.Terminated, Timeout));
-        }
-
         /// <summary>A Lync caller (bob) talking to the user's phone through the service; returns the phone's leg.</summary>
         FarCall Talk(TordalorUserEndpoint user, out FarCall lync)
         {
@@ -209,6 +177,28 @@ namespace Tordalor.Tests
             phone.Answer();
             Assert.True(lync.WaitForAnswer(Timeout));
             return phone;
+        }
+
+        [Fact]
+        public void HoldFromTheSwitchPutsTheLyncPartyOnMusicAndUnholdBringsItBackInPlaceOfThePhonesCall()
+        {
+            var alice = SignIn();
+            FarCall bob;
+            var phone = Talk(alice, out bob);
+            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "TORDALOR-HOLD", "channel-call-id", "phone-leg", "other-channel-call-id", phone.Call.CallId);
+            Func<Call> music = () => alice.UserEndpoint.GetConversations().SelectMany(c => c.Calls)
+                .FirstOrDefault(c => c.State == CallState.Established && c.OriginalDestinationUri.Contains("X-TORDALOR-MOH-ID"));
+            Assert.True(SpinWait.SpinUntil(() => music() != null, Timeout));
+            Assert.StartsWith(alice.UserEndpoint.EndpointUri, bob.TransferredTo);
+            Assert.True(Ends(bob));
+            Assert.False(phone.Ended);
+
+            var mohCall = music();
+            PhoneSteps.Fire(_service, "Event-Name", "CUSTOM", "Event-Subclass", "TORDALOR-UNHOLD", "channel-call-id", "phone-leg", "other-channel-call-id", phone.Call.CallId);
+            var back = NextCall(alice.FsSipUri);
+            Assert.StartsWith(phone.Call.CallId + ";", Header(back, "REPLACES"));
+            back.Answer();
+            Assert.True(SpinWait.SpinUntil(() => mohCall.State == CallState.Terminated, Timeout));
         }
 
         [Fact]
@@ -256,7 +246,7 @@ namespace Tordalor.Tests
             try
             {
                 var toLync = Dial(alice, "#75551234", out phone);
-                Assert.Equal("sip:5551234;phone-context=" + Domain + "@" + Domain + ";user=phone", toLync.ToUri);
+                Assert.Equal(LyncNumber("5551234"), toLync.ToUri);
                 Assert.Equal("true", Header(toLync, "X-TORDALOR-AUTO-ANSWER"));
             }
             finally
@@ -273,10 +263,8 @@ namespace Tordalor.Tests
             FarCall phone;
             Assert.Null(Dial(locked, "5551234", out phone));
             Assert.True(phone.Answered);
-            Assert.Equal("sip:911;phone-context=" + Domain + "@" + Domain + ";user=phone", Dial(locked, "911", out phone).ToUri);
+            Assert.Equal(LyncNumber("911"), Dial(locked, "911", out phone).ToUri);
         }
-
-        static string LyncNumber(string number) => "sip:" + number + ";phone-context=" + Domain + "@" + Domain + ";user=phone";
 
         [Fact]
         public void ATransferFromTheSwitchTransfersTheLyncParty()
