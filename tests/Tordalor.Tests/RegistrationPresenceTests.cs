@@ -9,9 +9,7 @@ using FreeSwitchSocket;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.Presence;
 using Microsoft.Rtc.Signaling;
-using NLog;
-using NLog.Config;
-using NLog.Targets;
+using Tordalor.Blf;
 using Tordalor.Recovery;
 using Xunit;
 
@@ -80,18 +78,11 @@ namespace Tordalor.Tests
         public static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
-        /// <summary>The service's log lines ("logger|message") from now on.</summary>
-        public static MemoryTarget Log()
-        {
-            var memory = new MemoryTarget { Layout = "${logger}|${message}" };
-            var config = LogManager.Configuration ?? new LoggingConfiguration();
-            config.LoggingRules.Insert(0, new LoggingRule("*", LogLevel.Debug, memory));
-            LogManager.Configuration = config;
-            return memory;
-        }
+        /// <summary>The service's log lines ("level|logger|message") from the given line on.</summary>
+        public static string[] Logs(ServiceFixture service, int from) => service.Log.Logs.ToArray().Skip(from).ToArray();
 
-        public static void Logged(MemoryTarget log, string text) =>
-            Until(() => log.Logs.ToArray().Any(l => l.Contains(text)), "logged: " + text);
+        public static void Logged(ServiceFixture service, int from, string text) =>
+            Until(() => Logs(service, from).Any(l => l.Contains(text)), "logged: " + text);
 
         /// <summary>
         /// Another client of the switch's event socket, subscribed to the given events: what
@@ -149,11 +140,11 @@ namespace Tordalor.Tests
         [Fact]
         public void APhoneRegistrationStopsAtTheLicenceAndBehindItSignsInStoresPhonesAndLetsThemGo()
         {
-            var log = PhoneSteps.Log();
+            int log = _service.Log.Logs.Count;
             string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + ServiceFixture.Domain;
             PhoneSteps.Register(_service, user, 5062);
-            PhoneSteps.Logged(log, "Exception on HandleFsRegister");
-            Assert.Contains(log.Logs, l => l.StartsWith("TordalorEventLog|Error reading TORDALOR license"));
+            PhoneSteps.Logged(_service, log, "|Tordalor.OcsEndpointsMgr|Exception on HandleFsRegister");
+            Assert.Contains(PhoneSteps.Logs(_service, log), l => l.Contains("|TordalorEventLog|Error reading TORDALOR license"));
             Assert.False(TordalorUserEndpointDict.Instance.ContainsKey(uri));
 
             var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, user, 5062));
@@ -163,7 +154,7 @@ namespace Tordalor.Tests
             // more phones join the user, up to eight
             for (int port = 5063; port <= 5071; port++)
                 PhoneSteps.Register(_service, user, port);
-            PhoneSteps.Logged(log, "maximum phone devices (8) reached");
+            PhoneSteps.Logged(_service, log, "maximum phone devices (8) reached");
             PhoneSteps.Until(() => Stored(user).Length == 8, "eight phones stored");
             Assert.Equal(8, endpoint.PhonesDict.Count);
 
@@ -190,7 +181,7 @@ namespace Tordalor.Tests
         [Fact]
         public void AFailedSignInMovesOnToTheNextRegistrarPreferredThenStoredThenSrv()
         {
-            var log = PhoneSteps.Log();
+            int log = _service.Log.Logs.Count;
             // a domain of its own: its DNS SRV answer isn't cached yet
             const string domain = "recovery.test";
             string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + domain;
@@ -210,11 +201,11 @@ namespace Tordalor.Tests
                     for (int tries = 0; tries < 3; tries++)
                     {
                         var previous = wait;
-                        PhoneSteps.Until(() => (wait = PhoneSteps.Field<TimerItem>(recovering, "_recoveryTimer")) != null && wait != previous, "waiting to recover");
+                        PhoneSteps.Until(() => (wait = PhoneSteps.Field<TimerItem>(recovering, "_recoveryTimer")) != null && wait != previous && wait.IsStarted, "waiting to recover");
                         wait.Reset(TimeSpan.Zero);
                     }
                     PhoneSteps.Ready(endpoint);
-                    var tried = log.Logs.ToArray().Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
+                    var tried = PhoneSteps.Logs(_service, log).Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
                     Assert.Equal(new[] { "'" + preferred + ":5061'", "'" + preferred + ":5061'", "'fe2." + domain + ":5061'", "'fe3." + domain + ":5061'" }, tried);
                     Assert.Equal("fe3." + domain, recovering.CurrentServer);
                     Assert.Equal("fe3." + domain, _service.Ocs2Fs.RecoveryManager.RecoveryDb.GetUserRegistrars(uri).First().Host);
@@ -273,6 +264,54 @@ namespace Tordalor.Tests
             PhoneSteps.Until(() => publisher.TmrItem.IsStarted && publisher.TmrItem.Span == TimeSpan.FromMinutes(AppConfig.Instance.OcsEndpointConfig.showAwayAfterInactiveMinutes), "away timer");
             publisher.TmrItem.Reset(TimeSpan.Zero);
             PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == 15500, "away");
+        }
+
+        [Fact]
+        public void APresenceProbeSubscribesToTheLyncTargetAndItsPresenceGoesBackToTheSwitch()
+        {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            string phone = new SipUriParser(endpoint.FsSipUri).UserAtHost, target = "bob." + phone.Split('@')[0] + "@" + ServiceFixture.Domain;
+            var sent = PhoneSteps.Watch(_service, "PRESENCE_IN");
+            PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", phone, "to", target, "expires", "600", "event_type", "presence", "sub-call-id", "sub-1");
+            var subscriptions = PhoneSteps.Field<SipSubscribeDB>(_service.Ocs2Fs.OcsEndpointsMgr.RemotePresenceManager, "_subscribeDb");
+            PhoneSteps.Until(() => subscriptions.GetSubscriptions().Any(d => d.RawTarget == target && d.OwnerUri == endpoint.UserEndpoint.OwnerUri), "stored in fs_subscription.s3db");
+
+            FarEnd.PublishPresence("sip:" + target, 6500, "on-the-phone");
+            var notify = PhoneSteps.Next(sent, e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "confirmed");
+            Assert.Equal("presence", notify["event_type"]);
+            FarEnd.PublishPresence("sip:" + target, 3500);
+            PhoneSteps.Next(sent, e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "terminated");
+        }
+
+        [Fact]
+        public void APhonesOwnPresenceIsMappedToItsUsersLyncPresenceAndResetGoesBackToAutomatic()
+        {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            var publisher = endpoint.PresencePublisher;
+            AppConfig.Instance.FsEndpointConfig.rpidToMsAvailability = "dnd:DoNotDisturb, meeting:Busy";
+            PhoneSteps.Call(_service.Ocs2Fs.OcsEndpointsMgr.RemotePresenceManager, "InitRpidToMsPresenceDict");
+            string phone = new SipUriParser(endpoint.FsSipUri).UserAtHost;
+
+            foreach (var rpidAndValue in new[] { Tuple.Create("dnd", 9500L), Tuple.Create("away", 15500L), Tuple.Create("reset", 3500L) })
+            {
+                PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_IN", "tordalor-reason", "sip-publish", "proto", "sip", "from", phone, "rpid", rpidAndValue.Item1, "status", "x");
+                PhoneSteps.Until(() => publisher.CurrentPresenceAvailabilityValue == rpidAndValue.Item2, rpidAndValue.Item1);
+            }
+        }
+
+        [Fact]
+        public void TheUsersLyncMwiBecomesMessageWaitingOnTheSwitch()
+        {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            var sent = PhoneSteps.Watch(_service, "MESSAGE_WAITING");
+            FarEnd.PublishCategory(endpoint.UserEndpoint.OwnerUri, "mwi", "<mwi xmlns=\"http://schemas.microsoft.com/2006/09/sip/mwi\" messageWaiting=\"true\" unreadVoiceMailCount=\"3\" readVoiceMailCount=\"5\" />");
+            var mwi = PhoneSteps.Next(sent, e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
+            Assert.Equal("yes", mwi["MWI-Messages-Waiting"]);
+            Assert.Equal("3/5 (0/0)", mwi["MWI-Voice-Message"]);
+
+            // the phone subscribing to its message summary gets it again
+            PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", new SipUriParser(endpoint.FsSipUri).UserAtHost, "to", new SipUriParser(endpoint.FsSipUri).UserAtHost, "expires", "600", "event_type", "message-summary");
+            PhoneSteps.Next(sent, e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
         }
     }
 }
