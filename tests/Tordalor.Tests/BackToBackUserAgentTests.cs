@@ -147,6 +147,20 @@ namespace Tordalor.Tests
         }
 
         [Fact]
+        public void ALegEndedRemotelyLeavesTheOtherUpWhenAsked()
+        {
+            Connect();
+            _b2b.DisableOtherCallTerminateOnRemoteTermination(true);
+
+            _caller.Hangup();
+
+            Assert.True(SpinWait.SpinUntil(() => _incoming.State == CallState.Terminated, Timeout));
+            Thread.Sleep(300);
+            Assert.Equal(CallState.Established, _callee.State);
+            _callee.EndTerminate(_callee.BeginTerminate(null, null));
+        }
+
+        [Fact]
         public void HoldFromOneLegIsRelayedToTheOtherAndItsAnswerReturned()
         {
             Connect();

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace Tordalor.Tests
@@ -35,7 +36,9 @@ namespace Tordalor.Tests
             {
                 Assert.Equal(400, ServiceFixture.Get(_service.DialUrl + query).Status);
             }
-            Assert.Contains(_service.Log.Logs, l => l.Contains("Cannot find registered TORDALOR phone for 'sip:nobody@x.test'"));
+            // The refusal is logged after its reply is sent.
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => _service.Log.Logs.ToArray().Any(l =>
+                l.Contains("Cannot find registered TORDALOR phone for 'sip:nobody@x.test'")), 5000));
         }
     }
 }
