@@ -39,19 +39,21 @@ namespace Tordalor.Tests
         [Fact]
         public void UsersCallCountersStopParamsAndLocksOfUnknownUsers()
         {
-            Assert.Contains("<tordalorUsers />", _service.Api("method=getTordalorUsers").Body);
-            Assert.Contains("<tordalorUsersCount totalUsers=\"0\" />", _service.Api("method=getTordalorUsersCount").Body);
+            // other tests of the service may have left users signed in and calls counted
+            int users = TordalorUserEndpointDict.Instance.Count;
+            Assert.Contains(users == 0 ? "<tordalorUsers />" : "<tordalorUser ", _service.Api("method=getTordalorUsers").Body);
+            Assert.Contains("<tordalorUsersCount totalUsers=\"" + users + "\" />", _service.Api("method=getTordalorUsersCount").Body);
             Assert.Contains("<err code=\"432\" msg=\"User 'sip:nobody@tordalor.test' not found\"",
                 _service.Api("method=terminateTordalorUser&user=sip:nobody@tordalor.test").Body);
             Assert.Contains("stat=\"ok\"", _service.Api("method=setLock&user=sip:nobody@tordalor.test&lock=true").Body);
             Assert.Contains(_service.Log.Logs, l => l.Contains("'SetLock' to non-registered user 'sip:nobody@tordalor.test'"));
             Assert.Contains("stat=\"fail\"", _service.Api("method=setLock&user=sip:nobody@tordalor.test").Body);
 
+            Assert.Contains("stat=\"ok\"", _service.Api("method=resetCallCounters").Body);
             Assert.Contains("<fromOcsCounters totalCalls=\"0\"", _service.Api("method=getTotalCallCounters").Body);
             string all = _service.Api("method=getAllCallCounters").Body;
             Assert.Contains("<toOcsCounters totalCalls=\"0\"", all);
             Assert.Contains("<currentCalls />", all);
-            Assert.Contains("stat=\"ok\"", _service.Api("method=resetCallCounters").Body);
 
             try
             {
