@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Signaling;
@@ -39,18 +37,17 @@ namespace Tordalor.Tests
         [Fact]
         public void AnImWakesTheSwitchAndAUserTerminatedOrExpiredIsNotified()
         {
-            // names of their own: the presence API keeps its users from run to run
-            string run = Guid.NewGuid().ToString("N").Substring(0, 8), dora = "sip:dora." + run + "@" + ServiceFixture.Domain, eve = "sip:eve." + run + "@" + ServiceFixture.Domain;
+            string dora = "sip:dora@" + ServiceFixture.Domain, eve = "sip:eve@" + ServiceFixture.Domain;
             using (var notif = new NotifReceiver())
+            using (var sent = new SwitchEvents("SEND_MESSAGE"))
             {
                 Assert.Contains("stat=\"ok\"", Presence(notif, "method=register&expires=60&sync=true&user=" + dora));
                 Assert.Contains("stat=\"ok\"", Presence(notif, "method=setWakeup&wakeupNotifEnable=true&user=" + dora));
-                var sent = PhoneSteps.Watch(_service, "SEND_MESSAGE");
 
                 // (IM calls reach dora once her endpoint takes them)
                 PhoneSteps.Until(() => FarEnd.OfferIm("sip:bob@" + ServiceFixture.Domain, dora, "wake up").RefusedWith == 0, "an IM taken");
                 Received(notif, "<instantMessageReceived dest=\"" + dora + "\" sender=\"sip:bob@" + ServiceFixture.Domain + "\" text=\"wake up\"");
-                var wakeup = PhoneSteps.Next(sent, e => e.ContainsKey("user") && e["user"] == "dora." + run);
+                var wakeup = sent.Next(e => e.ContainsKey("user") && e["user"] == "dora");
                 Assert.Equal(ServiceFixture.Domain, wakeup["host"]);
 
                 FarEnd.Drop(dora);

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Web;
 using FreeSwitchSocket;
 using Microsoft.Rtc.Collaboration;
-using Microsoft.Rtc.Collaboration.Presence;
 using Microsoft.Rtc.Signaling;
 using Tordalor.Blf;
 using Tordalor.Recovery;
@@ -113,38 +112,47 @@ namespace Tordalor.Tests
 
         public static void Logged(ServiceFixture service, int from, string text) =>
             Until(() => Logs(service, from).Any(l => l.Contains(text)), "logged: " + text);
+    }
 
-        /// <summary>
-        /// Another client of the switch's event socket, subscribed to the given events: what
-        /// the service sends (sendevent) reaches it, values URL-decoded.
-        /// </summary>
-        public static BlockingCollection<Dictionary<string, string>> Watch(ServiceFixture service, params string[] events)
+    /// <summary>
+    /// Another client of the switch's event socket, subscribed to the given events: what the
+    /// service sends (sendevent) reaches it, values URL-decoded.
+    /// </summary>
+    sealed class SwitchEvents : IDisposable
+    {
+        readonly BlockingCollection<Dictionary<string, string>> _received = new BlockingCollection<Dictionary<string, string>>();
+        readonly FreeSwitchSocketManager _client = new FreeSwitchSocketManager("127.0.0.1", AppConfig.Instance.FsEndpointConfig.eventSocketPort, "ClueCon");
+
+        public SwitchEvents(params string[] events)
         {
-            var received = new BlockingCollection<Dictionary<string, string>>();
             var ready = new ManualResetEvent(false);
-            var client = new FreeSwitchSocketManager("127.0.0.1", AppConfig.Instance.FsEndpointConfig.eventSocketPort, "ClueCon");
             foreach (var name in events)
             {
-                client.RegisterForFsEvent(name, e => received.Add(e.ToDictionary(p => p.Key, p => HttpUtility.UrlDecode(p.Value))));
-                client.AddListenEvent(name, false);
+                _client.RegisterForFsEvent(name, e => _received.Add(e.ToDictionary(p => p.Key, p => HttpUtility.UrlDecode(p.Value))));
+                _client.AddListenEvent(name, false);
             }
-            client.FreeSwitchSocketReadyHandler += (s, e) =>
+            _client.FreeSwitchSocketReadyHandler += (s, e) =>
             {
-                client.ListenToEvents();
-                client.SendCommand(new FreeSwitchCommand("api version\n\n", (c, u) => ready.Set(), null));
+                _client.ListenToEvents();
+                _client.SendCommand(new FreeSwitchCommand("api version\n\n", (c, u) => ready.Set(), null));
             };
-            client.Start();
-            Assert.True(ready.WaitOne(Timeout), "watching the switch");
-            return received;
+            _client.Start();
+            Assert.True(ready.WaitOne(PhoneSteps.Timeout), "watching the switch");
         }
 
-        public static Dictionary<string, string> Next(BlockingCollection<Dictionary<string, string>> events, Func<Dictionary<string, string>, bool> match)
+        /// <summary>The next event sent that matches.</summary>
+        public Dictionary<string, string> Next(Func<Dictionary<string, string>, bool> match)
         {
             Dictionary<string, string> e;
-            while (events.TryTake(out e, Timeout))
+            while (_received.TryTake(out e, PhoneSteps.Timeout))
                 if (match(e))
                     return e;
             throw new Xunit.Sdk.XunitException("no such event from the service");
+        }
+
+        public void Dispose()
+        {
+            _client.Stop();
         }
     }
 
@@ -299,16 +307,18 @@ namespace Tordalor.Tests
         {
             var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
             string phone = new SipUriParser(endpoint.FsSipUri).UserAtHost, target = "bob." + phone.Split('@')[0] + "@" + ServiceFixture.Domain;
-            var sent = PhoneSteps.Watch(_service, "PRESENCE_IN");
-            PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", phone, "to", target, "expires", "600", "event_type", "presence", "sub-call-id", "sub-1");
-            var subscriptions = PhoneSteps.Field<SipSubscribeDB>(_service.Ocs2Fs.OcsEndpointsMgr.RemotePresenceManager, "_subscribeDb");
-            PhoneSteps.Until(() => subscriptions.GetSubscriptions().Any(d => d.RawTarget == target && d.OwnerUri == endpoint.UserEndpoint.OwnerUri), "stored in fs_subscription.s3db");
+            using (var sent = new SwitchEvents("PRESENCE_IN"))
+            {
+                PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", phone, "to", target, "expires", "600", "event_type", "presence", "sub-call-id", "sub-1");
+                var subscriptions = PhoneSteps.Field<SipSubscribeDB>(_service.Ocs2Fs.OcsEndpointsMgr.RemotePresenceManager, "_subscribeDb");
+                PhoneSteps.Until(() => subscriptions.GetSubscriptions().Any(d => d.RawTarget == target && d.OwnerUri == endpoint.UserEndpoint.OwnerUri), "stored in fs_subscription.s3db");
 
-            FarEnd.PublishPresence("sip:" + target, 6500, "on-the-phone");
-            var notify = PhoneSteps.Next(sent, e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "confirmed");
-            Assert.Equal("presence", notify["event_type"]);
-            FarEnd.PublishPresence("sip:" + target, 3500);
-            PhoneSteps.Next(sent, e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "terminated");
+                FarEnd.PublishPresence("sip:" + target, 6500, "on-the-phone");
+                var notify = sent.Next(e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "confirmed");
+                Assert.Equal("presence", notify["event_type"]);
+                FarEnd.PublishPresence("sip:" + target, 3500);
+                sent.Next(e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "terminated");
+            }
         }
 
         [Fact]
@@ -331,15 +341,18 @@ namespace Tordalor.Tests
         public void TheUsersLyncMwiBecomesMessageWaitingOnTheSwitch()
         {
             var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
-            var sent = PhoneSteps.Watch(_service, "MESSAGE_WAITING");
-            FarEnd.PublishCategory(endpoint.UserEndpoint.OwnerUri, "mwi", "<mwi xmlns=\"http://schemas.microsoft.com/2006/09/sip/mwi\" messageWaiting=\"true\" unreadVoiceMailCount=\"3\" readVoiceMailCount=\"5\" />");
-            var mwi = PhoneSteps.Next(sent, e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
-            Assert.Equal("yes", mwi["MWI-Messages-Waiting"]);
-            Assert.Equal("3/5 (0/0)", mwi["MWI-Voice-Message"]);
+            string phone = new SipUriParser(endpoint.FsSipUri).UserAtHost;
+            using (var sent = new SwitchEvents("MESSAGE_WAITING"))
+            {
+                FarEnd.PublishCategory(endpoint.UserEndpoint.OwnerUri, "mwi", "<mwi xmlns=\"http://schemas.microsoft.com/2006/09/sip/mwi\" messageWaiting=\"true\" unreadVoiceMailCount=\"3\" readVoiceMailCount=\"5\" />");
+                var mwi = sent.Next(e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
+                Assert.Equal("yes", mwi["MWI-Messages-Waiting"]);
+                Assert.Equal("3/5 (0/0)", mwi["MWI-Voice-Message"]);
 
-            // the phone subscribing to its message summary gets it again
-            PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", new SipUriParser(endpoint.FsSipUri).UserAtHost, "to", new SipUriParser(endpoint.FsSipUri).UserAtHost, "expires", "600", "event_type", "message-summary");
-            PhoneSteps.Next(sent, e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
+                // the phone subscribing to its message summary gets it again
+                PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", phone, "to", phone, "expires", "600", "event_type", "message-summary");
+                sent.Next(e => e.ContainsKey("MWI-Message-Account") && e["MWI-Message-Account"] == endpoint.FsSipUri);
+            }
         }
     }
 }

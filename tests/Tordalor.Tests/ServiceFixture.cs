@@ -61,13 +61,15 @@ namespace Tordalor.Tests
         public FreeSwitchEndpoint FsEndpoint { get; }
         public OcsEndpointsMgr OcsEndpointsMgr { get; }
         public MusicOnHold.MohManager MohManager { get; }
-        internal global::Tordalor.PresenceApi.PresenceApi PresenceApi { get; } = new global::Tordalor.PresenceApi.PresenceApi();
+        internal global::Tordalor.PresenceApi.PresenceApi PresenceApi { get; }
         internal global::Tordalor.HttpApi.HttpApi HttpApi { get; }
 
         public ServiceFixture()
         {
             Directory.CreateDirectory(Folder);
             Environment.CurrentDirectory = Folder;
+            // its stores open in the current directory
+            PresenceApi = new global::Tordalor.PresenceApi.PresenceApi();
             var logging = new XmlLoggingConfiguration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tordalor.NLog.config"));
             logging.LoggingRules.Insert(0, new LoggingRule("*", LogLevel.Info, Log));
             LogManager.Configuration = logging;

@@ -154,8 +154,7 @@ namespace Tordalor.Tests
         [Fact]
         public void NotificationsGoToEachServerAUserIsRegisteredAtUntilItsRegistrationRunsOut()
         {
-            // a name of its own: the presence API keeps its users from run to run
-            string kim = "sip:kim." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@" + ServiceFixture.Domain, bob = "sip:bob@" + ServiceFixture.Domain;
+            string kim = "sip:kim@" + ServiceFixture.Domain, bob = "sip:bob@" + ServiceFixture.Domain;
             using (var first = new NotifReceiver())
             using (var second = new NotifReceiver())
             {
