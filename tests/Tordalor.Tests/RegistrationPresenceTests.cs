@@ -256,28 +256,41 @@ namespace Tordalor.Tests
         }
 
         [Fact]
-        public void TheApplicationEndpointStartsAgainAfterItTerminates()
+        public void TheApplicationEndpointStartsAgainAfterItTerminatesAndBlfCarriesOn()
         {
+            var endpoint = PhoneSteps.Ready(PhoneSteps.SignIn(_service, PhoneSteps.NewUser()));
+            string phone = new SipUriParser(endpoint.FsSipUri).UserAtHost, target = "cy." + phone.Split('@')[0] + "@" + ServiceFixture.Domain;
             var ready = new BlockingCollection<AppEndpointReadyOrRestartedArgs>();
             EventHandler<AppEndpointReadyOrRestartedArgs> handler = (s, e) => ready.Add(e);
             LyncPlatform.Instance.AppEndpointReadyOrRestarted += handler;
-            try
+            using (var sent = new SwitchEvents("PRESENCE_IN"))
             {
-                AppEndpointReadyOrRestartedArgs first;
-                Assert.True(ready.TryTake(out first, PhoneSteps.Timeout));
-                PhoneSteps.RestartWaits(TimeSpan.FromSeconds(1));
-                FarEnd.Drop("sip:tordalor@" + ServiceFixture.Domain);
-                PhoneSteps.Until(() => first.ApplicationEndpoint.State == LocalEndpointState.Terminated, "the endpoint lost");
+                try
+                {
+                    PhoneSteps.Fire(_service, "Event-Name", "PRESENCE_PROBE", "from", phone, "to", target, "expires", "600", "event_type", "presence");
+                    FarEnd.PublishPresence("sip:" + target, 6500, "on-the-phone");
+                    sent.Next(e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "confirmed");
 
-                AppEndpointReadyOrRestartedArgs again;
-                Assert.True(ready.TryTake(out again, PhoneSteps.Timeout), "restarted");
-                Assert.True(again.IsRestart);
-                Assert.NotSame(first.ApplicationEndpoint, again.ApplicationEndpoint);
-                Assert.Equal(LocalEndpointState.Established, again.ApplicationEndpoint.State);
-            }
-            finally
-            {
-                LyncPlatform.Instance.AppEndpointReadyOrRestarted -= handler;
+                    AppEndpointReadyOrRestartedArgs first;
+                    Assert.True(ready.TryTake(out first, PhoneSteps.Timeout));
+                    PhoneSteps.RestartWaits(TimeSpan.FromSeconds(1));
+                    FarEnd.Drop("sip:tordalor@" + ServiceFixture.Domain);
+                    PhoneSteps.Until(() => first.ApplicationEndpoint.State == LocalEndpointState.Terminated, "the endpoint lost");
+
+                    AppEndpointReadyOrRestartedArgs again;
+                    Assert.True(ready.TryTake(out again, PhoneSteps.Timeout), "restarted");
+                    Assert.True(again.IsRestart);
+                    Assert.NotSame(first.ApplicationEndpoint, again.ApplicationEndpoint);
+                    Assert.Equal(LocalEndpointState.Established, again.ApplicationEndpoint.State);
+
+                    // the phone's subscription, taken again from fs_subscription.s3db on the new endpoint
+                    FarEnd.PublishPresence("sip:" + target, 3500);
+                    sent.Next(e => e.ContainsKey("from") && e["from"] == target && e["astate"] == "terminated");
+                }
+                finally
+                {
+                    LyncPlatform.Instance.AppEndpointReadyOrRestarted -= handler;
+                }
             }
         }
 
