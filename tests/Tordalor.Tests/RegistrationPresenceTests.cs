@@ -224,34 +224,32 @@ namespace Tordalor.Tests
             const string domain = "recovery.test";
             string user = PhoneSteps.NewUser(), uri = "sip:" + user + "@" + domain;
             string preferred = AppConfig.Instance.OcsEndpointConfig.lyncServer;
+            PhoneSteps.Dns().Records["_sipinternaltls._tcp." + domain] = new[] { RecoveryTests.Srv(0, 0, 5061, "fe3." + domain, 300) };
+            _service.Ocs2Fs.RecoveryManager.RecoveryDb.SetUserRegistrar(new RecoveryDbRegistrarEntry(uri, "fe2." + domain, 5061, true, DateTime.Now));
+            FarEnd.SetRegistrarDown(preferred, true);
+            FarEnd.SetRegistrarDown("fe2." + domain, true);
+            try
             {
-                PhoneSteps.Dns().Records["_sipinternaltls._tcp." + domain] = new[] { RecoveryTests.Srv(0, 0, 5061, "fe3." + domain, 300) };
-                _service.Ocs2Fs.RecoveryManager.RecoveryDb.SetUserRegistrar(new RecoveryDbRegistrarEntry(uri, "fe2." + domain, 5061, true, DateTime.Now));
-                FarEnd.SetRegistrarDown(preferred, true);
-                FarEnd.SetRegistrarDown("fe2." + domain, true);
-                try
+                var endpoint = PhoneSteps.SignIn(_service, user, domain: domain);
+                var recovering = endpoint.RecoveringUserEndpoint;
+                // each failure waits a while before the next try: its timer is let expire now
+                TimerItem wait = null;
+                for (int tries = 0; tries < 3; tries++)
                 {
-                    var endpoint = PhoneSteps.SignIn(_service, user, domain: domain);
-                    var recovering = endpoint.RecoveringUserEndpoint;
-                    // each failure waits a while before the next try: its timer is let expire now
-                    TimerItem wait = null;
-                    for (int tries = 0; tries < 3; tries++)
-                    {
-                        var previous = wait;
-                        PhoneSteps.Until(() => (wait = PhoneSteps.Field<TimerItem>(recovering, "_recoveryTimer")) != null && wait != previous && wait.IsStarted, "waiting to recover");
-                        wait.Reset(TimeSpan.Zero);
-                    }
-                    PhoneSteps.Ready(endpoint);
-                    var tried = PhoneSteps.Logs(_service, log).Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
-                    Assert.Equal(new[] { "'" + preferred + ":5061'", "'" + preferred + ":5061'", "'fe2." + domain + ":5061'", "'fe3." + domain + ":5061'" }, tried);
-                    Assert.Equal("fe3." + domain, recovering.CurrentServer);
-                    Assert.Equal("fe3." + domain, _service.Ocs2Fs.RecoveryManager.RecoveryDb.GetUserRegistrars(uri).First().Host);
+                    var previous = wait;
+                    PhoneSteps.Until(() => (wait = PhoneSteps.Field<TimerItem>(recovering, "_recoveryTimer")) != null && wait != previous && wait.IsStarted, "waiting to recover");
+                    wait.Reset(TimeSpan.Zero);
                 }
-                finally
-                {
-                    FarEnd.SetRegistrarDown(preferred, false);
-                    FarEnd.SetRegistrarDown("fe2." + domain, false);
-                }
+                PhoneSteps.Ready(endpoint);
+                var tried = PhoneSteps.Logs(_service, log).Where(l => l.Contains("Trying to initialize '" + uri + "'")).Select(l => l.Substring(l.LastIndexOf(" on ") + 4)).ToArray();
+                Assert.Equal(new[] { "'" + preferred + ":5061'", "'" + preferred + ":5061'", "'fe2." + domain + ":5061'", "'fe3." + domain + ":5061'" }, tried);
+                Assert.Equal("fe3." + domain, recovering.CurrentServer);
+                Assert.Equal("fe3." + domain, _service.Ocs2Fs.RecoveryManager.RecoveryDb.GetUserRegistrars(uri).First().Host);
+            }
+            finally
+            {
+                FarEnd.SetRegistrarDown(preferred, false);
+                FarEnd.SetRegistrarDown("fe2." + domain, false);
             }
         }
 
