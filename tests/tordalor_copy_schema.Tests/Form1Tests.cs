@@ -17,7 +17,11 @@ namespace tordalor_copy_schema.Tests
     {
         public XDisplay()
         {
-            string script = string.Format("Xvfb -displayfd 1 -nolisten tcp -screen 0 1024x768x24 2>/dev/null & x=$!; " +
+            // Xvfb writes its display number once it listens, and signals USR1 to its parent (when it
+            // starts with USR1 ignored) once it is ready for clients, as xvfb-run waits for.
+            string script = string.Format("f=$(mktemp); trap r=1 USR1; " +
+                "(trap '' USR1; exec Xvfb -displayfd 3 -nolisten tcp -screen 0 1024x768x24 3>$f 2>/dev/null) & x=$!; " +
+                "while [ -z $r ] && kill -0 $x 2>/dev/null; do sleep 0.1; done; cat $f; rm -f $f; " +
                 "while kill -0 {0} 2>/dev/null; do sleep 1; done; kill $x", Process.GetCurrentProcess().Id);
             var shell = Process.Start(new ProcessStartInfo("sh", "-c \"" + script + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             Environment.SetEnvironmentVariable("DISPLAY", ":" + shell.StandardOutput.ReadLine().Trim());
