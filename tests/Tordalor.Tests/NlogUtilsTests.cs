@@ -12,11 +12,20 @@ namespace Tordalor.Tests
     {
         static readonly Logger log = LogManager.GetLogger("NlogUtilsTests");
 
+        /// <summary>The next of this test's lines; other tests' late lines, sent to every target, are passed over.</summary>
         static string Receive(UdpClient udp, int timeoutMs)
         {
             udp.Client.ReceiveTimeout = timeoutMs;
             var from = new IPEndPoint(IPAddress.Any, 0);
-            try { return Encoding.UTF8.GetString(udp.Receive(ref from)); }
+            try
+            {
+                while (true)
+                {
+                    string line = Encoding.UTF8.GetString(udp.Receive(ref from));
+                    if (line.Contains("NlogUtilsTests"))
+                        return line;
+                }
+            }
             catch (SocketException) { return null; }
         }
 
@@ -31,20 +40,20 @@ namespace Tordalor.Tests
                 int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
                 NlogUtils.NlogUtils.AddUdpNetworkTarget("127.0.0.1", port, LogLevel.Info, "CopyFromTarget:console");
                 NlogUtils.NlogUtils.AddUdpNetworkTarget("127.0.0.1", port, LogLevel.Info, "CopyFromTarget:console");
-                log.Debug("below the level");
-                log.Info("first line");
-                Assert.Equal("Info|first line", Receive(udp, 5000));
+                log.Debug("NlogUtilsTests: below the level");
+                log.Info("NlogUtilsTests: first line");
+                Assert.Equal("Info|NlogUtilsTests: first line", Receive(udp, 5000));
                 Assert.Null(Receive(udp, 500));
 
                 NlogUtils.NlogUtils.RemoveUdpNetworkTarget("127.0.0.1", port);
-                log.Info("after remove");
+                log.Info("NlogUtilsTests: after remove");
                 Assert.Null(Receive(udp, 500));
 
                 NlogUtils.NlogUtils.AddLog4jTarget("127.0.0.1", port, LogLevel.Info);
-                log.Info("to log4j");
+                log.Info("NlogUtilsTests: to log4j");
                 Assert.Contains("to log4j</log4j:message>", Receive(udp, 5000));
                 NlogUtils.NlogUtils.RemoveUdpNetworkTarget("127.0.0.1", port);
-                log.Info("after log4j remove");
+                log.Info("NlogUtilsTests: after log4j remove");
                 Assert.Null(Receive(udp, 500));
             }
         }

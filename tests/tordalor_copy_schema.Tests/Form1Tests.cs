@@ -10,21 +10,30 @@ using Xunit;
 namespace tordalor_copy_schema.Tests
 {
     /// <summary>
-    /// An X server of the tests' own, as Mono's WinForms needs a display; a shell ends it once this
-    /// process is gone.
+    /// An X server of the tests' own, as Mono's WinForms needs a display. It is stopped, and its
+    /// socket gone, before this process ends, so that a run started next can't lose a reused
+    /// display's socket to its cleanup; a shell ends it if this process dies first.
     /// </summary>
-    public sealed class XDisplay
+    public sealed class XDisplay : IDisposable
     {
+        readonly int _server;
+
         public XDisplay()
         {
             // Xvfb writes its display number once it listens, and signals USR1 to its parent (when it
             // starts with USR1 ignored) once it is ready for clients, as xvfb-run waits for.
             string script = string.Format("f=$(mktemp); trap r=1 USR1; " +
-                "(trap '' USR1; exec Xvfb -displayfd 3 -nolisten tcp -screen 0 1024x768x24 3>$f 2>/dev/null) & x=$!; " +
-                "while [ -z $r ] && kill -0 $x 2>/dev/null; do sleep 0.1; done; cat $f; rm -f $f; " +
+                "(trap '' USR1; exec Xvfb -displayfd 3 -nolisten tcp -noreset -screen 0 1024x768x24 3>$f 2>/dev/null) & x=$!; " +
+                "while [ -z $r ] && kill -0 $x 2>/dev/null; do sleep 0.1; done; cat $f; echo $x; rm -f $f; " +
                 "while kill -0 {0} 2>/dev/null; do sleep 1; done; kill $x", Process.GetCurrentProcess().Id);
             var shell = Process.Start(new ProcessStartInfo("sh", "-c \"" + script + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             Environment.SetEnvironmentVariable("DISPLAY", ":" + shell.StandardOutput.ReadLine().Trim());
+            _server = int.Parse(shell.StandardOutput.ReadLine());
+        }
+
+        public void Dispose()
+        {
+            Process.Start("sh", "-c \"kill " + _server + "; while kill -0 " + _server + " 2>/dev/null; do sleep 0.1; done\"").WaitForExit();
         }
     }
 
