@@ -216,12 +216,23 @@ namespace HttpUtils
             try
             {
                 HttpListenerContext ctx = listener.EndGetContext(ar);
-                // Mono's HttpListener, when a sent response is disposed (the replies below are),
-                // writes a stray empty reply on a connection kept alive: each reply closes it.
-                ctx.Response.KeepAlive = false;
 
                 // schedule next async accept
                 listener.BeginGetContext(httpGetContextEnd, listener);
+
+                try
+                {
+                    // Mono's HttpListener, when a sent response is disposed (the replies below are),
+                    // writes a stray empty reply on a connection kept alive: each reply closes it.
+                    ctx.Response.KeepAlive = false;
+                }
+                catch (ObjectDisposedException e)
+                {
+                    // The listener has already answered and closed this reply itself, e.g. 411 for a
+                    // POST without a body.
+                    log.WarnException("Http request already answered by the listener", e);
+                    return;
+                }
 
                 try
                 {

@@ -81,6 +81,33 @@ namespace HttpUtils.Tests
         }
 
         [Fact]
+        public void BodilessPostLeavesTheListenerAnswering()
+        {
+            string url = FreeUrl();
+            var uri = new Uri(url);
+            var responder = Start(url, null, null);
+            try
+            {
+                // no Content-Length: the listener itself refuses it (411) and closes the reply
+                using (var tcp = new TcpClient(uri.Host, uri.Port))
+                {
+                    var request = Encoding.ASCII.GetBytes("POST " + uri.AbsolutePath + "?method=ping HTTP/1.1\r\nHost: " + uri.Authority + "\r\n\r\n");
+                    tcp.GetStream().Write(request, 0, request.Length);
+                    tcp.GetStream().ReadTimeout = 5000;
+                    Assert.Contains(" 411 ", new System.IO.StreamReader(tcp.GetStream()).ReadLine());
+                }
+                using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
+                {
+                    Assert.Contains("stat=\"ok\"", client.GetAsync(url + "?method=ping").Result.Content.ReadAsStringAsync().Result);
+                }
+            }
+            finally
+            {
+                responder.Stop();
+            }
+        }
+
+        [Fact]
         public void RequestsOverTheLimitAreDenied()
         {
             string url = FreeUrl();

@@ -24,7 +24,7 @@ namespace Tordalor.Tests
         public void PingDetailsAddressesAndDebugMethodsAnswerOnlyWithThePasswordAndTheLicenceInfoIsTheLicenceError()
         {
             Assert.Contains("TORDALOR is alive", _service.Api("method=ping").Body);
-            Assert.Equal(401, ServiceFixture.Get(_service.ApiUrl + "?method=ping", ServiceFixture.ApiUser, "wrong").Status);
+            Assert.Equal(401, ServiceFixture.Get(_service.ApiUrl + "?method=ping", _service.ApiUser, "wrong").Status);
             Assert.Equal(401, ServiceFixture.Get(_service.ApiUrl + "?method=ping").Status);
 
             Assert.Contains("<appDetails name=\"TORDALOR\" description=\"Dorbevio TORDALOR", _service.Api("method=getAppDetails").Body);

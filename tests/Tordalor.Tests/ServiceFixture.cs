@@ -37,8 +37,9 @@ namespace Tordalor.Tests
     public sealed class ServiceFixture : IDisposable
     {
         public const string Domain = "tordalor.test";
-        /// <summary>The admin API's Basic auth: the credentials LogMonitor (008) sends.</summary>
-        public const string ApiUser = "<username>", ApiPassword = "<password>";
+        /// <summary>The admin API's Basic auth, as Tordalor.exe.config ships it.</summary>
+        public string ApiUser { get; }
+        public string ApiPassword { get; }
         /// <summary>Web admin data: phone user 1001 (password 1234) and a remote General section.</summary>
         public const string AdminData =
             "<adminApi user='Admin' password='Admin'><user name='1001' password='1234' max-extensions='2' />" +
@@ -91,8 +92,8 @@ namespace Tordalor.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tordalor.exe.config"), ConfigFile);
             var config = TestConfig.Open(ConfigFile);
             config.GeneralConfig.listenApiUrl = ApiUrl;
-            config.GeneralConfig.listenApiUser = ApiUser;
-            config.GeneralConfig.listenApiPassword = ApiPassword;
+            ApiUser = config.GeneralConfig.listenApiUser;
+            ApiPassword = config.GeneralConfig.listenApiPassword;
             config.GeneralConfig.presenceApiUrl = PresenceApiUrl;
             config.GeneralConfig.fsHttpUrl = FsHttpUrl;
             config.GeneralConfig.adminApiUrl = AdminApiUrl;
