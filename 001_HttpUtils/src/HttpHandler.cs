@@ -90,6 +90,12 @@ namespace HttpUtils
             {
                 // set auth
                 _httpListener.AuthenticationSchemes = AuthenticationSchemes.Basic;
+                // Mono's listener answers a POST without a length with 411 itself and still hands it
+                // on; its own 401 to that closed reply would fail and lose the pending accept, so such
+                // a request goes unchallenged to httpGetContextEnd, which drops it.
+                _httpListener.AuthenticationSchemeSelectorDelegate = request =>
+                    request.HttpMethod == "POST" && request.Headers["Content-Length"] == null && request.Headers["Transfer-Encoding"] == null
+                        ? AuthenticationSchemes.Anonymous : AuthenticationSchemes.Basic;
                 _basicAuth = true;
                 return;
             }

@@ -85,10 +85,10 @@ namespace HttpUtils.Tests
         {
             string url = FreeUrl();
             var uri = new Uri(url);
-            var responder = Start(url, null, null);
+            var responder = Start(url, "admin", "secret");
             try
             {
-                // no Content-Length: the listener itself refuses it (411) and closes the reply
+                // neither a length nor credentials: the listener itself refuses it (411) and closes the reply
                 using (var tcp = new TcpClient(uri.Host, uri.Port))
                 {
                     var request = Encoding.ASCII.GetBytes("POST " + uri.AbsolutePath + "?method=ping HTTP/1.1\r\nHost: " + uri.Authority + "\r\n\r\n");
@@ -98,6 +98,8 @@ namespace HttpUtils.Tests
                 }
                 using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
                 {
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                        Convert.ToBase64String(Encoding.ASCII.GetBytes("admin:secret")));
                     Assert.Contains("stat=\"ok\"", client.GetAsync(url + "?method=ping").Result.Content.ReadAsStringAsync().Result);
                 }
             }
