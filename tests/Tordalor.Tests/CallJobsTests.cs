@@ -441,7 +441,7 @@ namespace Tordalor.Tests
                 Assert.True(denied.WaitForAnswer(Timeout));
                 Assert.Equal(488, denied.RefusedWith);
 
-                FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)),
+                var directLeg = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)),
                     new[] { uuid, new SignalingHeader("X-TORDALOR-EP-UA", "Phone 1.0"), new SignalingHeader("X-TORDALOR-DIRECT-MEDIA", "true") }, direct);
                 // the switch sends the second leg once the first is in (FreeSwitchEndpoint keeps it waiting for its pair)
                 var pending = typeof(FreeSwitchEndpoint).GetField("_directMediaDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service.Ocs2Fs.FsEndpoint);
@@ -452,10 +452,16 @@ namespace Tordalor.Tests
                 var bobsPhone = NextCall(bob.FsSipUri);
                 Assert.Equal(direct, bobsPhone.Offer);
                 Assert.Equal("true", Header(bobsPhone, "X-TORDALOR-DIRECT-MEDIA"));
-                bobsPhone.Answer();
-                Assert.True(relayedLeg.WaitForAnswer(Timeout));
-                Assert.True(relayedLeg.Answered);
-                Assert.IsType<DirectMedia.DirectMediaB2bua>(relayedLeg.Call.ApplicationContext);
+                // bob's phone takes the direct media (the switch's 200 OK says so): the call goes over to the direct leg, the relayed one is let go
+                bobsPhone.Answer(null, new[] { new SignalingHeader("X-TORDALOR-DIRECT-MEDIA", "true") });
+                Assert.True(directLeg.WaitForAnswer(Timeout));
+                Assert.True(directLeg.Answered);
+                Assert.Equal(bobsPhone.AnswerSdp, directLeg.AnswerSdp);
+                var b2bua = Assert.IsType<DirectMedia.DirectMediaB2bua>(directLeg.Call.ApplicationContext);
+                Assert.True(b2bua.DirectMediaMode);
+                Assert.Same(directLeg.Call, b2bua.IncomingCall);
+                Assert.True(Ends(relayedLeg));
+                Assert.False(relayedLeg.Answered);
             }, fromLync: true);
         }
     }
