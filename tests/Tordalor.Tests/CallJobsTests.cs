@@ -49,10 +49,9 @@ namespace Tordalor.Tests
         static string ToSwitchPlatform(string dialed) => "sip:" + dialed + "@127.0.0.1:" + AppConfig.Instance.FsEndpointConfig.listenPort;
 
         /// <summary>A new phone user (sip:N@127.0.0.1 on the switch, N a number after the prefix), signed in to Lync as sip:N@Domain.</summary>
-        TordalorUserEndpoint SignIn(bool locked = false, string prefix = "")
+        TordalorUserEndpoint SignIn(string prefix = "")
         {
             var endpoint = PhoneSteps.SignIn(_service, prefix + PhoneSteps.NewUser());
-            endpoint.IsLocked = locked;
             // signed in once the endpoint takes calls (OcsEndpointsMgr registers for them last)
             var takesCalls = typeof(LocalEndpoint).GetMethod("HasCallHandler", BindingFlags.NonPublic | BindingFlags.Instance);
             PhoneSteps.Until(() => endpoint.UserEndpoint != null && endpoint.PresencePublisher != null
@@ -207,12 +206,15 @@ namespace Tordalor.Tests
             var alice = SignIn();
             FarCall bob;
             var phone = Talk(alice, out bob);
+            int log = _service.Log.Logs.Count;
             var parkCall = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(AppConfig.Instance.GeneralConfig.callParkNumber));
             Assert.True(parkCall.WaitForAnswer(Timeout));
             Assert.True(parkCall.Answered);
             Assert.True(Ends(bob));
             Assert.True(Ends(phone));
             Assert.True(parkCall.WaitForEnd(Timeout));
+            // the park call ends once the orbit number is spoken, not on a failed announcement
+            Assert.Contains(_service.Log.Logs.Skip(log), l => l.Contains("TTS park speak completed successfully"));
         }
 
         /// <summary>The phone dials: the call the service places to Lync for it, or null when it answers the phone itself.</summary>
@@ -259,7 +261,9 @@ namespace Tordalor.Tests
         [Fact]
         public void ALockedPhoneReachesOnlyTheEmergencyNumber()
         {
-            var locked = SignIn(locked: true);
+            var locked = SignIn();
+            // locked as the web admin locks a phone: the admin API's setLock
+            Assert.Contains("stat=\"ok\"", _service.Api("method=setLock&user=" + locked.UserEndpoint.OwnerUri + "&lock=true").Body);
             FarCall phone;
             Assert.Null(Dial(locked, "5551234", out phone));
             Assert.True(phone.Answered);
