@@ -49,10 +49,9 @@ namespace Tordalor.Tests
         static string ToSwitchPlatform(string dialed) => "sip:" + dialed + "@127.0.0.1:" + AppConfig.Instance.FsEndpointConfig.listenPort;
 
         /// <summary>A new phone user (sip:N@127.0.0.1 on the switch, N a number after the prefix), signed in to Lync as sip:N@Domain.</summary>
-        TordalorUserEndpoint SignIn(bool locked = false, string prefix = "")
+        TordalorUserEndpoint SignIn(string prefix = "")
         {
             var endpoint = PhoneSteps.SignIn(_service, prefix + PhoneSteps.NewUser());
-            endpoint.IsLocked = locked;
             // signed in once the endpoint takes calls (OcsEndpointsMgr registers for them last)
             var takesCalls = typeof(LocalEndpoint).GetMethod("HasCallHandler", BindingFlags.NonPublic | BindingFlags.Instance);
             PhoneSteps.Until(() => endpoint.UserEndpoint != null && endpoint.PresencePublisher != null
@@ -207,12 +206,15 @@ namespace Tordalor.Tests
             var alice = SignIn();
             FarCall bob;
             var phone = Talk(alice, out bob);
+            int log = _service.Log.Logs.Count;
             var parkCall = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(AppConfig.Instance.GeneralConfig.callParkNumber));
             Assert.True(parkCall.WaitForAnswer(Timeout));
             Assert.True(parkCall.Answered);
             Assert.True(Ends(bob));
             Assert.True(Ends(phone));
             Assert.True(parkCall.WaitForEnd(Timeout));
+            // the park call ends once the orbit number is spoken, not on a failed announcement
+            Assert.Contains(_service.Log.Logs.Skip(log), l => l.Contains("TTS park speak completed successfully"));
         }
 
         /// <summary>The phone dials: the call the service places to Lync for it, or null when it answers the phone itself.</summary>
@@ -259,7 +261,9 @@ namespace Tordalor.Tests
         [Fact]
         public void ALockedPhoneReachesOnlyTheEmergencyNumber()
         {
-            var locked = SignIn(locked: true);
+            var locked = SignIn();
+            // locked as the web admin locks a phone: the admin API's setLock
+            Assert.Contains("stat=\"ok\"", _service.Api("method=setLock&user=" + locked.UserEndpoint.OwnerUri + "&lock=true").Body);
             FarCall phone;
             Assert.Null(Dial(locked, "5551234", out phone));
             Assert.True(phone.Answered);
@@ -441,7 +445,7 @@ namespace Tordalor.Tests
                 Assert.True(denied.WaitForAnswer(Timeout));
                 Assert.Equal(488, denied.RefusedWith);
 
-                FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)),
+                var directLeg = FarEnd.OfferCall(alice.FsSipUri, ToSwitchPlatform(User(bob)),
                     new[] { uuid, new SignalingHeader("X-TORDALOR-EP-UA", "Phone 1.0"), new SignalingHeader("X-TORDALOR-DIRECT-MEDIA", "true") }, direct);
                 // the switch sends the second leg once the first is in (FreeSwitchEndpoint keeps it waiting for its pair)
                 var pending = typeof(FreeSwitchEndpoint).GetField("_directMediaDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service.Ocs2Fs.FsEndpoint);
@@ -452,10 +456,16 @@ namespace Tordalor.Tests
                 var bobsPhone = NextCall(bob.FsSipUri);
                 Assert.Equal(direct, bobsPhone.Offer);
                 Assert.Equal("true", Header(bobsPhone, "X-TORDALOR-DIRECT-MEDIA"));
-                bobsPhone.Answer();
-                Assert.True(relayedLeg.WaitForAnswer(Timeout));
-                Assert.True(relayedLeg.Answered);
-                Assert.IsType<DirectMedia.DirectMediaB2bua>(relayedLeg.Call.ApplicationContext);
+                // bob's phone takes the direct media (the switch's 200 OK says so): the call goes over to the direct leg, the relayed one is let go
+                bobsPhone.Answer(null, new[] { new SignalingHeader("X-TORDALOR-DIRECT-MEDIA", "true") });
+                Assert.True(directLeg.WaitForAnswer(Timeout));
+                Assert.True(directLeg.Answered);
+                Assert.Equal(bobsPhone.AnswerSdp, directLeg.AnswerSdp);
+                var b2bua = Assert.IsType<DirectMedia.DirectMediaB2bua>(directLeg.Call.ApplicationContext);
+                Assert.True(b2bua.DirectMediaMode);
+                Assert.Same(directLeg.Call, b2bua.IncomingCall);
+                Assert.True(Ends(relayedLeg));
+                Assert.False(relayedLeg.Answered);
             }, fromLync: true);
         }
     }
