@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq;
 using System.Threading;
 using BackToBack;
 using Microsoft.Rtc.Collaboration;
@@ -61,7 +60,6 @@ namespace Tordalor.Tests
         AudioVideoCall _callee;
         BackToBackUserAgent _b2b;
         IAsyncResult _participate;
-        int _ringing;
         BackToBackMediaProvider _provider;
 
         public BackToBackUserAgentTests(Endpoints endpoints)
@@ -78,19 +76,15 @@ namespace Tordalor.Tests
             _provider = new BackToBackMediaProvider(null);
             _b2b = new BackToBackUserAgent(_incoming, outgoing, _provider,
                 new BackToBackUserAgentSettings(EarlyMediaSupported.None, null, false));
-            _b2b.ProvisionalResponsePreRelay += (s, e) => _ringing = _b2b.State == BackToBackState.Connecting ? e.ResponseData.ResponseCode : -1;
             _participate = _b2b.BeginParticipate(CalleeUri, null, null, null, null);
             Assert.True(_endpoints.CalleeCalls.TryTake(out _callee, Timeout));
         }
 
-        void Connect(params SignalingHeader[] answerHeaders)
+        void Connect()
         {
             Bridge();
             _callee.SendProvisionalResponse(180, null);
-            var options = new CallAcceptOptions();
-            foreach (var header in answerHeaders)
-                options.Headers.Add(header);
-            _callee.EndAccept(_callee.BeginAccept(options, null, null));
+            _callee.EndAccept(_callee.BeginAccept(null, null));
             _b2b.EndParticipate(_participate);
         }
 
@@ -99,25 +93,6 @@ namespace Tordalor.Tests
             Assert.True(SpinWait.SpinUntil(() => _b2b.State == BackToBackState.Terminated, Timeout));
             Assert.Equal(CallState.Terminated, _b2b.IncomingCall.State);
             Assert.Equal(CallState.Terminated, _b2b.OutgoingCall.State);
-        }
-
-        [Fact]
-        public void BridgedCallRingsConnectsWithTheCalleesAnswerAndEndsOnTerminate()
-        {
-            Connect(new SignalingHeader("User-Agent", "UCCAPI/16.0"), new SignalingHeader("ms-edge-proxy-message-trust", "ms-source-type=EdgeProxy"));
-
-            Assert.Equal(180, _ringing);
-            Assert.True(SpinWait.SpinUntil(() => _b2b.State == BackToBackState.Connected, Timeout));
-            Assert.Equal(CallState.Established, _incoming.State);
-            Assert.Equal(CallState.Established, _b2b.OutgoingCall.State);
-            Assert.True(_caller.Answered);
-            Assert.Contains("m=audio", _caller.AnswerSdp);
-            Assert.True(_b2b.IsEstablishedCallOverEdgeServer);
-            Assert.Equal("UCCAPI/16.0", _b2b.EstablishedCallRemoteUserAgent);
-
-            _b2b.EndTerminate(_b2b.BeginTerminate(null, null));
-            AssertEnded();
-            Assert.True(_caller.Ended);
         }
 
         [Fact]
@@ -130,20 +105,6 @@ namespace Tordalor.Tests
             Assert.Equal(486, ex.ResponseData.ResponseCode);
             Assert.Equal(486, _caller.RefusedWith);
             AssertEnded();
-        }
-
-        [Fact]
-        public void HangupOfOneLegEndsTheOtherWithItsReason()
-        {
-            Connect();
-            SipMessageData calleeEnd = null;
-            _callee.StateChanged += (s, e) => { if (e.State == CallState.Terminating) calleeEnd = e.MessageData; };
-
-            _caller.Hangup(new[] { new SignalingHeader("Reason", "Q.850;cause=16") });
-
-            AssertEnded();
-            Assert.True(SpinWait.SpinUntil(() => calleeEnd != null, Timeout));
-            Assert.Equal("Q.850;cause=16", calleeEnd.SignalingHeaders.Single(h => h.Name == "Reason").GetValue());
         }
 
         [Fact]

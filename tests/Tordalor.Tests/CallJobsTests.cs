@@ -117,12 +117,21 @@ namespace Tordalor.Tests
                 var toLync = NextCall(LyncNumber("5551234"));
                 Assert.Equal(alice.UserEndpoint.OwnerUri, toLync.FromUri);
                 Assert.Equal(fromPhone.Call.CallId, Header(toLync, "X-TORDALOR-CORRID"));
-                Assert.IsType<BackToBack.BackToBackUserAgent>(toLync.Call.ApplicationContext);
-                toLync.Answer();
+                var b2b = Assert.IsType<BackToBack.BackToBackUserAgent>(toLync.Call.ApplicationContext);
+                int ringing = 0;
+                b2b.ProvisionalResponsePreRelay += (s, e) => ringing = b2b.State == BackToBack.BackToBackState.Connecting ? e.ResponseData.ResponseCode : -1;
+                toLync.Ring();
+                Assert.True(SpinWait.SpinUntil(() => ringing != 0, Timeout));
+                Assert.Equal(180, ringing);
+                toLync.Answer(null, new[] { new SignalingHeader("User-Agent", "UCCAPI/16.0") });
                 Assert.True(fromPhone.WaitForAnswer(Timeout));
                 Assert.True(fromPhone.Answered);
-                fromPhone.Hangup();
+                Assert.Contains("m=audio", fromPhone.AnswerSdp);
+                Assert.True(SpinWait.SpinUntil(() => b2b.State == BackToBack.BackToBackState.Connected, Timeout));
+                Assert.Equal("UCCAPI/16.0", b2b.EstablishedCallRemoteUserAgent);
+                fromPhone.Hangup(new[] { new SignalingHeader("Reason", "Q.850;cause=16") });
                 Assert.True(toLync.WaitForEnd(Timeout));
+                Assert.Equal("Q.850;cause=16", toLync.EndHeaders.Single(h => h.Name == "Reason").GetValue());
 
                 var unknown = FarEnd.OfferCall("sip:2999@127.0.0.1", ToSwitchPlatform("5551234"));
                 Assert.True(unknown.WaitForAnswer(Timeout));

@@ -36,7 +36,7 @@ namespace Tordalor.Tests
         [Fact]
         public void CallErrorCountersAreNamedFromTheSipCodeTable()
         {
-            Assert.NotNull(TordalorCallTracker.Instance);
+            SipCodesDict.Init();
             var counters = new CallCounters();
             foreach (int code in new[] { 486, 404, 486, 499, 0, 700 })
                 counters.SafeIncErrCodeCnt(code);

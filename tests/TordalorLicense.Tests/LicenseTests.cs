@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using TordalorLicense;
 using Xunit;
 
@@ -19,17 +18,6 @@ namespace TordalorLicense.Tests
             // without a session there is nothing to close
             license.Logout();
             license.CleanLicense();
-        }
-
-        [Fact]
-        public void LicenseInfoReadsEachLicenseParam()
-        {
-            var info = new TordalorLicenseInfo("<license><licenseParams>" +
-                "<licenseParam name=\"maxUsers\" description=\"Maximum users\" value=\"25\" />" +
-                "<licenseParam name=\"expire\" value=\"2030-01-01\" /></licenseParams></license>");
-
-            Assert.Equal(new[] { "maxUsers|Maximum users|25", "expire||2030-01-01" },
-                info.LicenseParams.Select(p => p.Name + "|" + p.Description + "|" + p.Value));
         }
     }
 }

@@ -1,6 +1,3 @@
-// The wizard's settings: the help pages its Help buttons open, and the TFTP server's root folder
-// and settings file that the TFTP step writes. Application-scoped: a deployment points the help
-// entries at its help site in tordalor_setup_new.exe.config.
 namespace tordalor_setup.Properties {
     
     
