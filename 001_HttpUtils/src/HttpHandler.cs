@@ -258,9 +258,10 @@ namespace HttpUtils
                 }
                 catch (Exception e)
                 {
-                    // Processing errors are only logged. The accept loop has already been
-                    // re-armed, so it keeps running.
+                    // Processing errors are logged and answered with 500. The accept loop has
+                    // already been re-armed, so it keeps running.
                     log.WarnException("Error processing http request", e);
+                    SendResponseWithoutBody(ctx, 500, "Error processing http request");
                 }
                 finally
                 {
@@ -556,7 +557,7 @@ namespace HttpUtils
             {
                 response.ContentType = contentType;
                 // ContentLength64 comes from the encoded byte count, not from body.Length.
-                byte[] bigResponse = System.Text.Encoding.ASCII.GetBytes(body);
+                byte[] bigResponse = System.Text.Encoding.UTF8.GetBytes(body);
                 response.ContentLength64 = bigResponse.Length;
                 outputStream = response.OutputStream;
                 // The write finishes in StreamWriteEnd, which closes the stream and the response.

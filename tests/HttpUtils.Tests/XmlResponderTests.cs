@@ -110,6 +110,32 @@ namespace HttpUtils.Tests
         }
 
         [Fact]
+        public void APrefixHandlersReplyIsUtf8AndItsFailureIsAnswered()
+        {
+            string url = FreeUrl();
+            var handler = new HttpHandler();
+            handler.AddPrefixHandler(url, (context, queryParams) =>
+            {
+                if (queryParams["fail"] != null)
+                    throw new InvalidOperationException("handler failed");
+                handler.SendResponseOk(context, "text/xml", "<user name=\"Zoë\"/>");
+            });
+            handler.Start();
+            try
+            {
+                using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
+                {
+                    Assert.Equal("<user name=\"Zoë\"/>", Encoding.UTF8.GetString(client.GetByteArrayAsync(url + "?user=1").Result));
+                    Assert.Equal(HttpStatusCode.InternalServerError, client.GetAsync(url + "?fail=1").Result.StatusCode);
+                }
+            }
+            finally
+            {
+                handler.Stop();
+            }
+        }
+
+        [Fact]
         public void RequestsOverTheLimitAreDenied()
         {
             string url = FreeUrl();
