@@ -23,6 +23,7 @@ namespace TordalorHttpCfg
 
         StringBuilder _stdoutSb = new StringBuilder(256, 4096);
         StringBuilder _stderrSb = new StringBuilder(256, 1024);
+        String _key; // key of the async process, kept for use after it has exited
 
         static Int32 _runningProcesses = 0; // keep count of running processes
         static object _syncRoot = new Object(); // used to keep _asyncDict consistent
@@ -122,11 +123,6 @@ namespace TordalorHttpCfg
 
             Process process = new Process();
             process.StartInfo = psi;
-            if (maxWaitSecs == 0)
-            {
-                process.EnableRaisingEvents = true; // enable process Exited event only for async execution
-                process.Exited += new EventHandler(process_Exited);
-            }
             process.OutputDataReceived += new DataReceivedEventHandler(process_OutputDataReceived);
             process.ErrorDataReceived += new DataReceivedEventHandler(process_ErrorDataReceived);
 
@@ -136,7 +132,16 @@ namespace TordalorHttpCfg
             process.BeginErrorReadLine();
 
             Interlocked.Increment(ref _runningProcesses);
-            log.Info("Process ID {0} started. Total processes: {1}", process.Id, _runningProcesses);
+            Int32 pid = process.Id;
+            log.Info("Process ID {0} started. Total processes: {1}", pid, _runningProcesses);
+            if (maxWaitSecs == 0)
+            {
+                _key = GetProcessKey(process);
+                // Hooked once the readers run and the count is raised: a process that has already
+                // ended raises Exited at once, and its handler may close process from here on.
+                process.Exited += new EventHandler(process_Exited);
+                process.EnableRaisingEvents = true; // enable process Exited event only for async execution
+            }
 
             var runResult = new RunResult();
 
@@ -177,10 +182,10 @@ namespace TordalorHttpCfg
             {
                 lock (_syncRoot)
                 {
-                    _asyncDict[process.Id] = this;
+                    _asyncDict[pid] = this;
                 }
-                runResult.Id = process.Id;
-                runResult.Key = GetProcessKey(process);
+                runResult.Id = pid;
+                runResult.Key = _key;
             }
 
             return runResult;
@@ -223,6 +228,7 @@ namespace TordalorHttpCfg
         {
             using (Process process = sender as Process)
             {
+                process.WaitForExit(); // let the output readers finish before the close below
                 if (Interlocked.Decrement(ref _runningProcesses) < 0)
                 {
                     _runningProcesses = 0;
@@ -234,15 +240,19 @@ namespace TordalorHttpCfg
 
         public static RunResult Stop(Int32 pid, string key)
         {
-            using (Process process = Process.GetProcessById(pid))
+            using (Process process = FindProcess(pid))
             {
-                if (GetProcessKey(process) != key)
+                bool isLive = process != null && GetProcessKey(process) == key;
+                if (!isLive && !IsTrackedKey(pid, key))
                 {
-                    process.Close(); // each call to start must have a matching call to close
+                    if (process != null)
+                    {
+                        process.Close(); // each call to start must have a matching call to close
+                    }
                     throw new InvalidOperationException("Invalid key for process");
                 }
                 log.Info("Trying to stop process {0}", pid);
-                if (process.HasExited)
+                if (!isLive || process.HasExited)
                 {
                     log.Warn("Process {0} has already exited", pid);
                 }
@@ -252,12 +262,12 @@ namespace TordalorHttpCfg
                     log.Info("Killed process {0}", pid);
                 }
 
-                if (Interlocked.Decrement(ref _runningProcesses) < 0)
-                {
-                    _runningProcesses = 0;
-                }
+                // the running count is updated by the Exited handler of the started process
 
-                process.Close(); // each call to start must have a matching call to close
+                if (process != null)
+                {
+                    process.Close(); // each call to start must have a matching call to close
+                }
 
                 RunFile runFile;
                 lock (_syncRoot)
@@ -277,6 +287,27 @@ namespace TordalorHttpCfg
                     Stdout = runFile._stdoutSb.ToString(),
                     Stderr = runFile._stderrSb.ToString()
                 };
+            }
+        }
+
+        private static Process FindProcess(Int32 pid)
+        {
+            try
+            {
+                return Process.GetProcessById(pid);
+            }
+            catch (ArgumentException)
+            {
+                return null; // process is no longer running
+            }
+        }
+
+        private static bool IsTrackedKey(Int32 pid, string key)
+        {
+            lock (_syncRoot)
+            {
+                RunFile runFile;
+                return _asyncDict.TryGetValue(pid, out runFile) && runFile._key == key;
             }
         }
 

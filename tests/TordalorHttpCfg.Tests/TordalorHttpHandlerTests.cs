@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using Xunit;
@@ -136,6 +137,21 @@ namespace TordalorHttpCfg.Tests
                 exited = true; // already gone
             }
             Assert.True(exited);
+
+            // one that has ended on its own is stopped all the same, with its output
+            XElement ended = Call("runFile&name=hello.sh&args=there&maxWaitSecs=0").Element("runFile");
+            try
+            {
+                Process.GetProcessById((int)ended.Attribute("id")).WaitForExit(5000);
+            }
+            catch (ArgumentException)
+            {
+                // already gone
+            }
+            Thread.Sleep(500); // its output readers finish
+            XElement output = Call("stopProcess&id=" + (int)ended.Attribute("id") + "&key=" + (string)ended.Attribute("key"));
+            Assert.Equal("ok", (string)output.Attribute("stat"));
+            Assert.Equal("hello there", ((string)output.Element("runFile").Attribute("stdout")).Trim());
         }
 
         [Fact]
