@@ -519,7 +519,7 @@ namespace LyncTORDALORDialer
                 {
                     string[] servers = serversAddrs.Split(new[] { DELIMITIER_SPSS }, StringSplitOptions.None);
                     string firstServer = servers[0];
-                    string secondServer = servers[1];
+                    string secondServer = servers.Length > 1 ? servers[1] : "";
                     if (!string.IsNullOrEmpty(firstServer))
                     {
                         Properties.Settings.Default.TordalorUri = GetIp(firstServer, PORT); // append :5555
