@@ -55,9 +55,14 @@ namespace OldTORDALORDialerUninstall
                 // A missing or non-string value fails into the catch below, so installation still
                 // goes on.
                 string myValue = (string)myKey.GetValue(valueName);
-                // Process.Start returns without waiting, so the old uninstaller may still be
-                // running when installation continues.
-                System.Diagnostics.Process.Start(myValue, "/SILENT");
+                // Wait for the old uninstaller to finish before installation continues.
+                using (Process uninstaller = System.Diagnostics.Process.Start(myValue, "/SILENT"))
+                {
+                    if (uninstaller != null)
+                    {
+                        uninstaller.WaitForExit();
+                    }
+                }
 
 
                 System.Console.WriteLine(myValue);
