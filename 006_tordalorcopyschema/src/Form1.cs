@@ -276,12 +276,12 @@ namespace tordalor_copy_schema
                 command.CommandText = @"CREATE LOGIN [tordalor_db] WITH PASSWORD = '<tordalor_db_password>',CHECK_EXPIRATION = OFF,CHECK_POLICY = OFF,DEFAULT_DATABASE = [tordalor_db],DEFAULT_LANGUAGE = [us_english]";
                 command.ExecuteNonQuery();
             
-                command.CommandText = "EXEC sys.sp_addsrvrolemember @loginame = N'tordalor_db', @rolename = N'sysadmin'";
+                command.CommandText = "use tordalor_db";
                 command.ExecuteNonQuery();
             
 
-                // The command is still in master context, so this user and its db_owner membership
-                // are created in master.
+                // The command is now in tordalor_db context, so this user and its db_owner membership
+                // are created in tordalor_db.
                 command.CommandText = "CREATE USER [tordalor_db] FOR LOGIN [tordalor_db]";
                 command.ExecuteNonQuery();
 
