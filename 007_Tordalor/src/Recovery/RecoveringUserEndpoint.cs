@@ -176,11 +176,6 @@ namespace Tordalor.Recovery
 			EndTerminate(ar);
 
 			log.Debug("'{0}' is now terminated and will not try to recover", _ownerUri);
-
-			if (this.Terminated != null)
-			{
-				this.Terminated(this, EventArgs.Empty);
-			}
 		}
 
 		/// <summary>
@@ -351,6 +346,7 @@ namespace Tordalor.Recovery
 			// Cleared so the next failure fetches a fresh list sorted against the registrar now in
 			// use.
 			_recoveryRegistrars = null;
+			_recoveryStart = DateTime.MinValue;
 
 			if (EndpointInitOrRecovered != null)
 			{
@@ -481,6 +477,10 @@ namespace Tordalor.Recovery
 			{
 				_recoveryRegistrars = _recoveryManager.GetUserSortedRegistrars(_ownerUri, _preferredServer, _currentServer, _currentPort);
 				_nextRegistrarIndex = 0;
+				if (_recoveryRegistrars == null || _recoveryRegistrars.Count() == 0)
+				{
+					return null;
+				}
 			}
 
 			return _recoveryRegistrars[_nextRegistrarIndex++];
