@@ -64,7 +64,7 @@ namespace Tordalor.Blf
 
         /// <summary>
         /// {0} is the entity URI, {1} is "open" or "closed", {2} is the rpid activities block or
-        /// nothing, and {3} is the note. The note text is inserted as it is.
+        /// nothing, and {3} is the note. The note text is XML-escaped before insertion.
         /// </summary>
         private static string _notifBodyTemplate =
             "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?> \n" +
@@ -446,7 +446,7 @@ namespace Tordalor.Blf
             return string.Format(_notifBodyTemplate,
                 "sip:" + fsRawTarget, // as sent by FS
                 openStr,
-                rpidActivity, note);
+                rpidActivity, System.Security.SecurityElement.Escape(note));
         }
 
         // FS subscribe states: {active, trying, pending, terminated}
@@ -518,10 +518,10 @@ namespace Tordalor.Blf
                 string.Format(_fsPresenceNotifyBodyCmdTemplate,
                 "PRESENCE_IN",
                 _hostname,
-                fsRawTarget,
+                StripLineBreaks(fsRawTarget),
                 thisDialogVersion,
                 dialogStateStr,
-                fsSubscribeCallId,
+                StripLineBreaks(fsSubscribeCallId),
                 contentType,
                 body.Length,
                 body),
@@ -529,6 +529,11 @@ namespace Tordalor.Blf
                  null);
 
             _fsSocketManager.SendCommand(cmd);
+        }
+
+        private static string StripLineBreaks(string value)
+        {
+            return value == null ? null : value.Replace("\r", string.Empty).Replace("\n", string.Empty);
         }
 
         /// <summary>
