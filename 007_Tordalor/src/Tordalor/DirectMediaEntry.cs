@@ -131,11 +131,11 @@ namespace Tordalor {
                     FsIncomingDirectCallTerminated(this, EventArgs.Empty);
                 }
 
-                // Only a direct win tears down the whole entry. Otherwise the FS non-direct call
-                // is left up and just the OCS-side call is hung up.
+                // Only a direct win tears down the whole entry. With no winner yet, the FS non-direct
+                // call is left up and just the OCS-side call is hung up; a non-direct win is left up.
                 if (_establishedCallType == CallType.DirectMedia) {
                     TerminateAndCleanup();
-                } else {
+                } else if (_establishedCallType == CallType.None) {
                     if (OcsIncomingNonDirectCall != null && OcsIncomingNonDirectCall.State != CallState.Terminated) {
                         OcsIncomingNonDirectCall.BeginTerminate(CallTerminated, OcsIncomingNonDirectCall);
                     }
