@@ -908,6 +908,26 @@ namespace Tordalor
             catch (Exception e)
             {
                 log.WarnException("Exception in CompleteSendQuery. More Details:", e);
+                SafeDecline(asyncDst.InAvCall, 404);
+                Conversation outConv = asyncDst.OutAvCall.Conversation;
+                try
+                {
+                    outConv.BeginTerminate(r =>
+                    {
+                        try
+                        {
+                            outConv.EndTerminate(r);
+                        }
+                        catch (Exception ex)
+                        {
+                            log.WarnException("Conversation EndTerminate error", ex);
+                        }
+                    }, null);
+                }
+                catch (Exception ex)
+                {
+                    log.WarnException("Conversation BeginTerminate error", ex);
+                }
                 return;
             }
 
