@@ -41,7 +41,7 @@ namespace Tordalor
         /// <summary>
         /// Tordalor.Api.Listen.Password - Password for the api BaseUrl. Use this with the listen username and the listenApiUrl to create a basic http auth header
         /// </summary>
-        [ConfigurationProperty("listenApiPassword", IsRequired = false, DefaultValue = "1234")]
+        [ConfigurationProperty("listenApiPassword", IsRequired = false, DefaultValue = "")]
         public string listenApiPassword
         {
             get { return (String)this["listenApiPassword"].ToString(); }
@@ -71,7 +71,7 @@ namespace Tordalor
         /// <summary>
         /// Tordalor.Api.Admin.Password - Administraive API password. Use these with the username and BaseUrl to construct a basic http auth header.
         /// </summary>
-        [ConfigurationProperty("adminApiPassword", IsRequired = false, DefaultValue = "Admin")]
+        [ConfigurationProperty("adminApiPassword", IsRequired = false, DefaultValue = "")]
         public string adminApiPassword
         {
             get { return (String)this["adminApiPassword"].ToString(); }
