@@ -101,6 +101,12 @@ namespace Tordalor.HttpApi
             // This assigns rather than appends, replacing whatever Result held before. Later steps
             // append to this text.
             _tordalorResponse.DbgResult.Result = string.Format("UserEndpoint '{0}' established OK", userEndpoint.OwnerUri);
+            if (_timerItem == null)
+            {
+                // The live duration ran out while signing in, so sign out now.
+                TerminateUserEndpoint();
+                return;
+            }
             DoOperateEstablishedUserEndpoint();
         }
 
