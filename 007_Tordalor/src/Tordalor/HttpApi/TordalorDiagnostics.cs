@@ -142,7 +142,7 @@ namespace Tordalor.HttpApi
 
             if ((!callTo.Contains('@')) && (!callTo.StartsWith("tel:")))
                 callTo = @"tel:" + callTo;  // user isn't in format sip:aaa@bbb or tel:0521234123 so assuming its telephone number
-            else if (!callTo.StartsWith("sip:"))
+            else if ((!callTo.StartsWith("sip:")) && (!callTo.StartsWith("tel:")))
                 callTo = "sip:" + callTo;
                                                                           
             string server = HttpHandler.GetSingleVal(queryParams, "server");
