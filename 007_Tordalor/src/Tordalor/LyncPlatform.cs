@@ -129,6 +129,7 @@ namespace Tordalor
                 string error = String.Format("Timeout waiting for auto provisioned application endpoints\n"
                     + "Verify configuration by running PS 'Get-CsTrustedApplicationEndpoint -ApplicationId {0}'", applicationId);
                 TordalorEventLogger.Instance.Fatal(EventLogFailureDesc.ApplicationEndpointFailure, error);
+                _collabPlatform.EndShutdown(_collabPlatform.BeginShutdown(null, null));
                 throw new OperationTimeoutException(error);
             }
             return;
