@@ -284,9 +284,10 @@ namespace Tordalor.MusicOnHold
                 isMohCall = (_holdInitiator != HoldInitiator.Fs);
             }
 
-            // Must run before _mohCall or _inactiveHoldingCall is set for this call, because the
-            // second call looks up the call that arrived first. Can throw
+            // The field for this call is stored before the lock is taken, so whichever call takes
+            // the lock second finds the other one. Can throw
             // InvalidOperationException, which leaves this method before any handler is attached.
+            if (isMohCall) { _mohCall = avCall; } else { _inactiveHoldingCall = avCall; }
             SetCallTerminateConnectors(avCall, isCallFromOcs);
             // Keeps the remote end of the replaced leg from ending the other party's call. Throws
             // if the replaced leg has no IBackToBackCall context.
@@ -308,8 +309,8 @@ namespace Tordalor.MusicOnHold
                 _mohCall = avCall;
 
                 // Replaces the other party's B2B context with a stub that pairs it with the music
-                // call. After this, DisableB2bOtherCallTermination must not be given that call,
-                // because the stub throws.
+                // call. After this, DisableB2bOtherCallTermination on that call reaches the stub,
+                // which ignores it.
                 MohDummyB2b dummyB2bCall = new MohDummyB2b(otherPartyCall, _mohCall);
                 otherPartyCall.ApplicationContext = (IBackToBackCall) dummyB2bCall;
 
@@ -716,7 +717,6 @@ namespace Tordalor.MusicOnHold
 
             public void DisableOtherCallTerminateOnRemoteTermination(bool val)
             {
-                throw new NotImplementedException();
             }
         }
     }
