@@ -86,8 +86,8 @@ namespace Tordalor.Notifications
         }
 
         /// <summary>
-        /// Only Failed states are acted on. Each failed target is dropped from the context and gets
-        /// its own "failed" result notice.
+        /// Only Failed states are acted on. Each failed contact target is dropped from the context
+        /// and gets its own "failed" result notice. The extra target is skipped.
         /// </summary>
         private void RpvSubscriptionStateChanged(object sender, RemoteSubscriptionStateChangedEventArgs e)
         {
@@ -101,6 +101,10 @@ namespace Tordalor.Notifications
 
                 if (kpair.Value.State == RemotePresentitySubscriptionState.Failed)
                 {
+                    if (kpair.Key.Uri.Equals(_rpvDummyWorkaroundTarget, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
                     if (rpv.ApplicationContext != null)
                     {
                         context = (OneTimeRpvContext)rpv.ApplicationContext;
@@ -127,6 +131,7 @@ namespace Tordalor.Notifications
                             // A request with some failed contacts therefore gets a "failed" notice
                             // per failure followed by one "success".
                             rpv.BeginTerminate(new AsyncCallback(RpvTerminated), new RpvTerminatedState(rpv, context.UserRequest));
+                            context = null;
                         }
 
                     }
@@ -170,7 +175,7 @@ namespace Tordalor.Notifications
                 if (contactInfoNotif != null)
                 {
                     contactInfoNotifList.Add(contactInfoNotif);
-                    if (context != null)
+                    if (context != null && rpv.ApplicationContext != null)
                     {
                         // The target was already removed, for example by a repeated notification
                         // or by a URI mismatch.
