@@ -72,7 +72,7 @@ namespace Tordalor.Notifications
       UserReqState state = new UserReqState(userReq, ApplicationEndpoint);
       try {
         // One request per instance; a second call is rejected. That exception is caught below and
-        // only logged, so the caller gets no result notification.
+        // the caller gets a failure result notification.
         if (UserRequest == null)
           UserRequest = userReq;
         else {
@@ -86,7 +86,9 @@ namespace Tordalor.Notifications
         ApplicationEndpoint.PresenceServices.BeginPresenceQuery(targets, categoryNames, PresenceNotificationReceived, GetPresenceRequestCompleted, state);
       }
       catch (Exception ex) {
-        log.WarnException("GetPresence failed on BeginPresenceQuery()", ex);
+        string err = "GetPresence failed on BeginPresenceQuery()";
+        log.WarnException(err, ex);
+        CommonNoticications.SendAsyncResultNotif(state.UserReq, ResponseStatus.Failed, err);//sending response to client - failure
       }
     }
 
