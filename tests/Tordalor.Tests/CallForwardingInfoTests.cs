@@ -32,6 +32,10 @@ namespace Tordalor.Tests
             Assert.True(again.WorkHoursOnly);
             Assert.Equal(info.TargetPhoneOrUri, again.TargetPhoneOrUri);
             Assert.Equal(new[] { "sip:bob@example.com" }, again.GetTeamCallGroup());
+
+            // work hours without a mode that the flags name is still written back
+            var hoursOnly = new CallForwardingInfo(xml.Replace("enablecf forward_immediate work_hours", "work_hours"));
+            Assert.Contains("<list name=\"team\">", hoursOnly.Serialize(null));
         }
     }
 }

@@ -201,6 +201,7 @@ namespace Tordalor.Notifications
             else if (waitBeforeForwardFromXmpp > maxWaitBeforeForwardSeconds)
             {
                 log.Warn(string.Format("Illegal value '{0}' of parameter 'waitBeforeForward', it will be set '0'", waitBeforeForwardFromXmpp, maxWaitBeforeForwardSeconds));
+                WaitBeforeForward = 0;
             }
             else
             {
@@ -433,7 +434,7 @@ namespace Tordalor.Notifications
                     {
                         lenNew = o.Lists[listName].Length;
                     }
-                    if (lenOld != lenNew)
+                    if (lenOld != lenNew || Lists[listName] != o.Lists[listName])
                     {
                         Lists[listName] = o.Lists[listName];
                     }
@@ -609,7 +610,7 @@ namespace Tordalor.Notifications
             // work_hours is joined onto the last flag with a space, not added as its own element.
             // For example, {"enablecf", "forward_immediate"} becomes {"enablecf",
             // "forward_immediate work_hours"}, and TurnOff's {""} becomes {" work_hours"}.
-            if (WorkHoursOnly && flags.Length > 0)
+            if (WorkHoursOnly && flags != null && flags.Length > 0)
             {
                 // concat with existing
                 flags[flags.Length - 1] += " work_hours";
