@@ -422,7 +422,7 @@ namespace Tordalor
             }
             tordalorEndpoint.MediationBypassConfig = mediationBypassConfig;
             tordalorEndpoint.EmergencySettings = new EmergencySettings(properties);
-            if (!AppConfig.Instance.GeneralConfig.disableIce)
+            if (!AppConfig.Instance.GeneralConfig.disableIce && properties != null)
             {
                 string mrasUri = properties.ServerConfiguration.Properties["mrasUri"];
                 if (mrasUri != null)
@@ -808,7 +808,8 @@ namespace Tordalor
             {
                 try
                 {
-                    string fixedTo = FreeSwitchEndpoint.FixToUri(otherCall.Conversation.Endpoint as UserEndpoint, e.ForwardDestination);
+                    SipUriParser forwardUri;
+                    string fixedTo = SipUriParser.TryParse(e.ForwardDestination, out forwardUri) ? FreeSwitchEndpoint.FixToUri(otherCall.Conversation.Endpoint as UserEndpoint, forwardUri) : null;
                     if (string.IsNullOrEmpty(fixedTo))
                     {
                         log.Warn("Error fixing redirect destination '{0}'", e.ForwardDestination);
@@ -1224,8 +1225,12 @@ namespace Tordalor
                 string contact = HttpUtility.UrlDecode(eventParams["contact"]);
                 string from_user = HttpUtility.UrlDecode(eventParams["from-user"]);
                 string from_host = HttpUtility.UrlDecode(eventParams["from-host"]);
-                string ocsSipUri = BuildOcsSipUri(from_user, from_host);
                 string fsSipUri = BuildFsSipUri(from_user, from_host);
+                string ocsSipUri = TordalorUserEndpointDict.Instance.MapFsNumericUri2OcsUri(fsSipUri); // in case it's the same phone, we want to use the same OcsSipUri
+                if (ocsSipUri == null)
+                {
+                    ocsSipUri = BuildOcsSipUri(from_user, from_host);
+                }
                 if (string.IsNullOrEmpty(ocsSipUri) || string.IsNullOrEmpty(fsSipUri))
                 {
                     TordalorEventLogger.Instance.Error(EventLogFailureDesc.ConstructingSIPUriFailure,
@@ -1665,7 +1670,7 @@ namespace Tordalor
                     string.Format("Cannot find registered TORDALOR phone for '{0}'", caller));
                 return;
             }
-            SipUriParser inUri = inEndpoint.UserEndpoint.OwnerUri;
+            SipUriParser inUri = new SipUriParser(inEndpoint.UserEndpoint.OwnerUri);
             // preprocess called party
             TordalorUserEndpoint outEndpoint;
             if (_tordalorUserEndpointDict.TryGetValue(callee, out outEndpoint)
