@@ -62,7 +62,7 @@ namespace Tordalor.Park
                 _tts = new SpeechSynthesizer();
                 var spkConn = new SpeechSynthesisConnector();
                 spkConn.AttachFlow(flow);
-                spkConn.AudioFormat = Microsoft.Rtc.Collaboration.AudioVideo.AudioFormat.Pcm16K;
+                spkConn.AudioFormat = Microsoft.Rtc.Collaboration.AudioVideo.AudioFormat.LinearPCM8Khz16bitMono;
                 var sp8Kprop = new SpeechAudioFormatInfo(8000, AudioBitsPerSample.Sixteen, AudioChannel.Mono);
                 // The connector is attached to the flow and started before the synthesizer is
                 // given its stream.
