@@ -25,6 +25,7 @@ namespace Tordalor.PresenceApi
         private ThreadSafeDictionary<string, TargetInfoItem> _targetInfoDict;
         private SipPR_TargetDataDB _targetDataDb;
         private TimerItem _expiryTimer;
+        private readonly object _subscribeLock = new object();
 
         public PresenceApi PresenceApi { get; private set; }
 
@@ -125,9 +126,15 @@ namespace Tordalor.PresenceApi
             var expiryTimer = sender as TimerItem;
             // Expiring in memory first keeps the database refresh from rewriting rows for servers
             // that were just removed.
-            ExpireTargets();
-            RefreshUncommitedSubscriptionsInDb();
-            expiryTimer.Start();
+            try
+            {
+                ExpireTargets();
+                RefreshUncommitedSubscriptionsInDb();
+            }
+            finally
+            {
+                expiryTimer.Start();
+            }
         }
 
         /// <summary>
@@ -347,9 +354,19 @@ namespace Tordalor.PresenceApi
                 return null;
             }
 
-            targetInfoItem = new TargetInfoItem(target, _targetDataDb);
-            targetInfoItem.AddOrUpdateServer(notifServer, expireMinutes);
-            _targetInfoDict[target] = targetInfoItem;
+            lock (_subscribeLock)
+            {
+                if (!_targetInfoDict.TryGetValue(target, out targetInfoItem))
+                {
+                    targetInfoItem = new TargetInfoItem(target, _targetDataDb);
+                    targetInfoItem.AddOrUpdateServer(notifServer, expireMinutes);
+                    _targetInfoDict[target] = targetInfoItem;
+                }
+                else
+                {
+                    targetInfoItem.AddOrUpdateServer(notifServer, expireMinutes);
+                }
+            }
             log.Info("Target '{0}' not found. Adding/updating server: '{1}', expire minutes: {2}",
                 target, notifServer, expireMinutes);
 
