@@ -122,10 +122,16 @@ namespace Tordalor.PresenceApi
         public void _expiryTimer_Expired(object sender, EventArgs e)
         {
             TimerItem timer = sender as TimerItem;
-            ExpireUsers();
-            // The timer is re-armed only after the sweep has finished, so the next check comes 60
-            // seconds after the previous sweep ends.
-            timer.Start();
+            try
+            {
+                ExpireUsers();
+            }
+            finally
+            {
+                // The timer is re-armed only after the sweep has finished, so the next check comes 60
+                // seconds after the previous sweep ends.
+                timer.Start();
+            }
         }
 
         /// <summary>
@@ -356,13 +362,19 @@ namespace Tordalor.PresenceApi
         }
 
         /// <summary>
-        /// Handles UserTerminated: it unsubscribes itself and removes the entry by user name.
+        /// Handles UserTerminated: it unsubscribes itself and removes the entry by user name when
+        /// that entry is still the terminated item.
         /// </summary>
         private void RemoveTerminatedUserFromDict(object sender, EventArgs e)
         {
             UserInfoItem userInfo = sender as UserInfoItem;
             userInfo.UserTerminated -= RemoveTerminatedUserFromDict;
-            lock (_userDictLock) _usersDict.Remove(userInfo.User);
+            lock (_userDictLock)
+            {
+                UserInfoItem current;
+                if (_usersDict.TryGetValue(userInfo.User, out current) && current == userInfo)
+                    _usersDict.Remove(userInfo.User);
+            }
         }
 
         public void Publish(UserRequest userReq, ICollection<PresenceCategory> presenceStates)
