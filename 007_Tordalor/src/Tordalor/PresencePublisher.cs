@@ -298,7 +298,7 @@ namespace Tordalor
 
                 if (presState != null)
                 {
-                    _userEndpoint.PresenceServices.BeginUpdatePresenceState(presState, new AsyncCallback(PublishEnd), state);
+                    _userEndpoint.PresenceServices.BeginUpdatePresenceState(presState, new AsyncCallback(EndUpdatePresenceState), state);
                 }
                 else
                 {
@@ -344,6 +344,37 @@ namespace Tordalor
             catch (Exception ex)
             {
                 log.WarnException("Exception on EndDeleteUserPresenceState, more details: ", ex);
+            }
+        }
+
+        private void EndUpdatePresenceState(IAsyncResult ar)
+        {
+            StatePublishInfo info = ar.AsyncState as StatePublishInfo;
+            try
+            {
+                _userEndpoint.PresenceServices.EndUpdatePresenceState(ar);
+                if (info.PresenceTimerState != PresenceTimerStates.None)
+                    this.UpdateState(info.PresenceTimerState);
+                log.Debug("'{0}' presence published: '{1}'", this._ownerUri, info.Desc);
+            }
+            catch (Exception ex)
+            {
+                log.WarnException("Exception on EndUpdatePresenceState, more details: ", ex);
+            }
+        }
+
+        private void EndDeleteCallPresence(IAsyncResult ar)
+        {
+            StatePublishInfo info = ar.AsyncState as StatePublishInfo;
+            try
+            {
+                _userEndpoint.LocalOwnerPresence.EndDeletePresence(ar);
+                if (info.PresenceTimerState != PresenceTimerStates.None)
+                    this.UpdateState(info.PresenceTimerState);
+            }
+            catch (Exception ex)
+            {
+                log.WarnException("Exception on EndDeleteCallPresence, more details: ", ex);
             }
         }
 
@@ -521,9 +552,9 @@ namespace Tordalor
                 // state machine warning. Passing Init instead makes the delete callback republish
                 // the initial machine state.
                 if (_inactiveAfterMinutes == 0 && newState != PresenceTimerStates.None)
-                    _userEndpoint.LocalOwnerPresence.BeginDeletePresence(new PresenceCategory[] { presState }, new AsyncCallback(EndDeleteUserPresenceState), new StatePublishInfo(_userEndpoint, desc, PresenceTimerStates.Init));
+                    _userEndpoint.LocalOwnerPresence.BeginDeletePresence(new PresenceCategory[] { presState }, new AsyncCallback(EndDeleteCallPresence), new StatePublishInfo(_userEndpoint, desc, PresenceTimerStates.Init));
                 else
-                    _userEndpoint.LocalOwnerPresence.BeginDeletePresence(new PresenceCategory[] { presState }, new AsyncCallback(EndDeleteUserPresenceState), new StatePublishInfo(_userEndpoint, desc, newState));
+                    _userEndpoint.LocalOwnerPresence.BeginDeletePresence(new PresenceCategory[] { presState }, new AsyncCallback(EndDeleteCallPresence), new StatePublishInfo(_userEndpoint, desc, newState));
             }
             catch (Exception ex)
             {
