@@ -67,8 +67,18 @@ namespace Tordalor
         {
             if (_timerCanRun.WaitOne(0))
             {
-                TimerExpiredWork(timer);
-                _timerCanRun.Set();
+                try
+                {
+                    TimerExpiredWork(timer);
+                }
+                catch (Exception ex)
+                {
+                    log.ErrorException("Restart round failed", ex);
+                }
+                finally
+                {
+                    _timerCanRun.Set();
+                }
             }
             else
             {
@@ -126,6 +136,7 @@ namespace Tordalor
                         else
                         {
                             log.Warn("Cannot find '{0}' in restart list ??", val);
+                            continue;
                         }
                     }
 
