@@ -16,7 +16,6 @@ namespace Tordalor.RingingPresence
         private AudioVideoCall _outAvCall;
         private TordalorUserEndpoint _tordalorUserEndPoint;
         private bool _isRinging;
-        private object _qSync;
 
         /// <summary>
         /// Ctor
@@ -29,7 +28,6 @@ namespace Tordalor.RingingPresence
             _tordalorUserEndPoint = tordalorUserEndPoint;
             _outAvCall.ProvisionalResponseReceived += OutAVCall_ProvisionalResponseReceived;
             _outAvCall.StateChanged += OutAVCall_StateChanged;
-            _qSync = new object();
             _isRinging = false;
         }
         /// <summary>
@@ -71,17 +69,22 @@ namespace Tordalor.RingingPresence
                     if (!String.IsNullOrEmpty(outAVCall.CallId))
                     {
                         bool ringing = false;
+                        bool firstRinging;
                         // Only the first ringing response for a call id publishes. Later 180, 182
                         // or early-media responses for the same call find the key and do nothing.
-                        if (!_tordalorUserEndPoint._ringingCallsDic.TryGetValue(outAVCall.CallId, out ringing))
+                        lock (_tordalorUserEndPoint._ringingCallsDic)
                         {
-                            lock (_qSync)
+                            firstRinging = !_tordalorUserEndPoint._ringingCallsDic.TryGetValue(outAVCall.CallId, out ringing);
+                            if (firstRinging)
                             {
                                 // The dictionary belongs to the endpoint and is shared by every
                                 // call on it. Only the presence of a key matters; the stored value
                                 // is always true.
                                 _tordalorUserEndPoint._ringingCallsDic[e.ResponseData.CallId] = true;
                             }
+                        }
+                        if (firstRinging)
+                        {
                             log.Debug("The phone of userEndPoint '{0}' is ringing ", _tordalorUserEndPoint.UserEndpoint.OwnerUri);
                             // DeviceIndex 0 publishes immediately. Any other index hands off to
                             // DelayTimerPublishRinging instead.
@@ -128,7 +131,7 @@ namespace Tordalor.RingingPresence
                     {
                         if (!String.IsNullOrEmpty(outAVCall.CallId))
                         {
-                            lock (_qSync)
+                            lock (_tordalorUserEndPoint._ringingCallsDic)
                             {
                                 _tordalorUserEndPoint._ringingCallsDic.Remove(outAVCall.CallId);
                                 log.Debug("Removed call-id '{0}' from ringingCallsDic, current ringing events remaining is '{1}'",
