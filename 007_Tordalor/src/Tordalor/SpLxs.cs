@@ -688,7 +688,7 @@ namespace Tordalor
             _userXmlCache = new ThreadSafeDict.ThreadSafeDictionary<String, UserXmlCacheEntry>();
             _fileCache = new Utils.AsyncFileCache(_cacheDirectory);
             // Runs before loading, so any files this pass removes are never loaded into memory.
-            Int32 deleted = _fileCache.ExpireEntries(TimeSpan.Zero);
+            Int32 deleted = _fileCache.ExpireEntries(_maxCacheAge);
             if (deleted > 0)
             {
                 log.Info("Deleted {0} entries from file cache", deleted);
