@@ -199,17 +199,23 @@ namespace Tordalor {
         public bool Remove(string key) {
             TordalorUserEndpoint tordalorUserEndpoint;
             SipUriParser uriParser;
+            string primaryKey = key;
+            if (!this._tordalorUserEndpointsBySipUriDict.ContainsKey(key)) {
+                string mappedKey = MapFsNumericUri2OcsUri(key);
+                if (mappedKey != null)
+                    primaryKey = mappedKey;
+            }
             if (this.TryGetValue(key, out tordalorUserEndpoint) &&
                 SipUriParser.TryParse(tordalorUserEndpoint.FsSipUri, out uriParser)) {
                 if (!string.IsNullOrEmpty(uriParser.User)) {
                     this._tordalorOcsUriByNumericIdDict.Remove(uriParser.User);
                 }
             }
-            return this._tordalorUserEndpointsBySipUriDict.Remove(key);
+            return this._tordalorUserEndpointsBySipUriDict.Remove(primaryKey);
         }
 
         /// <summary>
-        /// A mapping is removed only when TryGetValue fails for its key and the entry is older than
+        /// A mapping is removed only when its mapped endpoint is not registered and the entry is older than
         /// the maximum cache age.
         /// </summary>
         private void _timerItem_Expired(object sender, EventArgs e) {
@@ -220,7 +226,8 @@ namespace Tordalor {
                 // try to get user endpoint with primary key as ocsSipUri - "sip:1344@fs_domain"
                 TordalorUserEndpoint retVal;
                 UserMapEntry userMapEntry;
-                if (!this.TryGetValue(key, out retVal)) {
+                if (!this._tordalorOcsUriByNumericIdDict.TryGetValue(key, out userMapEntry) ||
+                    !this._tordalorUserEndpointsBySipUriDict.TryGetValue(userMapEntry.UserValue, out retVal)) {
                     if (this._tordalorOcsUriByNumericIdDict.TryGetValue(key, out userMapEntry) && (dateTimeNow - userMapEntry.LastUpdate) > this._maxCacheAge) {
                         this._tordalorOcsUriByNumericIdDict.Remove(key);
                         log.Debug("Expired from mapping user entry '{0} - {1}'", key, userMapEntry.UserValue);
