@@ -680,7 +680,7 @@ namespace Tordalor
                 {                    
                     // normal call, check that "to" is ok
 
-                    string newToUri = FixToUri(tordalorUser.UserEndpoint, (SipUriParser)toUri);
+                    string newToUri = FixToUri(tordalorUser.UserEndpoint, new SipUriParser(toUri));
                     if (string.IsNullOrEmpty(newToUri))
                     {
                         log.Warn("Error parsing 'to' URI: '{0}'", toUri);
@@ -1485,7 +1485,8 @@ namespace Tordalor
             // returns null.
             SignalingHeader autoAnswerHeader = TordalorHeaders.FsAutoAnswerHeader;
             headers.Add(autoAnswerHeader);
-            dialedUri = FixToUri(userEndpoint, (SipUriParser)dialedUri);
+            SipUriParser dialedUriParsed;
+            dialedUri = SipUriParser.TryParse(dialedUri, out dialedUriParsed) ? FixToUri(userEndpoint, dialedUriParsed) : null;
             return dialedUri;
         }
 

@@ -248,7 +248,8 @@ namespace Tordalor.Transfer
 					// trying to treat it as a "Blind (unattend) transfer" from FS.
 					// https://msdn.microsoft.com/en-us/library/office/hh243687.aspx?f=255&MSPPError=-2147217396
 					log.Info("Got transfer with replaces to a call in establishing state. This mode is not supported by UCMA. The call to replace will be terminated and a transfer without replaces will be attempted");
-					string dstUri = FreeSwitchEndpoint.FixToUri(ocsCall.Conversation.Endpoint as UserEndpoint, (SipUriParser)_args.TransferDestination);
+					SipUriParser transferDestUri;
+					string dstUri = SipUriParser.TryParse(_args.TransferDestination, out transferDestUri) ? FreeSwitchEndpoint.FixToUri(ocsCall.Conversation.Endpoint as UserEndpoint, transferDestUri) : null;
 					if (string.IsNullOrEmpty(dstUri))
 					{
 						log.Warn("Error parsing transfer destination URI: '{0}'", _args.TransferDestination);
