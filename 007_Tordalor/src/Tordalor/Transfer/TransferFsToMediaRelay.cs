@@ -79,8 +79,8 @@ namespace Tordalor.Transfer
                         }
                         else
                         {
-                            // Caught below and only logged: the transfer is not started and
-                            // neither call is terminated.
+                            // Caught below: the transfer is not started and both calls are
+                            // terminated.
                             throw new ArgumentNullException("Unexpected null UserEndpoint for " + OcsCall.Conversation.Endpoint.OwnerUri);
                         }
                     }
@@ -144,6 +144,8 @@ namespace Tordalor.Transfer
             catch (Exception ex)
             {
                 log.WarnException("Error start transferring FS call to media relay", ex);
+                TerminateCall(FsCall);
+                TerminateCall(OcsCall);
             }
         }
 
