@@ -244,15 +244,17 @@ namespace Tordalor.Utils
             try
             {
                 fs.EndWrite(ar);
+                fs.Close();
                 asyncResult.SetAsCompleted(null, false);
             }
             catch(Exception e)
             {
+                fs.Close();
                 asyncResult.SetAsCompleted(e, false);
             }
             finally
             {
-                // Closed on success and failure alike, after the result is completed.
+                // Closed on success and failure alike, before the result is completed; a second Close has no effect.
                 fs.Close();
             }
         }
