@@ -127,7 +127,9 @@ namespace Tordalor.Utils
                 int count = streamResponse.EndRead(ar);
                 if (count > 0)
                 {
-                    rs.requestData.Append(Encoding.UTF8.GetString(rs.BufferRead, 0, count));
+                    char[] chars = new char[rs.decoder.GetCharCount(rs.BufferRead, 0, count)];
+                    int charCount = rs.decoder.GetChars(rs.BufferRead, 0, count, chars, 0);
+                    rs.requestData.Append(chars, 0, charCount);
                     streamResponse.BeginRead(rs.BufferRead, 0, rs.BufferRead.Length, new AsyncCallback(StreamReadCompleted), result);
                 }
                 else
@@ -172,6 +174,8 @@ namespace Tordalor.Utils
         public Stream streamResponse;
         public RegisteredWaitHandle waitHandle;
         public byte[] PostBytes;
+        // Keeps partial multibyte characters between chunk reads
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
 
         public RequestState(byte[] postBytes, int maxRespBytes)
         {
