@@ -37,7 +37,7 @@ namespace Tordalor.Utils
                 }
                 else
                 {
-                    firstResult = other.First.Equals(this.First);
+                    firstResult = other.First != null && other.First.Equals(this.First);
                 }
 
                 if (other.Second is string)
@@ -47,7 +47,7 @@ namespace Tordalor.Utils
                 }
                 else
                 {
-                    secondResult = other.Second.Equals(this.Second);
+                    secondResult = other.Second != null && other.Second.Equals(this.Second);
                 }
             }
 
@@ -61,7 +61,17 @@ namespace Tordalor.Utils
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return unchecked(ComponentHash(First) * 31 + ComponentHash(Second));
+        }
+
+        private static int ComponentHash(object value)
+        {
+            if (value == null)
+            {
+                return 0;
+            }
+            string text = value as string;
+            return text != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(text) : value.GetHashCode();
         }
 
     }
