@@ -442,6 +442,10 @@ namespace Tordalor.Watchdog
                 catch (Exception e)
                 {
                     log.WarnException("Error sending SIP OPTIONS to FS external profile", e);
+                    lock (_syncRoot)
+                    {
+                        _pendingMessages &= ~pendingTargets;
+                    }
                     return;
                 }
             }
@@ -462,6 +466,10 @@ namespace Tordalor.Watchdog
                 catch (Exception e)
                 {
                     log.WarnException("Error sending SIP OPTIONS to FS internal profile", e);
+                    lock (_syncRoot)
+                    {
+                        _pendingMessages &= ~FsProfileTarget.Internal;
+                    }
                     return;
                 }
             }
@@ -570,7 +578,7 @@ namespace Tordalor.Watchdog
 
         /// <summary>
         /// Runs when the command completes. Success clears the pending marker, so the next tick
-        /// sends a fresh command.
+        /// sends a fresh command. A failure leaves it set, so the timeout check counts it once.
         /// </summary>
         private void FsPresenceSendResult(FreeSwitchCommand fsCmd, object userData)
         {
@@ -582,7 +590,6 @@ namespace Tordalor.Watchdog
             else
             {
                 log.Warn("Error sending FS WD command: '{0}'", fsCmd.Response);
-                _curFsCmdErrors++;
             }
         }
 
