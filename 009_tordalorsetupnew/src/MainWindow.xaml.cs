@@ -63,12 +63,14 @@ namespace tordalor_setup_new
         }
 
         /// <summary>
-        /// RunWorkerAsync throws while the worker is still busy, so a new check may only start
-        /// after the previous one has completed. The wait cursor set here is cleared in
+        /// RunWorkerAsync throws while the worker is still busy, so a check asked for while the
+        /// previous one still runs is skipped. The wait cursor set here is cleared in
         /// backgroundWorker_RunWorkerCompleted.
         /// </summary>
         private void checkAll() 
         {
+            if (_backgroundWorker.IsBusy)
+                return;
             System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
             _backgroundWorker.RunWorkerAsync();
         }
@@ -301,7 +303,7 @@ namespace tordalor_setup_new
             String str = "SolarWindsTftpServer";
             runSetupFile(str);
             _setting.TFTPFlag = _chkUtil.check_if_app_install("SolarWinds TFTP Server");
-            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.TFTPFlag;
+            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.PHPFlag;
             view_image(tFtpFlag);
             // The TFTP directory and settings file are set up only when the server is detected as
             // installed. The settings are written before the service is started. Any failure in
@@ -346,7 +348,7 @@ namespace tordalor_setup_new
 
             _setting.lync2010Flag = _chkUtil.CheckLyncServerInstalled(); 
             view_image(lync2010Flag);
-            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.TFTPFlag;
+            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.PHPFlag;
 
         }
         private void runSetupFile(String name)
@@ -457,7 +459,7 @@ namespace tordalor_setup_new
 
             _setting.UCMAFlag = _chkUtil.CheckUCMA();
             view_image(UCMAFlag);
-            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.TFTPFlag; 
+            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.PHPFlag; 
         }
 
         private void LicenseButton_Click(object sender, RoutedEventArgs e)
@@ -658,7 +660,7 @@ namespace tordalor_setup_new
             // The domain flag is re-read at once, even though the change only takes effect after a
             // restart.
             _setting.AddToDomainFlag = _chkUtil.CheckAdding2Domain();
-            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.TFTPFlag;
+            _setting.treeItem_pre_flag = _setting.AddToDomainFlag && _setting.UCMAFlag && _setting.netFramFlag && _setting.lync2010Flag && _setting.PHPFlag;
             view_image(AddToDomainFlag);
 
         }
