@@ -103,6 +103,8 @@ namespace tordalor_setup_new
             foreach (string st in scriptsText)
             {
                 // specify the script code to run.
+                ps.Commands.Clear();
+                ps.Streams.Error.Clear();
                 ps.AddScript(st);
 
                 // specify the parameters to pass into the script
