@@ -680,7 +680,7 @@ namespace Tordalor
                 {                    
                     // normal call, check that "to" is ok
 
-                    string newToUri = FixToUri(tordalorUser.UserEndpoint, (SipUriParser)toUri);
+                    string newToUri = FixToUri(tordalorUser.UserEndpoint, new SipUriParser(toUri));
                     if (string.IsNullOrEmpty(newToUri))
                     {
                         log.Warn("Error parsing 'to' URI: '{0}'", toUri);
@@ -908,6 +908,26 @@ namespace Tordalor
             catch (Exception e)
             {
                 log.WarnException("Exception in CompleteSendQuery. More Details:", e);
+                SafeDecline(asyncDst.InAvCall, 404);
+                Conversation outConv = asyncDst.OutAvCall.Conversation;
+                try
+                {
+                    outConv.BeginTerminate(r =>
+                    {
+                        try
+                        {
+                            outConv.EndTerminate(r);
+                        }
+                        catch (Exception ex)
+                        {
+                            log.WarnException("Conversation EndTerminate error", ex);
+                        }
+                    }, null);
+                }
+                catch (Exception ex)
+                {
+                    log.WarnException("Conversation BeginTerminate error", ex);
+                }
                 return;
             }
 
@@ -1465,7 +1485,8 @@ namespace Tordalor
             // returns null.
             SignalingHeader autoAnswerHeader = TordalorHeaders.FsAutoAnswerHeader;
             headers.Add(autoAnswerHeader);
-            dialedUri = FixToUri(userEndpoint, (SipUriParser)dialedUri);
+            SipUriParser dialedUriParsed;
+            dialedUri = SipUriParser.TryParse(dialedUri, out dialedUriParsed) ? FixToUri(userEndpoint, dialedUriParsed) : null;
             return dialedUri;
         }
 
