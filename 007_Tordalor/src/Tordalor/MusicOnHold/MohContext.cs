@@ -306,8 +306,6 @@ namespace Tordalor.MusicOnHold
 
                 avCall.AudioVideoFlowConfigurationRequested += new EventHandler<AudioVideoFlowConfigurationRequestedEventArgs>(MohCallFlowConfigurationRequested);
 
-                _mohCall = avCall;
-
                 // Replaces the other party's B2B context with a stub that pairs it with the music
                 // call. After this, DisableB2bOtherCallTermination on that call reaches the stub,
                 // which ignores it.
@@ -320,8 +318,6 @@ namespace Tordalor.MusicOnHold
             {
                 avCall.StateChanged += new EventHandler<CallStateChangedEventArgs>(InactiveHoldingStateChanged);
                 avCall.AudioVideoFlowConfigurationRequested += new EventHandler<AudioVideoFlowConfigurationRequestedEventArgs>(InactiveHoldingAudioVideoFlowConfigurationRequested);
-
-                _inactiveHoldingCall = avCall;
 
                 _inactiveHoldingCall.StateChanged += new EventHandler<CallStateChangedEventArgs>(CheckAndRaiseAllCallsTerminated);
             }
