@@ -241,6 +241,7 @@ namespace Tordalor.Utils
 
             FileStream fs = data.Fs;
 
+            // Closed on success and failure alike, before the result is completed.
             try
             {
                 fs.EndWrite(ar);
@@ -251,11 +252,6 @@ namespace Tordalor.Utils
             {
                 fs.Close();
                 asyncResult.SetAsCompleted(e, false);
-            }
-            finally
-            {
-                // Closed on success and failure alike, before the result is completed; a second Close has no effect.
-                fs.Close();
             }
         }
 
