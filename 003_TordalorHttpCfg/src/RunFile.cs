@@ -78,10 +78,12 @@ namespace TordalorHttpCfg
             if (!String.IsNullOrEmpty(Path.GetDirectoryName(fileName)))
             {
                 // has directory. Must be a full name, and its name with '.allowed' appended must exist in the admin directory
+                // and hold this full name on a line of its own
                 if (Path.IsPathRooted(fileName))
                 {
                     var onlyFileName = Path.GetFileName(fileName);
-                    if (File.Exists(Path.Combine(execDir, onlyFileName + ".allowed")))
+                    var allowedFile = Path.Combine(execDir, onlyFileName + ".allowed");
+                    if (File.Exists(allowedFile) && File.ReadAllLines(allowedFile).Select(line => line.Trim()).Contains(fileName))
                     {
                         fileNameToUse = fileName;
                     }

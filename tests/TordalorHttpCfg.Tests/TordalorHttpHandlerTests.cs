@@ -159,6 +159,13 @@ namespace TordalorHttpCfg.Tests
         {
             AssertError(Call("runFile&name=/bin/echo&maxWaitSecs=5"), 2, "not allowed to run this file");
             AssertError(Call("runFile&name=hello.sh"), 1, "maxWaitSecs");
+
+            // a full name runs only where its marker names it: not another file of the same name
+            string scripts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "admin-scripts");
+            File.WriteAllText(Path.Combine(scripts, "hello.sh.allowed"), Path.Combine(scripts, "hello.sh") + "\n");
+            File.Copy(Path.Combine(scripts, "hello.sh"), Path.Combine(Dir, "hello.sh"), true);
+            AssertError(Call("runFile&name=" + Path.Combine(Dir, "hello.sh") + "&maxWaitSecs=5"), 2, "not allowed to run this file");
+            Assert.Equal("hello", ((string)Call("runFile&name=" + Path.Combine(scripts, "hello.sh") + "&maxWaitSecs=5").Element("runFile").Attribute("stdout")).Trim());
         }
 
         [Fact]
