@@ -117,6 +117,10 @@ namespace Tordalor.Tests
             Assert.NotNull(LogManager.Configuration.FindTargetByName("log4j:localhost:" + port));
             Assert.Contains("stat=\"ok\"", _service.Api("method=removeLog4jTarget&port=" + port).Body);
             Assert.Null(LogManager.Configuration.FindTargetByName("log4j:localhost:" + port));
+            // one added for a host is removed for that host
+            _service.Api("method=addLog4jTarget&host=127.0.0.1&port=" + port);
+            Assert.Contains("stat=\"ok\"", _service.Api("method=removeLog4jTarget&host=127.0.0.1&port=" + port).Body);
+            Assert.Null(LogManager.Configuration.FindTargetByName("log4j:127.0.0.1:" + port));
         }
 
         private static bool WaitForLine(BlockingCollection<string> lines, string text)

@@ -389,12 +389,17 @@ namespace Tordalor.HttpApi
             RemoveLogTarget(context, queryParams, 8016);
         }
 
-        private void RemoveLogTarget(HttpListenerContext context, NameValueCollection queryParams, int defaultPort)
+        private void RemoveLogTarget(HttpListenerContext context, NameValueCollection queryParams, int defaultPort, bool hostFromParams = false)
         {
             string host = null;
             try
             {
-                host = GetHost(context);
+                // a UDP target was added for the caller's address, a log4j target for its host parameter (AddLog4jTarget)
+                host = hostFromParams ? HttpHandler.GetSingleVal(queryParams, "host") : GetHost(context);
+                if (hostFromParams && String.IsNullOrEmpty(host))
+                    host = "localhost";
+                else if (hostFromParams && Uri.CheckHostName(host) != UriHostNameType.IPv4)
+                    host = Dns.GetHostEntry(host).AddressList[0].ToString();
             }
             catch (Exception ex)
             {
@@ -430,7 +435,7 @@ namespace Tordalor.HttpApi
 
         private void RemoveLog4jTarget(HttpListenerContext context, NameValueCollection queryParams)
         {
-            RemoveLogTarget(context, queryParams, 4445);
+            RemoveLogTarget(context, queryParams, 4445, true);
         }
 
         public HttpUtils.Response GetTotalCallCounters(NameValueCollection queryParams)
