@@ -374,6 +374,32 @@ namespace Tordalor.Tests
         }
 
         [Fact]
+        public void AnInterceptedCallThatEndsEndsTheInterceptorCallStillBeingSetUp()
+        {
+            var carol = SignIn();
+            Func<string, AudioVideoCall> place = to =>
+            {
+                var call = new AudioVideoCall(new Conversation(carol.UserEndpoint));
+                call.BeginEstablish(to, null, null, null);
+                return call;
+            };
+            var forwarded = place("sip:forwarded@example.org");
+            var interceptor = place("sip:interceptor@example.org");
+            var intercepted = place("sip:intercepted@example.org");
+            var farForwarded = NextCall("sip:forwarded@example.org");
+            var farInterceptor = NextCall("sip:interceptor@example.org");
+            var farIntercepted = NextCall("sip:intercepted@example.org");
+            farIntercepted.Answer();
+            Assert.True(SpinWait.SpinUntil(() => intercepted.State == CallState.Established, Timeout));
+
+            var state = new Intercept.InterceptState(forwarded, interceptor);
+            state.SetCallToIntercept(intercepted);
+            farIntercepted.Hangup();
+            Assert.True(farInterceptor.WaitForEnd(Timeout));
+            farForwarded.Decline();
+        }
+
+        [Fact]
         public void HandoverReplacesTheUsersActiveCallFromAnotherPhoneHereOrOnTheUsersOtherInstance()
         {
             var alice = SignIn();

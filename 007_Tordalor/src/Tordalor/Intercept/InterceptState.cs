@@ -87,9 +87,9 @@ namespace Tordalor.Intercept
 
             switch (callToTerminate.State)
             {
-                // Calls in these states are left alone and not sent a second terminate.
+                // Calls in these states are left alone and not sent a second terminate; one still
+                // being set up is terminated too, which cancels it.
                 case CallState.Terminating:
-                case CallState.Establishing:
                 case CallState.Terminated:
                     // nothing
                     break;
