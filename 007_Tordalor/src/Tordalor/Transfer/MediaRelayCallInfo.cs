@@ -89,6 +89,7 @@ namespace Tordalor.Transfer
 						{
 							return null;
 						}
+						replaces = Base32Url.ConvertFromBase32String(replaces);
 					}
 
 					string ocsDst = null;

@@ -120,13 +120,14 @@ namespace Tordalor.Transfer
                     if (OcsCall.RemoteEndpointProperties.IsCapabilitySupported(ReplacesParamName))
                     {
                         // Identifies the OCS dialog by Call-ID and both tags, e.g.
-                        // "abc@host;from-tag=1;to-tag=2".
+                        // "abc@host;from-tag=1;to-tag=2". Base32 encoded as Dst is, so its ';' and '='
+                        // stay in the one parameter. MediaRelayCallInfo decodes it back.
                         string replacesHeader = String.Format("{0};from-tag={1};to-tag={2}",
                             OcsCall.CallId,
                             OcsCall.LocalTag,
                             OcsCall.RemoteTag);
 
-                        transferBy.AddParameter(new SipUriParameter(ReplacesParamName, replacesHeader));
+                        transferBy.AddParameter(new SipUriParameter(ReplacesParamName, Base32Url.ConvertToBase32String(replacesHeader)));
                     }
                     else
                     {
